@@ -1,0 +1,65 @@
+using SkiaSharp;
+using Octopus.Galladex.Core;
+using Octopus.Galladex.Core.Playback;
+
+namespace Octopus.Galladex.Media;
+
+/// <summary>
+/// Conversions between SkiaSharp types and the core media types; any value without a mapping
+/// becomes Unknown, or Lossless for codecs.
+/// </summary>
+public static class Extensions
+{
+    /// <summary>
+    /// Keep this in step with ToSKColorType: the Bgra8888 mapping must round-trip through
+    /// Format16BitRgbaInteger.
+    /// </summary>
+    public static PixelFormat PixelFormat(this SKColorType colorType) =>
+        colorType switch
+        {
+            SKColorType.Bgra8888 => Core.PixelFormat.Format16BitRgbaInteger,
+            SKColorType.Rgba8888 => Core.PixelFormat.Format8BitRgbaInteger,
+            SKColorType.Rgba16161616 => Core.PixelFormat.Format16BitRgbaFloat,
+            _ => Core.PixelFormat.Unknown
+        };
+    
+    /// <summary>
+    /// forceOpaque affects only the 8-bit integer format, selecting Rgb888x so the alpha byte is
+    /// ignored.
+    /// </summary>
+    public static SKColorType ToSKColorType(this PixelFormat pixelFormat, bool forceOpaque = false) =>
+        pixelFormat switch
+        {
+            Core.PixelFormat.Format16BitRgbaInteger => SKColorType.Bgra8888,
+            Core.PixelFormat.Format8BitRgbaInteger => forceOpaque ? SKColorType.Rgb888x : SKColorType.Rgba8888,
+            Core.PixelFormat.Format16BitRgbaFloat => SKColorType.Rgba16161616,
+            _ => SKColorType.Unknown
+        };
+
+    public static Codec Codec(this SKEncodedImageFormat imageFormat) =>
+        imageFormat switch
+        {
+            SKEncodedImageFormat.Bmp => Core.Codec.Bmp,
+            SKEncodedImageFormat.Gif => Core.Codec.Gif,
+            SKEncodedImageFormat.Jpeg => Core.Codec.Jpeg,
+            SKEncodedImageFormat.Png => Core.Codec.Png,
+            SKEncodedImageFormat.Webp => Core.Codec.WebP,
+            _ => Core.Codec.Lossless
+        };
+
+    public static GPU.Orientation ToOrientation(this SKEncodedOrigin origin)
+    {
+        return origin switch
+        {
+            SKEncodedOrigin.TopLeft => GPU.Orientation.Normal,
+            SKEncodedOrigin.BottomLeft => GPU.Orientation.MirroredVerticalFlip,
+            SKEncodedOrigin.BottomRight => GPU.Orientation.Rotated180,
+            SKEncodedOrigin.TopRight => GPU.Orientation.MirroredHorizontalFlip,
+            SKEncodedOrigin.LeftTop => GPU.Orientation.MirroredRotated90,
+            SKEncodedOrigin.RightTop => GPU.Orientation.Rotated270,
+            SKEncodedOrigin.RightBottom => GPU.Orientation.MirroredRotated270,
+            SKEncodedOrigin.LeftBottom => GPU.Orientation.Rotated90,
+            _ => GPU.Orientation.Unknown
+        };
+    }
+}

@@ -1,0 +1,22 @@
+using Octopus.Colori.Core.Maths.Color;
+using OpenTK.Mathematics;
+using static Octopus.Colori.Core.Maths.Math;
+
+namespace Octopus.Colori.Core.Maths
+{
+    namespace Color
+    {
+        /* WHITE POINT */
+        public enum WhitePoint
+        {
+            D50,
+
+            D65,
+            /// <summary>
+            /// An alias with the same value as D65, so the two names cannot be told apart at
+            /// runtime.
+            /// </summary>
+            Video = D65
+        }
+    }
+}

@@ -1,0 +1,8 @@
+using Octopus.Colori.UI.Windows;
+
+namespace Octopus.Colori.UI
+{
+    public partial class ProjectWindow : Avalonia.Controls.Window, IProjectWindow
+    {
+    }
+}
