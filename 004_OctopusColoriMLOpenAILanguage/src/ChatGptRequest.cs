@@ -30,12 +30,12 @@ public class ChatGptRequest : Octopus.Colori.ML.Language.IRequest
 			    responseItems.Add(ResponseItem.CreateSystemMessageItem(context));
 			responseItems.Add(ResponseItem.CreateUserMessageItem(Prompt));
 
-            ResponseCreationOptions options = new();
+            CreateResponseOptions options = new(session.Model, responseItems);
 			try
 			{
 				if (streamingTextOutput != null)
 				{
-					var result = ((ChatGptSession)session).Client.CreateResponseStreaming(responseItems, options, cancellationToken);
+					var result = ((ChatGptSession)session).Client.CreateResponseStreaming(options, cancellationToken);
 					string text = string.Empty;
 					// The callback always receives the full text so far, not just the newest
 					// fragment.
@@ -62,7 +62,7 @@ public class ChatGptRequest : Octopus.Colori.ML.Language.IRequest
 					return new ChatGptResponse(text, (ChatGptSession)session);
 				}
 				else
-					return new ChatGptResponse(((ChatGptSession)session).Client.CreateResponseAsync(responseItems, options, cancellationToken).Result, (ChatGptSession)session);
+					return new ChatGptResponse(((ChatGptSession)session).Client.CreateResponseAsync(options, cancellationToken).Result, (ChatGptSession)session);
 			}
 			catch(System.Exception exception) {
 				Trace.WriteLine("create response failed: " + exception.Message);

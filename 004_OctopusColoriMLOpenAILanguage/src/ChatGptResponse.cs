@@ -11,7 +11,7 @@ public class ChatGptResponse : Octopus.Colori.ML.Language.IResponse
     /// Deletes the stored response once its text is read. A failed delete is ignored, and the
     /// response still counts as complete.
     /// </summary>
-    public ChatGptResponse(OpenAIResponse response, ChatGptSession session) {
+    public ChatGptResponse(ResponseResult response, ChatGptSession session) {
 		Text = response.GetOutputText();
 
 		try

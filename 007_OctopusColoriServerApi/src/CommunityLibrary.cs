@@ -17,7 +17,10 @@ public record InformationResponse(string MinimumClientVersion, string ServerVers
 public enum Subscription
 {
     Free,
-    Pro
+    Pro,
+    Explorer,
+    Basic = Free,
+    Paid = Pro
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter))]
@@ -37,5 +40,6 @@ public enum Endpoints
     Account,
     CommunityLibrary,
     Paddle,
-    Information
+    Information,
+    Generate = GenerativeLanguage
 }

@@ -26,7 +26,7 @@ namespace Octopus.Colori.Audio.SoundFlow
         public float PlaybackSpeed
         {
             get => this.SoundPlayer.PlaybackSpeed;
-            set => this.SoundPlayer.PlaybackSpeed = 1.0f;
+            set => this.SoundPlayer.PlaybackSpeed = value;
         }
 
         private ulong? SeekFrame { get; set; }

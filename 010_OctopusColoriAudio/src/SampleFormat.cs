@@ -24,4 +24,7 @@ public enum SampleFormat
     U32BE,
     S32BE,
     F32,
+    UnsignedInteger8,
+    SignedFloat32 = F32,
+    Float32 = F32,
 }

@@ -8,4 +8,5 @@ public enum State
     Stopped,
     Playing,
     Paused,
+    Idle = Stopped,
 }
