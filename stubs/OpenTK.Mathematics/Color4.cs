@@ -16,7 +16,6 @@ public struct Color4 : IEquatable<Color4>
 	public static Color4 Black => new(0f, 0f, 0f, 1f);
 	public static Color4 Transparent => new(0f, 0f, 0f, 0f);
 
-	[JsonConstructor]
 	public Color4(float r, float g, float b, float a) { R = r; G = g; B = b; A = a; }
 	public Color4(byte r, byte g, byte b, byte a) : this(r / 255f, g / 255f, b / 255f, a / 255f) { }
 
@@ -58,11 +57,13 @@ public struct Color4 : IEquatable<Color4>
 		return (h < 0f ? h + 6f : h) / 6f;
 	}
 
+	// Packed as 0xAARRGGBB.
+	public readonly int ToArgb() => unchecked((int)((uint)(A * 255f) << 24 | (uint)(R * 255f) << 16 | (uint)(G * 255f) << 8 | (uint)(B * 255f)));
+
 	public static bool operator ==(Color4 a, Color4 b) => a.Equals(b);
 	public static bool operator !=(Color4 a, Color4 b) => !a.Equals(b);
 
 	public bool Equals(Color4 other) => R == other.R && G == other.G && B == other.B && A == other.A;
 	public override bool Equals(object? obj) => obj is Color4 c && Equals(c);
 	public override int GetHashCode() => HashCode.Combine(R, G, B, A);
-	public override string ToString() => $"(R: {R}, G: {G}, B: {B}, A: {A})";
 }

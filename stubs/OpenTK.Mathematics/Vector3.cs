@@ -1,15 +1,17 @@
 // Stands in for OpenTK.Mathematics (written from the project's callers).
 using System.Runtime.InteropServices;
+using System.Text.Json.Serialization;
 
 namespace OpenTK.Mathematics;
 
 [StructLayout(LayoutKind.Sequential)]
 public struct Vector3 : IEquatable<Vector3>
 {
-	[System.Text.Json.Serialization.JsonInclude] public float X;
-	[System.Text.Json.Serialization.JsonInclude] public float Y;
-	[System.Text.Json.Serialization.JsonInclude] public float Z;
+	[JsonInclude] public float X;
+	[JsonInclude] public float Y;
+	[JsonInclude] public float Z;
 
+	public static readonly Vector3 Zero = new(0f);
 	public static readonly Vector3 One = new(1f);
 
 	public Vector3(float value) { X = value; Y = value; Z = value; }
@@ -27,10 +29,8 @@ public struct Vector3 : IEquatable<Vector3>
 
 	public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
 	public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-	public static Vector3 operator *(Vector3 a, Vector3 b) => new(a.X * b.X, a.Y * b.Y, a.Z * b.Z);
 	public static Vector3 operator /(Vector3 a, Vector3 b) => new(a.X / b.X, a.Y / b.Y, a.Z / b.Z);
 	public static Vector3 operator *(Vector3 a, float s) => new(a.X * s, a.Y * s, a.Z * s);
-	public static Vector3 operator *(float s, Vector3 a) => a * s;
 	public static Vector3 operator /(Vector3 a, float s) => new(a.X / s, a.Y / s, a.Z / s);
 	public static bool operator ==(Vector3 a, Vector3 b) => a.Equals(b);
 	public static bool operator !=(Vector3 a, Vector3 b) => !a.Equals(b);
@@ -38,5 +38,4 @@ public struct Vector3 : IEquatable<Vector3>
 	public bool Equals(Vector3 other) => X == other.X && Y == other.Y && Z == other.Z;
 	public override bool Equals(object? obj) => obj is Vector3 v && Equals(v);
 	public override int GetHashCode() => HashCode.Combine(X, Y, Z);
-	public override string ToString() => $"({X}, {Y}, {Z})";
 }

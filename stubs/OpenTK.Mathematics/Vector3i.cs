@@ -1,14 +1,17 @@
 // Stands in for OpenTK.Mathematics (written from the project's callers).
 using System.Runtime.InteropServices;
+using System.Text.Json.Serialization;
 
 namespace OpenTK.Mathematics;
 
 [StructLayout(LayoutKind.Sequential)]
 public struct Vector3i : IEquatable<Vector3i>
 {
-	[System.Text.Json.Serialization.JsonInclude] public int X;
-	[System.Text.Json.Serialization.JsonInclude] public int Y;
-	[System.Text.Json.Serialization.JsonInclude] public int Z;
+	[JsonInclude] public int X;
+	[JsonInclude] public int Y;
+	[JsonInclude] public int Z;
+
+	public static readonly Vector3i Zero = new(0, 0, 0);
 
 	public Vector3i(int x, int y, int z) { X = x; Y = y; Z = z; }
 
