@@ -2,6 +2,8 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using OpenTK.Mathematics;
 
+namespace Octopus.Colori.Core;
+
 public sealed class AbsoluteUriConverter : JsonConverter<Uri>
 {
     /// <summary>
@@ -51,6 +53,23 @@ public sealed class JsonColor4Converter : JsonConverter<Color4>
         writer.WriteNumber("G", value.G);
         writer.WriteNumber("B", value.B);
         writer.WriteNumber("A", value.A);
+        writer.WriteEndObject();
+    }
+}
+
+public sealed class JsonVector2Converter : JsonConverter<Vector2>
+{
+    public override Vector2 Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+    {
+        using var doc = JsonDocument.ParseValue(ref reader);
+        return new Vector2(doc.RootElement.GetProperty("X").GetSingle(), doc.RootElement.GetProperty("Y").GetSingle());
+    }
+
+    public override void Write(Utf8JsonWriter writer, Vector2 value, JsonSerializerOptions options)
+    {
+        writer.WriteStartObject();
+        writer.WriteNumber("X", value.X);
+        writer.WriteNumber("Y", value.Y);
         writer.WriteEndObject();
     }
 }

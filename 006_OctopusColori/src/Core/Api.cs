@@ -699,6 +699,12 @@ namespace Octopus.Colori.Core
         VaApi,
         VideoToolbox,
         None,
+        Amf,
+        MediaFoundation,
+        /// <summary>
+        /// Software decoding and encoding.
+        /// </summary>
+        Ffmpeg = None,
     }
 
     /// <summary>
@@ -746,6 +752,14 @@ namespace Octopus.Colori.Core
         YUV420P10,
         YUV422P10,
         YUV444P12,
+
+        /* RGB FLOAT (intermediate publish formats) */
+        RGBA16F,
+        RGBA32F,
+        Rgb16 = RGBA16,
+        rgbaf16 = RGBA16F,
+        Rgb32F = RGBA32F,
+        rgbaf32 = RGBA32F,
     }
 
     public enum SocialAccount
@@ -790,5 +804,10 @@ namespace Octopus.Colori.Core
         /// The operation of exporting a file
         /// </summary>
         ReadAndWrite,
+
+        Import = Read,
+        Export = ReadAndWrite,
+        Write = ReadAndWrite,
+        Encode = ReadAndWrite,
     }
 }

@@ -33,6 +33,18 @@ namespace Octopus.Colori.Core
 
         LPCM,
         AAC,
+
+        NDI,
+        DNxHD,
+        DNxHR,
+        Cineform,
+        Theora,
+        VP8,
+        VP9,
+        AV1,
+
+        PNG = Png,
+        ProRes = ProRes422,
     }
 
     public enum ChromaFormat

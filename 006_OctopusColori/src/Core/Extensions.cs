@@ -333,6 +333,8 @@ public static class Extensions
 			case PixelFormat.BGRA8: return Octopus.Colori.GPU.Format.BGRA8_UNorm_sRGB;
 			case PixelFormat.RGBA8: return Octopus.Colori.GPU.Format.RGBA8_UNorm_sRGB;
 			case PixelFormat.RGBA16: return Octopus.Colori.GPU.Format.RGBA16_UNorm;
+			case PixelFormat.RGBA16F: return Octopus.Colori.GPU.Format.Rgba16f;
+			case PixelFormat.RGBA32F: return Octopus.Colori.GPU.Format.Rgba32f;
 			// P010 stores 10-bit samples in 16-bit words, hence the 16-bit plane formats.
 			case PixelFormat.P010:
 				switch (planeIndex)
@@ -396,6 +398,8 @@ public static class Extensions
 			case PixelFormat.BGRA8:
 			case PixelFormat.RGBA8:
 			case PixelFormat.RGBA16:
+			case PixelFormat.RGBA16F:
+			case PixelFormat.RGBA32F:
 				return imageDimensions;
 			case PixelFormat.P010:
 			case PixelFormat.NV12:
@@ -454,6 +458,8 @@ public static class Extensions
 			case PixelFormat.BGRA8:
 			case PixelFormat.RGBA8:
 			case PixelFormat.RGBA16:
+			case PixelFormat.RGBA16F:
+			case PixelFormat.RGBA32F:
 			case PixelFormat.Y210:
 			case PixelFormat.Y416:
 			case PixelFormat.V216:
@@ -484,6 +490,8 @@ public static class Extensions
 			case PixelFormat.RGBA16: return Octopus.Colori.GPU.Format.RGBA16_UNorm;
 			case PixelFormat.BGRA8: return Octopus.Colori.GPU.Format.BGRA8_UNorm_sRGB;
 			case PixelFormat.RGBA8: return Octopus.Colori.GPU.Format.RGBA8_UNorm_sRGB;
+			case PixelFormat.RGBA16F: return Octopus.Colori.GPU.Format.Rgba16f;
+			case PixelFormat.RGBA32F: return Octopus.Colori.GPU.Format.Rgba32f;
 		}
 
 		return null;
@@ -526,6 +534,8 @@ public static class Extensions
 			case PixelFormat.YUV420P10: return 10;
 			case PixelFormat.YUV422P10: return 10;
 			case PixelFormat.YUV444P12: return 12;
+			case PixelFormat.RGBA16F: return 16;
+			case PixelFormat.RGBA32F: return 32;
 		}
 
 		throw new Exception("Unhandled pixel format");
@@ -624,6 +634,8 @@ public static class Extensions
 			case PixelFormat.BGRA8:
 			case PixelFormat.RGBA8:
 			case PixelFormat.RGBA16:
+			case PixelFormat.RGBA16F:
+			case PixelFormat.RGBA32F:
 				return Colori.Core.ChromaFormat.RGB444;
 
 			case PixelFormat.P010:

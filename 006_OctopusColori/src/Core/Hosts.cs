@@ -9,4 +9,5 @@ public class Hosts
 	public string AuthAuthority { get; set; } = string.Empty;
 	public string AuthClientId { get; set; } = string.Empty;
 	public string AuthApiScope { get; set; } = string.Empty;
+	public string LatestVersionUrl { get; set; } = string.Empty;
 }

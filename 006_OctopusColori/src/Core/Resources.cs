@@ -4,13 +4,13 @@ public static class Resources
 {
 	/// <summary>
 	/// On macOS the Resources folder beside the executable's folder is used when it exists,
-	/// otherwise the base directory; other platforms throw.
+	/// otherwise the base directory; Windows and Linux use the program's folder, other platforms throw.
 	/// </summary>
 	public static string BaseDirectory
 	{
 		get
 		{
-			if (OperatingSystem.IsWindows())
+			if (OperatingSystem.IsWindows() || OperatingSystem.IsLinux())
 			{
 				return AppContext.BaseDirectory;
 			}

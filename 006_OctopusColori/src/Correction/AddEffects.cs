@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Collections.Generic;
 using Octopus.Colori.Core;
-using Octopus.Colori.Core.Serialization;
 using Octopus.Colori.GPU.Compute;
 using Octopus.Colori.Correction.Effects;
 using System;

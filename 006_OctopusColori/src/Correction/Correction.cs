@@ -59,7 +59,8 @@ namespace Octopus.Colori.Correction
             PongBuffers = new Dictionary<Intent, Queue<IImage2D>>
             {
                 { Intent.Publish, new Queue<IImage2D>() },
-                { Intent.Playback, new Queue<IImage2D>() }
+                { Intent.Playback, new Queue<IImage2D>() },
+                { Intent.Lut, new Queue<IImage2D>() }
             };
             
             // Setting up the EffectLibrary
@@ -332,8 +333,6 @@ namespace Octopus.Colori.Correction
                     queue.ModifyImage(inputFrame.Buffers[0], Vector2i.Zero, lutDimensions, bytes);
 
                     var outputFrame = new Frame(inputFrameMetadata, PixelFormat.RGBA16, lutDimensions, ComputeContext, MemoryDeviceAccess.WriteOnly, MemoryHostAccess.ReadOnly);
-                    // Intent.Lut has a ping pool but no pong pool, so baking with more than one
-                    // active effect would find no pong queue.
                     var error = Apply(null, correctionState, inputFrame, outputFrame, queue, Intent.Lut);
                     if (error != Error.None)
                     {

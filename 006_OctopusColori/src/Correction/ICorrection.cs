@@ -52,7 +52,9 @@ public enum GammaSpace {
     VLog,
     NLog,
     ACEScct,
-    FilmGen1
+    FilmGen1,
+    Video = Rec709,
+    Log = Rec709
 }
 
 // Important:  #: When changing the order or presence of these enums, don't forget to update keys in stored .pal files!

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Octopus.Colori.Core;
 using Octopus.Colori.Correction.Effects;
+using Octopus.Colori.Correction.Effects.Library;
 
 namespace Octopus.Colori.Correction;
 
@@ -17,6 +18,13 @@ public sealed class PresetPromptEffect : PromptEffect
         Remixed = remixed;
     }
     
+    /// <summary>
+    /// A library preset, not yet remixed.
+    /// </summary>
+    public PresetPromptEffect(in Preset preset, IEffectCache effectCache) : base(preset, effectCache)
+    {
+    }
+
     public override void Update(BuildArtifact buildArtifact)
     {
         base.Update(buildArtifact);

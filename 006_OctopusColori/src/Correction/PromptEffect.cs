@@ -7,9 +7,9 @@ using System.Threading.Tasks;
 using OpenTK.Mathematics;
 using Octopus.Colori.Core;
 using Octopus.Colori.GPU.Compute;
-using Path = Octopus.Colori.Core.Path;
 using Octopus.Colori.Correction.Effects;
 using Octopus.Colori.Correction.Effects.Controls;
+using Octopus.Colori.Correction.Effects.Library;
 
 namespace Octopus.Colori.Correction;
 
@@ -85,6 +85,19 @@ public class PromptEffect : ICustomEffect
         DraftPrompt = prompt;
         Source = source;
         Controls = controls;
+    }
+
+    /// <summary>
+    /// An effect read from a library or imported file; its source joins the effect cache so that
+    /// projects using it can store it.
+    /// </summary>
+    public PromptEffect(in Entry entry, IEffectCache effectCache)
+        : this(entry.Source?.ParseMetadata().Title ?? entry.Name, entry.Prompt, entry.Source, entry.Source?.ParseMetadata().Controls ?? [])
+    {
+        if (Source is { } source)
+        {
+            effectCache.AddSource(Prompt, source);
+        }
     }
 
     public IControl? ControlById(string id)

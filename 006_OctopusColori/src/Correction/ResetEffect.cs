@@ -29,7 +29,7 @@ public class ResetEffect : ModifyEffect {
 				case IRangeControl range:
 					defaults.Add(control, range.DefaultValue);
 					break;
-				case IColorPicker colorPicker:
+				case IColorControl colorPicker:
 					defaults.Add(control, colorPicker.DefaultValue);
 					break;
 				case Choice choice:
@@ -59,7 +59,7 @@ public class ResetEffect : ModifyEffect {
 				case IRangeControl range:
 					defaults.Add(control, range.Value);
 					break;
-				case IColorPicker colorPicker:
+				case IColorControl colorPicker:
 					defaults.Add(control, colorPicker.Value);
 					break;
 				case Choice choice:

@@ -3,7 +3,6 @@ using Octopus.Colori.Core.Maths;
 using Octopus.Colori.GPU;
 using OpenTK.Mathematics;
 
-using ColorSpace = Octopus.Colori.Core.Maths.Color.ColorSpace;
 using Path = System.IO.Path;
 
 namespace Octopus.Colori.Core.IO

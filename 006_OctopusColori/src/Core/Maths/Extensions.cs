@@ -79,7 +79,7 @@ public static class Extensions
 		return new Vector2i( newWidth, (int)(originalSize.Y * scale) );
 	}
 
-	public static void Scale( this Matrix3 matrix, float factor )
+	public static void Scale( this ref Matrix3 matrix, float factor )
 	{
 		matrix.Row0 *= factor;
 		matrix.Row1 *= factor;

@@ -1,6 +1,5 @@
 using Octopus.Colori.Core.Maths.Color;
 using OpenTK.Mathematics;
-using static Octopus.Colori.Core.Maths.Math;
 
 namespace Octopus.Colori.Core.Maths
 {

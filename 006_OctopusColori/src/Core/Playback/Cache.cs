@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using OpenTK.Mathematics;
 using Octopus.Colori.Core.Project;
 using Octopus.Colori.GPU.Compute;
-using Octopus.Colori.GPU.Media;
 
 namespace Octopus.Colori.Core.Playback
 {

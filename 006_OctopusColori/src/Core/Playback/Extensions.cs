@@ -1,5 +1,4 @@
 using OpenTK.Mathematics;
-using Octopus.Colori.Core.Correction;
 using Octopus.Colori.Core.Maths;
 using Octopus.Colori.Core.Project;
 using Octopus.Colori.GPU;

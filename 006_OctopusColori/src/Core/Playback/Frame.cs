@@ -3,6 +3,7 @@ using OpenTK.Mathematics;
 using Octopus.Colori.Core.Maths;
 using Octopus.Colori.GPU.Compute;
 using GammaSpace = Octopus.Colori.Correction.GammaSpace;
+using Color = Octopus.Colori.Core.Maths.Color;
 
 namespace Octopus.Colori.Core.Playback
 {
@@ -65,6 +66,18 @@ namespace Octopus.Colori.Core.Playback
                 Buffers[c] = context.CreateImage(ref planeDimensions, pixelFormat.ImagePlaneGPUFormat(c), memoryDeviceAccess, memoryHostAccess);
             }
         }
+
+        /// <summary>
+        /// A frame of an image in the pixel format its reader delivers.
+        /// </summary>
+        public Frame(IO.Image.Metadata metadata, IContext context, MemoryDeviceAccess memoryDeviceAccess = MemoryDeviceAccess.Default, MemoryHostAccess memoryHostAccess = MemoryHostAccess.Default)
+            : this(new FrameMetadata(metadata), metadata.CodecFormat, metadata.Dimensions, context, memoryDeviceAccess, memoryHostAccess) { }
+
+        public Frame(PixelFormat pixelFormat, IO.Image.Metadata metadata, IContext context, MemoryDeviceAccess memoryDeviceAccess, MemoryHostAccess memoryHostAccess)
+            : this(new FrameMetadata(metadata), pixelFormat, metadata.Dimensions, context, memoryDeviceAccess, memoryHostAccess) { }
+
+        public Frame(PixelFormat pixelFormat, IO.Video.Metadata metadata, ulong frameNumber, IContext context, MemoryDeviceAccess memoryDeviceAccess, MemoryHostAccess memoryHostAccess)
+            : this(new VideoFrameMetadata(metadata, frameNumber), pixelFormat, metadata.Dimensions, context, memoryDeviceAccess, memoryHostAccess) { }
 
         /// <summary>
         /// Only the GPU images are exchanged. Metadata, LastError and the event stay with each

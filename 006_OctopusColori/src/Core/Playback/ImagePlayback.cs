@@ -1,7 +1,6 @@
 using System;
 using Octopus.Colori.Core.Project;
 using Octopus.Colori.GPU.Compute;
-using Octopus.Colori.GPU.Media;
 
 namespace Octopus.Colori.Core.Playback
 {

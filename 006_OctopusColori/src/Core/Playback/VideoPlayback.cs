@@ -402,7 +402,7 @@ namespace Octopus.Colori.Core.Playback
                     return Error.None;
                 }
 
-                var error = decoderInstance!.Decode((ulong)ActiveSeekRequest!, 0, UncorrectedFrame!, ComputeContext!, ComputeContext!.DefaultQueue);
+                var error = decoderInstance!.Decode((ulong)activeSeekRequest, 0, UncorrectedFrame!, ComputeContext!, ComputeContext!.DefaultQueue);
                 Correction!.Apply(Clip as Project.IImageClip, UncorrectedFrame!, DisplayFrame!, ComputeContext!.DefaultQueue, Intent.Playback);
                 DisplayFrame!.Metadata.CopyFrom(UncorrectedFrame!.Metadata);
 
@@ -412,7 +412,7 @@ namespace Octopus.Colori.Core.Playback
 
                 // This is captured before clearing, so PresentedSeekFrame can report the requested
                 // frame beside the one actually decoded.
-                var requestedFrame = ActiveSeekRequest!.Value;
+                var requestedFrame = activeSeekRequest.Value;
                 ActiveSeekRequest = null;
 
                 // The events are raised on PresentationContext, not on the worker.

@@ -3,8 +3,6 @@ using Octopus.Colori.Core.IO;
 using Octopus.Colori.Core.IO.Image;
 using Octopus.Colori.Core.IO.Video;
 using Octopus.Colori.Core.Playback;
-using Octopus.Colori.Core.Project.Factory;
-using Octopus.Colori.Core.Project.Loading;
 using Octopus.Colori.Correction;
 using Octopus.Colori.GPU;
 using Octopus.Colori.GPU.Compute;
@@ -12,7 +10,6 @@ using OpenTK.Mathematics;
 using System.ComponentModel;
 using System.IO.Compression;
 using Audio = Octopus.Colori.Audio;
-using GpuContext = Octopus.Colori.GPU.Context;
 
 namespace Octopus.Colori.Core.Project
 {

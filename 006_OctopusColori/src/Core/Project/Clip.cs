@@ -3,7 +3,6 @@ using System.Text.RegularExpressions;
 using Octopus.Colori.Core.IO;
 using Octopus.Colori.Core.IO.Video;
 using Octopus.Colori.Core.IO.Image;
-using Octopus.Colori.Core.IO.ImageSequence;
 using Octopus.Colori.Core.Publish;
 using Octopus.Colori.Correction;
 using Metadata = Octopus.Colori.Core.IO.Video.Metadata;
@@ -46,7 +45,7 @@ public abstract class Clip: Publishable
     /// <summary>
     /// Media metadata
     /// </summary>
-    public IMetadata? Metadata { get; protected set; }
+    public IO.IMetadata? Metadata { get; protected set; }
 
     /// <summary>
     /// Reference to parent folder
@@ -109,7 +108,7 @@ public abstract class Clip: Publishable
         // The name is the last path component; for a sequence folder this is the folder name.
         Name = Path.GetFileName(diskPath);
         Guid = Guid.NewGuid();
-        CorrectionState = new State();
+        CorrectionState = new Correction.State();
         // Correction state edits are surfaced as a CorrectionState change on the clip so bindings
         // to the clip update.
         CorrectionState.StateChanged += (_, _) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CorrectionState)));
@@ -129,7 +128,7 @@ public abstract class Clip: Publishable
         Name = serializable.Name;
         Guid = serializable.Guid;
         // Rebuilds the saved correction state using the license's effect cache.
-        CorrectionState = new State(serializable.CorrectionState, license.Correction.EffectCache);
+        CorrectionState = new Correction.State(serializable.CorrectionState, license.Correction.EffectCache);
         CorrectionState.StateChanged += (_, _) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CorrectionState)));
 
         // Read metadata
@@ -146,7 +145,7 @@ public abstract class Clip: Publishable
     public virtual Error Touch()
     {
         // Check for missing file
-        if (DiskPath != null && !File.Exists(DiskPath))
+        if (DiskPath != null && !System.IO.File.Exists(DiskPath))
         {
             // Only a missing file is detected; an existing file is not re-read or revalidated, and
             // Status is not restored to Ok when the file reappears.
@@ -183,7 +182,7 @@ public abstract class Clip: Publishable
             Status = ClipStatus.Pending;
 
             // Verify file exists
-            if (!File.Exists(DiskPath))
+            if (!System.IO.File.Exists(DiskPath))
             {
                 Status = ClipStatus.Missing;
                 return Error.BadPath;
@@ -291,7 +290,7 @@ public abstract class Clip: Publishable
         foreach (var sourcePath in paths)
         {
             // Paths that do not exist are dropped, so the result may be shorter than the input.
-            if (File.Exists(sourcePath.LocalPath) || Directory.Exists(sourcePath.LocalPath))
+            if (System.IO.File.Exists(sourcePath.LocalPath) || Directory.Exists(sourcePath.LocalPath))
             {
                 // Check for importable clip
                 var pathExtension = Path.GetExtension(sourcePath.LocalPath);
@@ -303,10 +302,10 @@ public abstract class Clip: Publishable
                     // possible when several formats share an extension.
                     switch (format.Container.Essence())
                     {
-                        case Publish.Essence.Still:
-                        case Publish.Essence.Video:
+                        case Essence.Still:
+                        case Essence.Video:
                             // File path is to a still or video file, check extension of file
-                            if (File.Exists(sourcePath.LocalPath))
+                            if (System.IO.File.Exists(sourcePath.LocalPath))
                             {
                                 // Add URI if it matches a supported extension
                                 if (format.Container.Extension().Any(
@@ -319,9 +318,9 @@ public abstract class Clip: Publishable
 
                             break;
 
-                        case Publish.Essence.Sequence:
+                        case Essence.Sequence:
                             // Determine if path is part of an image sequence
-                            if (!Directory.Exists(sourcePath.LocalPath) && File.Exists(sourcePath.LocalPath))
+                            if (!Directory.Exists(sourcePath.LocalPath) && System.IO.File.Exists(sourcePath.LocalPath))
                             {
                                 // Check if file path is to a supported sequence file
                                 if (format.Container.Extension().Any(
@@ -339,7 +338,7 @@ public abstract class Clip: Publishable
 
                             // A folder is accepted for any sequence format without inspecting its
                             // contents.
-                            if (Directory.Exists(sourcePath.LocalPath) && !File.Exists(sourcePath.LocalPath))
+                            if (Directory.Exists(sourcePath.LocalPath) && !System.IO.File.Exists(sourcePath.LocalPath))
                             {
                                 // A folder with media frames was given
                                 importable.Add(sourcePath);
@@ -387,7 +386,7 @@ public abstract class Clip: Publishable
         error = Error.None;
 
         // A path that is neither file nor folder fails early with BadPath.
-        var isFile = File.Exists(diskPath);
+        var isFile = System.IO.File.Exists(diskPath);
         var isDirectory = Directory.Exists(diskPath);
         if (!isDirectory && !isFile)
         {
@@ -405,8 +404,8 @@ public abstract class Clip: Publishable
             // order decides which clip type wins for a shared extension.
             switch (format.Container.Essence())
             {
-                case Publish.Essence.Still:
-                case Publish.Essence.Video:
+                case Essence.Still:
+                case Essence.Video:
                     // File path is to a still or video file, check extension of file
                     if (isFile)
                     {
@@ -419,7 +418,7 @@ public abstract class Clip: Publishable
                     }
                     break;
                 
-                case Publish.Essence.Sequence:
+                case Essence.Sequence:
                     // Determine if path is part of an image sequence
                     if (!isDirectory && isFile)
                     {

@@ -1,6 +1,7 @@
 using Octopus.Colori.Core.Publish;
 
 namespace Octopus.Colori.Core.Project;
+using State = Octopus.Colori.Core.Publish.State;
 
 public abstract class Publishable : IPublishable {
     

@@ -129,6 +129,12 @@ public class SerializableCustomEffect : SerializableEffect {
     }
 
     /// <summary>
+    /// Builds the live effect from its source in the cache; a plain custom effect has no kind of
+    /// its own to build, so it gives null.
+    /// </summary>
+    public virtual ICustomEffect? Instance(IEffectCache effectCache) => null;
+
+    /// <summary>
     /// Controls are matched by Id; stored controls the effect no longer has, or of a mismatched
     /// kind, are skipped, leaving current values.
     /// </summary>

@@ -53,7 +53,7 @@ public class Timeline : IVideoClip
         Name = name;
         Guid = Guid.NewGuid();
 
-        CorrectionState = new State();
+        CorrectionState = new Correction.State();
         // Any change to the correction state is raised as a change of the CorrectionState
         // property.
         CorrectionState.StateChanged += (s, e) => PropertyChanged?.Invoke(this, new(nameof(CorrectionState)));
@@ -66,7 +66,7 @@ public class Timeline : IVideoClip
         Name = serializable.Name;
         Guid = serializable.Guid;
 
-        CorrectionState = new State(serializable.CorrectionState, effectCache);
+        CorrectionState = new Correction.State(serializable.CorrectionState, effectCache);
         CorrectionState.StateChanged += (s, e) => PropertyChanged?.Invoke(this, new(nameof(CorrectionState)));
     }
 
@@ -87,6 +87,12 @@ public class Timeline : IVideoClip
     {
         return Error.None;
     }
+
+    /// <summary>
+    /// A timeline has no playback of its own.
+    /// </summary>
+    public Playback.IPlayback CreatePlayback(GPU.Compute.IContext computeContext, Audio.IContext audioContext, SynchronizationContext presentationContext)
+        => throw new NotSupportedException("A timeline cannot be played");
 
     public IReadOnlyCollection<SerializableItem> Serialize(string path)
     {

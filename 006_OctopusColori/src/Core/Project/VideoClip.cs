@@ -31,7 +31,7 @@ namespace Octopus.Colori.Core.Project;
 /// </summary>
 public class VideoClip : Clip, IVideoClip
 {
-    public Essence Essence { get; private set; }
+    public Essence Essence => Essence.Video;
 
     Rational? playbackRate = null;
 
@@ -65,7 +65,7 @@ public class VideoClip : Clip, IVideoClip
     public new Error Validate(ILicense license)
     {
         if (Valid) return Error.None;
-        if (!File.Exists(DiskPath)) return Error.BadPath;
+        if (!System.IO.File.Exists(DiskPath)) return Error.BadPath;
 
         try
         {
@@ -80,7 +80,7 @@ public class VideoClip : Clip, IVideoClip
             using var clipReader = reader.Value!;
             if (!clipReader.Valid) return Error.BadFile;
             var videoReader = clipReader as IVideoReader;
-            if (videoReader!.CodecFormat == VideoFormat.None) return Error.UnsupportedFormat;
+            if (videoReader!.CodecFormat == PixelFormat.Unknown) return Error.UnsupportedFormat;
 
             // Only these codecs are accepted; any other codec leaves Valid false and the container
             // unchanged.

@@ -25,7 +25,10 @@ public enum State {
     Queued, //prepared to start publishing
     InProgress, //encoding
     Completed,
-    Failed
+    Failed,
+    Publishing = InProgress,
+    Running = InProgress,
+    Published = Completed
 }
 
 /// <summary>

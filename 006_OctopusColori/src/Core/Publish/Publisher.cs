@@ -161,7 +161,7 @@ public class Publisher : IPublisher
         {
             // If the confirmation callback is null, existing files are overwritten without asking.
             // A declined confirmation returns before any state changes.
-            var existingFiles = allOutputs.Where(File.Exists).ToList();
+            var existingFiles = allOutputs.Where(System.IO.File.Exists).ToList();
             if (existingFiles.Any() &&
                 !await overwriteConfirmation(new HashSet<string>(existingFiles, StringComparer.OrdinalIgnoreCase)))
                 return;

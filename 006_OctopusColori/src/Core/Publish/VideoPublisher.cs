@@ -2,7 +2,6 @@ using OpenTK.Mathematics;
 using Octopus.Colori.Core.IO.Video;
 using Octopus.Colori.Core.IO.Image;
 using Octopus.Colori.Core.Maths;
-using Octopus.Colori.Core.Models;
 using Octopus.Colori.Core.Playback;
 using Rational = Octopus.Colori.Core.Maths.Rational;
 using Octopus.Colori.Core.Project;
@@ -11,6 +10,7 @@ using Octopus.Colori.GPU.Compute;
 using Octopus.Colori.Correction;
 using System.Diagnostics;
 using Octopus.Colori.Audio;
+using IContext = Octopus.Colori.GPU.Compute.IContext;
 
 namespace Octopus.Colori.Core.Publish;
 
@@ -295,15 +295,15 @@ class VideoPublisher: IItemPublisher
             var transferMetadata = new FrameMetadata(
                 encoderConfiguration.GammaSpace,
                 encoderConfiguration.ColorSpace,
-                Orientation.flags_none);
+                Orientation.Normal);
 
             // Create frame for transfer
             using var transferFrame = new Frame(transferMetadata, encoderPixelFormat, encoderConfiguration.Dimensions, computeContext,
-                MemoryDeviceAccess.write, MemoryHostAccess.read);
+                MemoryDeviceAccess.WriteOnly, MemoryHostAccess.Read);
             // The correction output keeps the source dimensions; any resize happens in the
             // transfer into the encoder-sized frame.
             using var sourceTransferFrame = new Frame(transferMetadata, intermediateFormat, sourceMetadata.Dimensions, computeContext,
-                MemoryDeviceAccess.write, MemoryHostAccess.sequential_write);
+                MemoryDeviceAccess.ReadWrite, MemoryHostAccess.Write);
 
             // Create decode queue
             using var decodeQueue = computeContext.CreateQueue();

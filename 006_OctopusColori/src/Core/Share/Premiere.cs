@@ -2,6 +2,7 @@ using Microsoft.Win32;
 using Octopus.Colori.Correction;
 using Octopus.Colori.Correction.Effects;
 using System.Diagnostics;
+using Library = Octopus.Colori.Correction.Effects.Library;
 
 namespace Octopus.Colori.Core.Share;
 

@@ -82,7 +82,7 @@ public class Exposure : InternalEffect
             new Gamma(),
             new Slider("exposure", "Exposure", -4, 4, 0),
             new Slider("contrast", "Contrast", -100, 100, 0),
-            new Lut(),
+            new Controls.Lut(),
             new Slider("whites", "Whites", -100, 100, 0),
             new Slider("highlights", "Highlights", -100, 100, 0),
             new Slider("shadows", "Shadows", -100, 100, 0),

@@ -1,7 +1,6 @@
 using Octopus.Colori.Audio;
 using Octopus.Colori.Core.Maths.Color;
 using OpenTK.Mathematics;
-using ColorSpace = Octopus.Colori.Core.Maths.Color.ColorSpace;
 using Path = System.IO.Path;
 
 namespace Octopus.Colori.Core.IO.Audio

@@ -9,7 +9,7 @@ namespace Octopus.Colori.Core.IO.Image
     /// A snapshot of the reader's properties, taken once at construction. It does not follow later
     /// changes to the reader.
     /// </summary>
-    public class Metadata : IMetadata
+    public class Metadata : IMetadata, IO.IMetadata
     {
         public string Title { get; protected set; }
 

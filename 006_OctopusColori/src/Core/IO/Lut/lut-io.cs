@@ -65,13 +65,13 @@ namespace Octopus.Colori.Core.IO.Lut
         /// <summary>
         /// All built-in LUT types
         /// </summary>
-        IReadOnlyList<Lut> BuiltinLuts { get; }
+        IReadOnlyList<Correction.Lut> BuiltinLuts { get; }
 
         /// <summary>
         /// Takes a value from BuiltinLuts rather than a path. Custom tables go through CustomLut
         /// instead.
         /// </summary>
-        ILut3D BuiltinLut(Lut lut);
+        ILut3D BuiltinLut(Correction.Lut lut);
         
 
         /// <summary>

@@ -1,7 +1,5 @@
 using Octopus.Colori.Core.Maths;
 using OpenTK.Mathematics;
-using static Octopus.Colori.Core.Maths.Math;
-using ColorSpace = Octopus.Colori.Core.Maths.Color.ColorSpace;
 
 namespace Octopus.Colori.Core.IO.Video
 {

@@ -16,7 +16,7 @@ public class Metadata : Image.Metadata, IMetadata, Audio.IMetadata
     public bool HasAudio { get; protected set; }
     public int SampleRate { get; private set; }
     public int ChannelCount { get; private set; }
-    public Codec? AudioCodec { get; private set; }
+    public Codec AudioCodec { get; private set; }
 
     /// <summary>
     /// Two lines: resolution, frame rate and the frame count shown as a timecode at that rate, then

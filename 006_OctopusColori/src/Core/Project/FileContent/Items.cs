@@ -8,7 +8,7 @@ namespace Octopus.Colori.Core.Project.FileContent;
 /// [Situation:] Project items needed to be written to the file.
 /// [Change:] Items implementation of IFileContent was introduced.
 /// </summary>
-public class Items : JsonFileContent
+public class Items : JsonFileContent, IFileContent
 {
     /// <summary>
     /// Fixed entry name inside the project archive.

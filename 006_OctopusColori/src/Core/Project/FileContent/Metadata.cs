@@ -8,7 +8,7 @@ namespace Octopus.Colori.Core.Project.FileContent;
 /// [Situation:] Each project file needs metadata serialization.
 /// [Change:] Metadata implementation of IFileContent was introduced.
 /// </summary>
-public class Metadata : JsonFileContent
+public class Metadata : JsonFileContent, IFileContent
 {
     /// <summary>
     /// Fixed entry name inside the project archive.

@@ -5,7 +5,7 @@ namespace Octopus.Colori.Correction.Effects.Controls;
 /// <summary>
 /// Default falls back to the initial colour when none is given.
 /// </summary>
-public class ColorPicker(string id, string label, Color4 initialValue, Color4? defaultValue = null) : IColorPicker
+public class ColorPicker(string id, string label, Color4 initialValue, Color4? defaultValue = null) : IColorControl
 {
     public string Id { get; } = id;
     public string Label { get; } = label;

@@ -5,7 +5,7 @@ namespace Octopus.Colori.Correction.Effects.Controls;
 /// <summary>
 /// Colour picker with fixed id; DefaultValue is never assigned and stays the default Color4.
 /// </summary>
-public class WhiteBalance : IColorPicker
+public class WhiteBalance : IColorControl
 {
     public string Id => "whiteBalance";
     public string Label => "White Balance";

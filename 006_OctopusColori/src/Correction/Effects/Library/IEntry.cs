@@ -6,7 +6,10 @@ namespace Octopus.Colori.Correction.Effects.Library;
 public enum ControlValueSerialization {
     AsInitialValue,
     AsDefaultValue,
-    None
+    None,
+    All,
+    SerializeControlInitials = AsInitialValue,
+    SerializeControlDefaults = AsDefaultValue
 }
 
 /// <summary>

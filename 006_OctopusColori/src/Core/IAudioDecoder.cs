@@ -1,0 +1,6 @@
+namespace Octopus.Colori.Core
+{
+    public interface IAudioDecoder : IMediaDecoder
+    {
+    }
+}
