@@ -17,7 +17,7 @@ public static class TokenCacheHelper
     /// </summary>
     public static void Register(IPublicClientApplication app, string cacheDirectory)
     {
-        var storageProperties = new StorageCreationPropertiesBuilder(CacheFileName, cacheDirectory).WithMacKeyChain(KeyChainServiceName, KeyChainAccountName).Build();
+        var storageProperties = new StorageCreationPropertiesBuilder(CacheFileName, cacheDirectory).WithMacKeyChain(KeyChainServiceName, KeyChainAccountName).WithLinuxUnprotectedFile().Build();
 
         // Blocks on cache creation, so call this during startup before any token request.
         var helper = MsalCacheHelper.CreateAsync(storageProperties)

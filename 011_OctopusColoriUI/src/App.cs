@@ -154,7 +154,7 @@ public class App : Application, Core.IApplication
         LocalApplicationDataPath.LocalPath,
         "Session.json"));
     
-    public string LatestVersionUrl => "https://www.vendor.example/products/colori/latest-client-version.json";
+    public string LatestVersionUrl => this.Hosts.LatestVersionUrl;
 
     public GPU.Compute.IContext ComputeContext { get; private set; }
 

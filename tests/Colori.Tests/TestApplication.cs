@@ -24,8 +24,8 @@ public sealed class TestApplication : IApplication
 	public string ProductVersion => "1.0.0";
 	public string ProductBuildVersion => "1.0.0";
 	public string ProductCopyright => "";
-	public Hosts Hosts { get; } = new();
-	public Uri LocalApplicationDataPath { get; } = new(Directory.CreateTempSubdirectory("colori-tests").FullName + "/");
+	public Hosts Hosts { get; init; } = new();
+	public Uri LocalApplicationDataPath { get; init; } = new(Directory.CreateTempSubdirectory("colori-tests").FullName + "/");
 	public Uri LogPath => new(LocalApplicationDataPath, "Logs/");
 	public Uri SessionJsonPath => new(LocalApplicationDataPath, "Session.json");
 

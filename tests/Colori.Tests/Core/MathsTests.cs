@@ -24,6 +24,20 @@ public class MathsTests
 		Near(new Vector3(1, 0, 0), Yuv.ToRgb(PixelFormat.YUV420P10.Normalize(new Vector3i(250, 409, 960), GammaSpace.Rec709)), 4e-3f);
 	}
 
+	[Theory]
+	[InlineData(GammaSpace.Rec709, 0.40887f, 0.18f)]
+	[InlineData(GammaSpace.sRGB, 0.5f, 0.21404f)]
+	[InlineData(GammaSpace.LogC3, 0.391f, 0.18f)]
+	[InlineData(GammaSpace.Log3G10, 1 / 3f, 0.18f)]
+	[InlineData(GammaSpace.SLog3, 420 / 1023f, 0.18f)]
+	[InlineData(GammaSpace.VLog, 0.4233f, 0.18f)]
+	[InlineData(GammaSpace.ACEScct, 0.4136f, 0.18f)]
+	[InlineData(GammaSpace.NLog, 619 / 1023f, 1f)]
+	public void CurvesLineariseToTheirPublishedValues(GammaSpace gammaSpace, float code, float linear)
+	{
+		Assert.Equal(linear, gammaSpace.Linearize(new Vector3(code)).X, 2);
+	}
+
 	[Fact]
 	public void GamutMatricesAreInversesAndKeepWhite()
 	{

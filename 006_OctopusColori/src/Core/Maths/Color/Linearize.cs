@@ -16,7 +16,7 @@ public static class Linearize
     {
         float a = 1.099_296_8f;
         float b = 0.018_053_97f;
-        float power = 2.2f;
+        float power = 1f / 0.45f;
 
         Vector3 linear = gammaRgb / 4.5f;
         // Both segments are evaluated for every channel. For inputs below -0.0993, Pow of a
@@ -60,9 +60,9 @@ public static class Linearize
         // example, 0.5 gives 4 × 0.25 = 1, then 1 / 1.1088 ≈ 0.902.
         return Vector3.Clamp(
             new Vector3(
-                gammaRgb.X <= 1f ? lowerGamma.X : linear.X,
-                gammaRgb.Y <= 1f ? lowerGamma.Y : linear.Y,
-                gammaRgb.Z <= 1f ? lowerGamma.Z : linear.Z) / 1.1088f,
+                gammaRgb.X <= 0.5f ? lowerGamma.X : linear.X,
+                gammaRgb.Y <= 0.5f ? lowerGamma.Y : linear.Y,
+                gammaRgb.Z <= 0.5f ? lowerGamma.Z : linear.Z) / 1.1088f,
             new Vector3(0f),
             new Vector3(12f));
     }
@@ -142,11 +142,11 @@ public static class Linearize
             (MathF.Pow(10f, gammaRgb.Z / a) - 1f) / b);
 
         // The offset c is subtracted after segment selection. Both segments are 0 at input 0, so 0
-        // becomes -0.01 and negative inputs take the exponential segment.
+        // becomes -0.01 and negative inputs take the linear segment.
         return new Vector3(
-            gammaRgb.X < 0f ? log.X : linear.X,
-            gammaRgb.Y < 0f ? log.Y : linear.Y,
-            gammaRgb.Z < 0f ? log.Z : linear.Z) - new Vector3(c);
+            gammaRgb.X < 0f ? linear.X : log.X,
+            gammaRgb.Y < 0f ? linear.Y : log.Y,
+            gammaRgb.Z < 0f ? linear.Z : log.Z) - new Vector3(c);
     }
 
     /// <summary>
@@ -161,7 +161,7 @@ public static class Linearize
         float c = 0.530_013_3f;
         float d = 8.283_606f;
         float e = 0.092_465_75f;
-        float f = 0.005f;
+        float f = (d * 0.005f) + e;
 
         Vector3 linearResolution = (gammaRgb - new Vector3(e)) / d;
         Vector3 logResolution = new(
@@ -187,7 +187,7 @@ public static class Linearize
         float c = 0.032_518_484f;
         float d = 0.186_442_02f;
         float e = 0.672_309_34f;
-        float f = 0.004_999_977f;
+        float f = (a * 0.004_999_977f) + b;
 
         Vector3 linearResolution = (gammaRgb - new Vector3(b)) / a;
         Vector3 logResolution = new(
@@ -208,14 +208,14 @@ public static class Linearize
     /// <returns>線性色彩空間 (RGB) 的向量。</returns>
     public static Vector3 FromSLog3(Vector3 gammaRgb)
     {
-        float a = 0.011_25f;
+        float a = 171.210_295f / 1023f;
         // Inputs are scaled by 1023 to 10-bit code values before both segment formulas.
-        Vector3 lowArea = new(
+        Vector3 topArea = new(
             MathF.Pow(10f, (gammaRgb.X * 1023f - 420f) / 261.5f) * 0.19000001f - 0.01f,
             MathF.Pow(10f, (gammaRgb.Y * 1023f - 420f) / 261.5f) * 0.19000001f - 0.01f,
             MathF.Pow(10f, (gammaRgb.Z * 1023f - 420f) / 261.5f) * 0.19000001f - 0.01f);
 
-        Vector3 topArea = new(
+        Vector3 lowArea = new(
             ((gammaRgb.X * 1023f) - 95f) * 0.011_25f / 76.2103f,
             ((gammaRgb.Y * 1023f) - 95f) * 0.011_25f / 76.2103f,
             ((gammaRgb.Z * 1023f) - 95f) * 0.011_25f / 76.2103f);
@@ -250,9 +250,9 @@ public static class Linearize
             (MathF.Pow(10f, (gammaRgb.Z - cutoff) / a) - 1f) / b);
 
         return new Vector3(
-            gammaRgb.X < cutoff ? linear.X : log.X,
-            gammaRgb.Y < cutoff ? linear.Y : log.Y,
-            gammaRgb.Z < cutoff ? linear.Z : log.Z);
+            gammaRgb.X < cutoff ? log.X : linear.X,
+            gammaRgb.Y < cutoff ? log.Y : linear.Y,
+            gammaRgb.Z < cutoff ? log.Z : linear.Z);
     }
 
     /// <summary>
@@ -318,12 +318,12 @@ public static class Linearize
         float d = 0.0075f;
         float cutoff = 0.441_837_73f;
 
-        Vector3 lowArea = new(
+        Vector3 topArea = new(
             MathF.Exp((gammaRgb.X - a) / b),
             MathF.Exp((gammaRgb.Y - a) / b),
             MathF.Exp((gammaRgb.Z - a) / b));
 
-        Vector3 topArea = new(
+        Vector3 lowArea = new(
             MathF.Pow(gammaRgb.X / c, 3f) - d,
             MathF.Pow(gammaRgb.Y / c, 3f) - d,
             MathF.Pow(gammaRgb.Z / c, 3f) - d);
