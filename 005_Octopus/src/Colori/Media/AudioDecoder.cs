@@ -2,7 +2,6 @@ using Octopus.Colori.Audio;
 using Octopus.Colori.Core;
 using Octopus.Colori.Core.IO;
 using Octopus.Colori.Core.Project;
-using Octopus.Colori.Core.Util;
 using Octopus.Colori.Core.Timeline;
 
 namespace Octopus.Colori.Media;
@@ -22,10 +21,9 @@ public sealed class AudioDecoder : IAudioDecoder
             // A new dictionary is built on every get, so callers may mutate the result without
             // affecting later lookups, but each lookup pays for the allocation.
             return new Dictionary<Container, Codec[]>() {
-                { Container.Matroska, [Codec.SevenZip, Codec.Opus] },
-                { Container.Mp4, [Codec.SevenZip, Codec.Opus] },
-                { Container.Wave, [Codec.SevenZip, Codec.Opus] },
-                { Container.Ogg, [Codec.SevenZip, Codec.Opus] },
+                { Container.Mov, [Codec.AAC, Codec.LPCM] },
+                { Container.Mp4, [Codec.AAC] },
+                { Container.M4v, [Codec.AAC] },
             };
         }
     }

@@ -2,7 +2,7 @@ using Octopus.Colori.Audio;
 using Octopus.Colori.Core;
 using Octopus.Colori.Core.IO;
 using Octopus.Colori.Core.Project;
-using Octopus.Colori.Core.Util;
+using State = Octopus.Colori.Core.State;
 using Octopus.Colori.Core.Timeline;
 
 namespace Octopus.Colori.Media;
@@ -93,7 +93,7 @@ public sealed class AudioDecoderInstance : IAudioDecoderInstance
         License = license;
         Decoder = decoder;
         Clip = clip;
-        State = State.Unloaded;
+        State = State.Loading;
         LastError = Error.None;
     }
 

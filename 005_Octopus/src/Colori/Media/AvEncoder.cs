@@ -15,13 +15,12 @@ public class AvEncoder : IVideoEncoder
 	/// </summary>
 	public static Dictionary<Container, Codec[]> SupportedContainerCodecs => new()
 	{
-		[Container.Mov]     = Codecs.ProRes,
-		[Container.Mp4]     = [Codec.H264, Codec.Hevc],
-		[Container.M4a]     = [Codec.H264, Codec.Hevc],
-		[Container.Mkv]     = [Codec.H264, Codec.Hevc, ..Codecs.ProRes]
+		[Container.Mov]     = [Codec.H264, Codec.H265, ..Codecs.ProRes],
+		[Container.Mp4]     = [Codec.H264, Codec.H265],
+		[Container.M4v]     = [Codec.H264, Codec.H265]
 	};
 	
-	public IReadOnlyCollection<Codec> SupportedAudioCodecs => [Codec.Aac, Codec.AppleLpcm];
+	public IReadOnlyCollection<Codec> SupportedAudioCodecs => [Codec.AAC, Codec.LPCM];
 	
 	/// <summary>
 	/// An entry whose Codec, BitDepth or ChromaFormat is null acts as a wildcard for that field
@@ -80,7 +79,7 @@ public class AvEncoder : IVideoEncoder
 		// sharing one array would let one preset overwrite another.
 		Dictionary<string, IMediaEncoderOption[]> presets = new() { [ "Default" ] = defaultPreset };
 
-		if(codec is Codec.H264 or Codec.Hevc)
+		if(codec is Codec.H264 or Codec.H265)
 		{
 			try
 			{
@@ -108,11 +107,11 @@ public class AvEncoder : IVideoEncoder
 				production.OfType<AvEncoderOptionNumeric>().First(o => o.Id == "maxrate").Default 	= 500;
 				production.OfType<AvEncoderOptionNumeric>().First(o => o.Id == "crf").Default 		= 12;
 			
-				if(codec is Codec.Hevc)
+				if(codec is Codec.H265)
 				{
 					// The profile choice list on Windows includes Main10_444, so this default is
 					// only picked where that profile is offered.
-					production.OfType<AvEncoderOptionChoice>().First(o => o.Id == "profile").Default = HevcProfileOption(OperatingSystem.IsWindows() ? HevcProfile.Main10_444 : HevcProfile.Main10);
+					production.OfType<AvEncoderOptionChoice>().First(o => o.Id == "profile").Default = HevcProfileOption(OperatingSystem.IsWindows() ? HevcProfile.Main42210 : HevcProfile.Main10);
 				}
 
 				presets["Production"] = production;
@@ -131,7 +130,7 @@ public class AvEncoder : IVideoEncoder
 		IList<IMediaEncoderOption> options = [];
 		
 		// Audio
-		if(codec is Codec.Aac)
+		if(codec is Codec.AAC)
 		{
 			options.Add(new AvEncoderOptionNumeric
 			{
@@ -143,7 +142,7 @@ public class AvEncoder : IVideoEncoder
 				Max 		= 320 // FFmpeg allows up to `213 kbps * 1.5 * channels`
 			});
 		}
-		else if(codec is Codec.AppleLpcm)
+		else if(codec is Codec.LPCM)
 		{
 			options.Add(new AvEncoderOptionChoice
 			{
@@ -157,13 +156,13 @@ public class AvEncoder : IVideoEncoder
 
 		// The list holding Main10_444 is the one used on Windows; other platforms get only Main
 		// and Main10.
-		if(codec is Codec.Hevc)
+		if(codec is Codec.H265)
 		{
 			// Apple Hardware Encoder quickly fails on 10-bit 444 encoding w/ Seg Fault
 			IMediaEncoderOption[] hevcProfiles = [
 				HevcProfileOption(HevcProfile.Main),
 				HevcProfileOption(HevcProfile.Main10),
-				HevcProfileOption(HevcProfile.Main10_444)
+				HevcProfileOption(HevcProfile.Main42210)
 			];
 			
 			IMediaEncoderOption[] hevcProfilesWindows = [
@@ -182,7 +181,7 @@ public class AvEncoder : IVideoEncoder
 			});
 		}
 		
-		if(codec is Codec.H264 or Codec.Hevc)
+		if(codec is Codec.H264 or Codec.H265)
 		{
 			// CRF (0-51 for both H.264 and H.265) and Max Bitrate
 			options.Add(new AvEncoderOptionNumeric

@@ -52,7 +52,7 @@ public class AvEncoderInstance : IVideoEncoderInstance
 
 			// Only a parsed HEVC profile narrows the blacklist entry; without one, the entry
 			// blocks the accelerator for every depth and chroma of the codec.
-			if(Configuration.VideoCodec is Codec.Hevc && Configuration.Options.TryGetValue("profile", out string? profileCode) && Hevc.TryParseProfile(profileCode, ref profile))
+			if(Configuration.VideoCodec is Codec.H265 && Configuration.Options.TryGetValue("profile", out string? profileCode) && Hevc.TryParseProfile(profileCode, out profile))
 			{
 				bitDepth 	 = profile.BitDepth();
 				chromaFormat = profile.ChromaFormat();
@@ -107,7 +107,7 @@ public class AvEncoderInstance : IVideoEncoderInstance
 			ChromaFormat? 	 chromaFormat	= null;
 			HevcProfile      profile        = default;
 
-			if(Configuration.VideoCodec is Codec.Hevc && Configuration.Options.TryGetValue("profile", out string? profileCode) && Hevc.TryParseProfile(profileCode, ref profile))
+			if(Configuration.VideoCodec is Codec.H265 && Configuration.Options.TryGetValue("profile", out string? profileCode) && Hevc.TryParseProfile(profileCode, out profile))
 			{
 				bitDepth 	 = profile.BitDepth();
 				chromaFormat = profile.ChromaFormat();

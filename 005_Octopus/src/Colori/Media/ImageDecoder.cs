@@ -1,4 +1,5 @@
 using Octopus.Colori.Core;
+using Octopus.Colori.Core.Project;
 
 namespace Octopus.Colori.Media;
 
@@ -17,13 +18,13 @@ public sealed class ImageDecoder : IImageDecoder
             // Rebuilt on each access, like the audio map; each image container maps to exactly one
             // codec.
             return new Dictionary<Container, Codec[]>() {
-                { Container.Ari, [Codec.XYZ12Linear] },
-                { Container.Cin, [Codec.Rgb30Log2] },
-                { Container.Dpx, [Codec.Rgb30Log3g10] },
+                { Container.Dng, [Codec.Tiff] },
                 { Container.Jpeg, [Codec.Jpeg] },
                 { Container.Png, [Codec.Png] },
-                { Container.Tga, [Codec.Rgba8] },
-                { Container.Tiff, [Codec.Rgb48] },
+                { Container.Bmp, [Codec.Bmp] },
+                { Container.Gif, [Codec.Gif] },
+                { Container.Tiff, [Codec.Tiff] },
+                { Container.WebP, [Codec.WebP] },
             };
         }
     }

@@ -2,8 +2,8 @@ using Octopus.Colori.Core;
 using Octopus.Colori.Core.IO;
 using Octopus.Colori.Core.Playback;
 using Octopus.Colori.Core.Project;
+using State = Octopus.Colori.Core.State;
 using Octopus.Colori.GPU.Compute;
-using Octopus.Colori.Core.Util;
 using Octopus.Colori.Core.Timeline;
 
 namespace Octopus.Colori.Media;
@@ -53,7 +53,7 @@ public sealed class ImageDecoderInstance : IImageDecoderInstance
         License = license;
         Decoder = decoder;
         Clip = clip;
-        State = State.Unloaded;
+        State = State.Loading;
         LastError = Error.None;
     }
 

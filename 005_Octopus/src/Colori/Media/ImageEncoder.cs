@@ -10,7 +10,7 @@ public sealed class ImageEncoder : IImageEncoder
     /// later reads.
     /// </summary>
     public static Dictionary<Container, Codec[]> SupportedContainerCodecs =>
-        new() { { Container.JPEG, [ Codec.JPEG ] }, { Container.PNG, [ Codec.PNG ] }, { Container.WebP, [ Codec.WebP ] } };
+        new() { { Container.Jpeg, [ Codec.Jpeg ] }, { Container.Png, [ Codec.Png ] }, { Container.WebP, [ Codec.WebP ] } };
 
     public MediaAccelerator BestHardwareEncoder(Codec codec, int? bitDepth = null, ChromaFormat? chromaFormat = null)
     {
@@ -43,7 +43,7 @@ public sealed class ImageEncoder : IImageEncoder
     {
         switch (codec)
         {
-            case Codec.JPEG:
+            case Codec.Jpeg:
                 return [ new JpegQualityOption() ];
             case Codec.WebP:
                 return [ new WebPQualityOption() ];
@@ -57,22 +57,14 @@ public sealed class ImageEncoder : IImageEncoder
         return null;
     }
 
-    /// <summary>
-    /// ProRes and DNxHR map to MOV and MXF here even though SupportedContainerCodecs lists only the
-    /// three still-image formats.
-    /// </summary>
     public bool SupportsCodecContainer(Codec codec, Container container)
     {
         switch (codec)
         {
-            case Codec.JPEG:
-                return container == Container.JPEG;
-            case Codec.PNG:
-                return container == Container.PNG;
-            case Codec.ProRes:
-                return container == Container.MOV;
-            case Codec.DNxHR:
-                return container == Container.MXF;
+            case Codec.Jpeg:
+                return container == Container.Jpeg;
+            case Codec.Png:
+                return container == Container.Png;
             case Codec.WebP:
                 return container == Container.WebP;
             default:

@@ -86,7 +86,7 @@ public sealed class ImageReader : NativeReader, IImageReader
     /// </summary>
     public unsafe Error Decode(IFrame frame, IQueue queue)
     {
-        if (CodecFormat is PixelFormat.BGRA8UNorm or PixelFormat.RGBA8UNorm or PixelFormat.RGBA10)
+        if (CodecFormat is PixelFormat.BGRA8 or PixelFormat.RGBA8 or PixelFormat.RGBA16)
         {
             // Each plane is written whole from origin (0, 0) with the stride the native side
             // supplies.

@@ -13,7 +13,7 @@ namespace Octopus.Colori.Media;
 public sealed class ImageWriter : IImageWriter, IMediaWriter
 {
     public IReadOnlySet<PixelFormat> SupportedPixelFormats => new HashSet<PixelFormat> {
-        PixelFormat.Bgra8, PixelFormat.RGBA8, PixelFormat.B8g8r8A8Unorm
+        PixelFormat.BGRA8, PixelFormat.RGBA8
     };
 
     IImageEncoderConfiguration Configuration { get; set; }
@@ -54,10 +54,10 @@ public sealed class ImageWriter : IImageWriter, IMediaWriter
                     Codec.Jpeg => 
                         buffer.Encode(stream,
                             new SKJpegEncoderOptions(
-                                ((IMediaEncoderConfiguration)Configuration).Options.TryGetValue("jpeg-quality", out string? quality) && int.TryParse(quality, out int level) ? int.Clamp(level, 1, 100) : 75
-                            )) ? 
+                                ((IMediaEncoderConfiguration)Configuration).Options.TryGetValue("jpeg-quality", out string? quality) && int.TryParse(quality, out int level) ? int.Clamp(level, 1, 100) : 75,
+                                SKJpegEncoderDownsample.Downsample420, SKJpegEncoderAlphaOption.Ignore)) ? 
                         Error.NoError : Error.UnknownEncoderError,
-                    Codec.WebPLossy => 
+                    Codec.WebP => 
                         buffer.Encode(stream,
                             new SKWebpEncoderOptions(
                                 SKWebpEncoderCompression.Lossy,

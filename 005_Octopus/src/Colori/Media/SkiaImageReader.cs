@@ -89,7 +89,7 @@ public sealed class SkiaImageReader : IImageReader
     /// </summary>
     public GammaSpace GammaSpace => GammaSpace.sRGB;
 
-        public ColorSpace ColorSpace => ColorSpace.BT709;
+        public ColorSpace ColorSpace => ColorSpace.Rec709;
 
     public void ResetDecoder()
     {}
@@ -101,7 +101,7 @@ public sealed class SkiaImageReader : IImageReader
 
     public unsafe Error Decode(IFrame frame, IQueue queue)
     {
-        if (CodecFormat is PixelFormat.BGRA8UNorm or PixelFormat.RGBA8UNorm or PixelFormat.RGBA10)
+        if (CodecFormat is PixelFormat.BGRA8 or PixelFormat.RGBA8 or PixelFormat.RGBA16)
         {
             try
             {

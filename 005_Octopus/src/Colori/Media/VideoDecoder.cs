@@ -1,4 +1,5 @@
 using Octopus.Colori.Core;
+using Octopus.Colori.Core.Project;
 using Octopus.Colori.Core.IO.Image;
 using System.Diagnostics;
 

@@ -2,7 +2,7 @@ using Octopus.Colori.Core;
 using Octopus.Colori.Core.IO.Video;
 using Octopus.Colori.Core.Playback;
 using Octopus.Colori.Core.Project;
-using Octopus.Colori.Core.Util;
+using State = Octopus.Colori.Core.State;
 using Octopus.Colori.GPU.Compute;
 using System.Diagnostics;
 using Octopus.Colori.Core.Timeline;
@@ -53,7 +53,7 @@ public sealed class VideoDecoderInstance : IVideoDecoderInstance
     {
         Decoder = decoder;
         Clip = clip;
-        State = State.Unloaded;
+        State = State.Loading;
         LastError = Error.None;
         License = license;
     }

@@ -3,12 +3,12 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.InteropServices;
 using OpenTK.Mathematics;
-using Octopus.Galladex.Core;
-using Octopus.Galladex.Core.Maths;
-using Octopus.Galladex.Core.Playback;
-using Octopus.Galladex.GPU.Compute;
+using Octopus.Colori.Core;
+using Octopus.Colori.Core.Maths;
+using Octopus.Colori.Core.Playback;
+using Octopus.Colori.GPU.Compute;
 
-namespace Octopus.Galladex.Media;
+namespace Octopus.Colori.Media;
 
 /// <summary>
 /// Wraps a native muxer/encoder, and the native side reads its settings back through OptionHandler.
@@ -30,21 +30,21 @@ public class AvWriter : NativeWriter, IVideoWriter
         // queries afterwards.
         Configuration = (IVideoEncoderConfiguration)configuration.Clone();
         
-        // -1 and 4:0:0 stand for "not derived"; HEVC obtains them only from a profile option that
+        // -1 and Unset stand for "not derived"; HEVC obtains them only from a profile option that
         // parses.
         var bitDepth = -1;
-        var chromaFormat = ChromaFormat.Resolution400;
+        var chromaFormat = ChromaFormat.Unset;
         switch (Configuration.VideoCodec)
         {
-            case Codec.Avc:
+            case Codec.H264:
                 bitDepth = 8;
-                chromaFormat = ChromaFormat.Resolution420;
+                chromaFormat = ChromaFormat.YUV420;
                 break;
 
-            case Codec.Hevc:
+            case Codec.H265:
                 var profile = default(HevcProfile);
                 if (Configuration.Options.TryGetValue("profile", out var profileString) &&
-                    Hevc.TryParseProfile(profileString, ref profile))
+                    Hevc.TryParseProfile(profileString, out profile))
                 {
                     bitDepth = profile.BitDepth();
                     chromaFormat = profile.ChromaFormat();

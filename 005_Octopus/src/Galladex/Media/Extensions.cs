@@ -1,25 +1,25 @@
 using SkiaSharp;
-using Octopus.Galladex.Core;
-using Octopus.Galladex.Core.Playback;
+using Octopus.Colori.Core;
+using Octopus.Colori.Core.Playback;
 
-namespace Octopus.Galladex.Media;
+namespace Octopus.Colori.Media;
 
 /// <summary>
 /// Conversions between SkiaSharp types and the core media types; any value without a mapping
-/// becomes Unknown, or Lossless for codecs.
+/// becomes Unknown.
 /// </summary>
 public static class Extensions
 {
     /// <summary>
     /// Keep this in step with ToSKColorType: the Bgra8888 mapping must round-trip through
-    /// Format16BitRgbaInteger.
+    /// BGRA8.
     /// </summary>
     public static PixelFormat PixelFormat(this SKColorType colorType) =>
         colorType switch
         {
-            SKColorType.Bgra8888 => Core.PixelFormat.Format16BitRgbaInteger,
-            SKColorType.Rgba8888 => Core.PixelFormat.Format8BitRgbaInteger,
-            SKColorType.Rgba16161616 => Core.PixelFormat.Format16BitRgbaFloat,
+            SKColorType.Bgra8888 => Core.PixelFormat.BGRA8,
+            SKColorType.Rgba8888 => Core.PixelFormat.RGBA8,
+            SKColorType.Rgba16161616 => Core.PixelFormat.RGBA16,
             _ => Core.PixelFormat.Unknown
         };
     
@@ -30,9 +30,9 @@ public static class Extensions
     public static SKColorType ToSKColorType(this PixelFormat pixelFormat, bool forceOpaque = false) =>
         pixelFormat switch
         {
-            Core.PixelFormat.Format16BitRgbaInteger => SKColorType.Bgra8888,
-            Core.PixelFormat.Format8BitRgbaInteger => forceOpaque ? SKColorType.Rgb888x : SKColorType.Rgba8888,
-            Core.PixelFormat.Format16BitRgbaFloat => SKColorType.Rgba16161616,
+            Core.PixelFormat.BGRA8 => SKColorType.Bgra8888,
+            Core.PixelFormat.RGBA8 => forceOpaque ? SKColorType.Rgb888x : SKColorType.Rgba8888,
+            Core.PixelFormat.RGBA16 => SKColorType.Rgba16161616,
             _ => SKColorType.Unknown
         };
 
@@ -44,7 +44,7 @@ public static class Extensions
             SKEncodedImageFormat.Jpeg => Core.Codec.Jpeg,
             SKEncodedImageFormat.Png => Core.Codec.Png,
             SKEncodedImageFormat.Webp => Core.Codec.WebP,
-            _ => Core.Codec.Lossless
+            _ => Core.Codec.Unknown
         };
 
     public static GPU.Orientation ToOrientation(this SKEncodedOrigin origin)

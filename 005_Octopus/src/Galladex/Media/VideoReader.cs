@@ -1,15 +1,15 @@
 using OpenTK.Mathematics;
 using System;
 using System.Runtime.InteropServices;
-using Octopus.Galladex.Core;
-using Octopus.Galladex.Core.IO.Video;
-using Octopus.Galladex.Core.Maths;
-using Octopus.Galladex.Core.Playback;
-using Octopus.Galladex.Correction;
-using Octopus.Galladex.GPU;
-using Octopus.Galladex.GPU.Compute;
+using Octopus.Colori.Core;
+using Octopus.Colori.Core.IO.Video;
+using Octopus.Colori.Core.Maths;
+using Octopus.Colori.Core.Playback;
+using Octopus.Colori.Correction;
+using Octopus.Colori.GPU;
+using Octopus.Colori.GPU.Compute;
 
-namespace Octopus.Galladex.Media;
+namespace Octopus.Colori.Media;
 
 // ReSharper disable once InconsistentNaming
 public sealed class VideoReader : NativeReader, IVideoReader
@@ -162,7 +162,7 @@ public sealed class VideoReader : NativeReader, IVideoReader
         // here first.
         var imageFormatCallback = new Native.ImageFormatHandlerDelegate((format) =>
         {
-            frame = new Frame(format, videoMetadata, frameNumber, context, MemoryDeviceAccess.None);
+            frame = new Frame(format, videoMetadata, frameNumber, context, MemoryDeviceAccess.None, MemoryHostAccess.Default);
             // Decoded rows arrive bottom-up, and the flag tells consumers to flip the image.
             frame.Metadata.UpsideDown = true;
         });
