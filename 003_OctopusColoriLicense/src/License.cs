@@ -71,14 +71,11 @@ public class License : ILicense
 
     public IReadOnlyCollection<GammaSpace> SupportedGammaSpaces => new List<GammaSpace>
     {
-        // Linear gamma color space.
-        GammaSpace.Linear,
-        // Gamma corrected color spaces.
-        GammaSpace.Srgb,
-        GammaSpace.Adobe_1998, GammaSpace.Apple_1_8, GammaSpace.Apple_2_2,
-        GammaSpace.Cie_1931, GammaSpace.Rec_709, GammaSpace.Rec_2020,
-        GammaSpace.E_22, GammaSpace.E_26, GammaSpace.E_28,
-        GammaSpace.Gamma_1_8, GammaSpace.Gamma_2_2, GammaSpace.Gamma_2_8
+        // Display gamma color spaces.
+        GammaSpace.Rec709, GammaSpace.Rec2020HLG, GammaSpace.sRGB,
+        // Camera log color spaces.
+        GammaSpace.LogC3, GammaSpace.Log3G10, GammaSpace.FilmGen5, GammaSpace.SLog3, GammaSpace.CLog2,
+        GammaSpace.DLog, GammaSpace.VLog, GammaSpace.NLog, GammaSpace.ACEScct, GammaSpace.FilmGen1
     };
 
     public IReadOnlyCollection<ISupportedFormat> SupportedFormats
@@ -89,40 +86,32 @@ public class License : ILicense
             // rely on reference identity.
             List<ISupportedFormat> formats = new()
             {
-                new SupportedImageFormat(Codec.Avif, Container.AnimatedAvif, SupportedFormatOperation.Export),
-                new SupportedImageFormat(Codec.Heif, Container.Heif, SupportedFormatOperation.Export),
-                new SupportedImageFormat(Codec.HeicHevc, Container.Heic, SupportedFormatOperation.Import),
-                new SupportedImageFormat(Codec.Bpg, Container.Bpg, SupportedFormatOperation.Import),
-                new SupportedImageFormat(Codec.Svg, Container.Svg, SupportedFormatOperation.Export),
+                new SupportedImageFormat(Codec.Png, Container.Png, SupportedFormatOperation.Export),
+                new SupportedImageFormat(Codec.Jpeg, Container.Jpeg, SupportedFormatOperation.Export),
+                new SupportedImageFormat(Codec.WebP, Container.WebP, SupportedFormatOperation.Export),
+                new SupportedImageFormat(Codec.Bmp, Container.Bmp, SupportedFormatOperation.Import),
+                new SupportedImageFormat(Codec.Gif, Container.Gif, SupportedFormatOperation.Import),
+                new SupportedImageFormat(Codec.Tiff, Container.Tiff, SupportedFormatOperation.Import),
+                new SupportedImageFormat(Codec.Tiff, Container.Dng, SupportedFormatOperation.Import),
             };
 
-            List<Container> wav = new()
-            {
-                Container.Wav, Container.Rf64, Container.W64
-            };
-
-            foreach (Container container in wav)
-            {
-                formats.Add(new SupportedVideoFormat(Codec.Pcm, container));
-                // PCM is free in every wave container while ADPCM export needs Pro.
-                formats.Add(new SupportedVideoFormat(Codec.Adpcm, container, Subscription.Pro));
-            }
+            // PCM is free in a wave file and in a QuickTime movie, as is every QuickTime codec.
+            formats.Add(new SupportedVideoFormat(Codec.LPCM, Container.Wav));
+            foreach (Codec codec in new[] { Codec.H264, Codec.H265, Codec.AAC, Codec.LPCM }.Concat(Codecs.ProRes))
+                formats.Add(new SupportedVideoFormat(codec, Container.Mov));
 
             List<Container> mp4 = new()
             {
-                Container.Wav, Container.Mp4
+                Container.Mp4, Container.M4v
             };
 
-            // Each codec here is gated on Pro, giving twelve entries: six codecs times two
+            // Each codec here is gated on Pro, giving six entries: three codecs times two
             // containers.
             foreach (Container container in mp4)
             {
-                formats.Add(new SupportedVideoFormat(Codec.Aac, container, Subscription.Pro));
-                formats.Add(new SupportedVideoFormat(Codec.Avc, container, Subscription.Pro));
-                formats.Add(new SupportedVideoFormat(Codec.Av1, container, Subscription.Pro));
-                formats.Add(new SupportedVideoFormat(Codec.Hevc, container, Subscription.Pro));
-                formats.Add(new SupportedVideoFormat(Codec.Vp9, container, Subscription.Pro));
-                formats.Add(new SupportedVideoFormat(Codec.Vvc, container, Subscription.Pro));
+                formats.Add(new SupportedVideoFormat(Codec.AAC, container, Subscription.Pro));
+                formats.Add(new SupportedVideoFormat(Codec.H264, container, Subscription.Pro));
+                formats.Add(new SupportedVideoFormat(Codec.H265, container, Subscription.Pro));
             }
 
             return formats;
@@ -189,9 +178,9 @@ public class License : ILicense
         var enc = this.FindEncoder(codec, container, user);
         // Falls back once to PCM in the same container; PCM itself is not retried, so there is no
         // second attempt loop.
-        if (enc == null && codec.IsVideo() == true && codec != Codec.Pcm)
+        if (enc == null && codec.IsVideo() == true && codec != Codec.LPCM)
         {
-            codec = Codec.Pcm;
+            codec = Codec.LPCM;
             enc = this.FindEncoder(codec, container, user);
         }
         return enc;
@@ -218,44 +207,31 @@ public class License : ILicense
         // with a path.
         switch (container)
         {
-            case Container.Bpg:
+            case Container.Tiff:
+            case Container.Dng:
                 return (diskPath) =>
                 {
                     // The reader constructor reports failure through the error, so the Result
                     // carries the reader alongside whatever error was set.
-                    Error error = default;
-                    return new Result<IMediaReader>(new ImageReader(diskPath, ref error), error);
+                    return new Result<IMediaReader>(new ImageReader(diskPath, out Error error), error);
                 };
-            case Container.AnimatedAvif:
-            case Container.Heif:
-            case Container.Heic:
-            case Container.Jpg:
             case Container.Png:
-            case Container.Svg:
-                return (diskPath) =>
-                {
-                    Error error = default;
-                    return new Result<IMediaReader>(new SkiaImageReader(diskPath, ref error), error);
-                };
-            case Container.Wav:
-            case Container.Rf64:
-            case Container.W64:
+            case Container.Jpeg:
+            case Container.WebP:
+            case Container.Bmp:
+            case Container.Gif:
+                return (diskPath) => new Result<IMediaReader>(new SkiaImageReader(diskPath, out Error error), error);
+            case Container.Mov:
             case Container.Mp4:
+            case Container.M4v:
+            case Container.Wav:
                 // Shared audio/video containers pick a reader by stream: only an explicit Audio
                 // request yields an audio reader; null or any other stream gives a video reader.
                 if (stream.HasValue && stream.Value == MediaStream.Audio)
                 {
-                    return (diskPath) =>
-                    {
-                        Error error = default;
-                        return new Result<IMediaReader>(new AudioReader(diskPath, ref error), error);
-                    };
+                    return (diskPath) => new Result<IMediaReader>(new AudioReader(diskPath, out Error error), error);
                 }
-                else return (diskPath) =>
-                {
-                    Error error = default;
-                    return new Result<IMediaReader>(new VideoReader(diskPath, ref error), error);
-                };
+                else return (diskPath) => new Result<IMediaReader>(new VideoReader(diskPath, out Error error), error);
             // Containers not listed have no reader, so callers must handle a null factory.
             default:
                 return null;

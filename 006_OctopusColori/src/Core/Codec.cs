@@ -45,6 +45,12 @@ namespace Octopus.Colori.Core
 
         PNG = Png,
         ProRes = ProRes422,
+        /// <summary>
+        /// In a publish configuration Unknown keeps the source codec and Unset writes no stream.
+        /// </summary>
+        MatchSource = Unknown,
+        Match = Unknown,
+        None = Unset,
     }
 
     public enum ChromaFormat
@@ -80,6 +86,9 @@ namespace Octopus.Colori.Core
         Mp4,
         M4v,
         Mxf,
+        Wav,
+
+        QuickTime = Mov,
     }
 
     /// <summary>

@@ -33,6 +33,7 @@ public static class Containers
         {"heif", Container.Heif},
         {"heic", Container.Heif},
         {"webp", Container.WebP},
+        {"wav", Container.Wav},
     };
 
     /// <summary>

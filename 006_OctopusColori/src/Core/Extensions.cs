@@ -33,6 +33,7 @@ public static class Extensions
 			case Container.Mp4:
 			case Container.M4v:
 			case Container.Mxf:
+			case Container.Wav:
 				return Colori.Core.Essence.Video;
 
 			case Container.Png:
@@ -85,6 +86,7 @@ public static class Extensions
 			case Container.Mp4:
 			case Container.M4v: return shortDescription ? container == Container.M4v ? "M4V" : "MP4" : "MPEG-4 Part 14";
 			case Container.Mxf: return shortDescription ? "MXF" : "Material Exchange Format";
+			case Container.Wav: return shortDescription ? "WAV" : "Waveform Audio";
 		}
 
 		throw new ArgumentOutOfRangeException($"Unknown container: {container}");

@@ -77,9 +77,10 @@ public enum Lut {
     ACESto709,
     Custom,
     /// <summary>
-    /// Default is an alias of None and shares its value.
+    /// Default is an alias of None and shares its value; LookupTable of Custom.
     /// </summary>
-    Default = None
+    Default = None,
+    LookupTable = Custom
 }
 
 /// <summary>

@@ -9,6 +9,7 @@ namespace Octopus.Colori.Tests.Authentication;
 /// Sign-in, account and generation jobs through the sign-in part against the stand-ins; each test
 /// signs in its own user on a new installation.
 /// </summary>
+[Collection("Server stand-ins")]
 public class SignInTests(StandIns standIns) : IClassFixture<StandIns>
 {
 	[Fact]

@@ -24,6 +24,7 @@ public sealed class AudioDecoder : IAudioDecoder
                 { Container.Mov, [Codec.AAC, Codec.LPCM] },
                 { Container.Mp4, [Codec.AAC] },
                 { Container.M4v, [Codec.AAC] },
+                { Container.Wav, [Codec.LPCM] },
             };
         }
     }

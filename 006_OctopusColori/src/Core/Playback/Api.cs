@@ -257,7 +257,8 @@ namespace Octopus.Colori.Core.Playback
         Forward1x = 1,
         Forward2x = 2,
         Forward5x = 5,
-        Forward10x = 10
+        Forward10x = 10,
+        Normal = Forward1x
     }
 
     /// <summary>
@@ -297,7 +298,11 @@ namespace Octopus.Colori.Core.Playback
         /// <summary>
         /// Playback has reached the end
         /// </summary>
-        End
+        End,
+
+        Ready,
+        NotReady = Empty,
+        ReachedEnd = End
     }
 
 }

@@ -23,6 +23,11 @@ namespace Octopus.Colori.Core.Project
         Missing,
         BadFile,
         Ok,
+        Healthy = Ok,
+        Locked = Ok,
+        Published = Ok,
+        MissingFiles = Missing,
+        Unlocatable = Missing,
     }
 
     public interface IClip: IItem

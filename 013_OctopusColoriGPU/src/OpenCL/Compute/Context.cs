@@ -44,6 +44,8 @@ public sealed unsafe class Context : GPU.Compute.IContext
 	/// </summary>
 	public static GPU.Compute.IContext? CreateContext(GPU.Render.IContext? renderContext)
 	{
+		// The ICD's and PoCL's first set-up is not thread-safe (it crashes), so contexts are made one at a time.
+		lock (Native.Cl)
 		try
 		{
 			uint count;
