@@ -14,13 +14,11 @@ using Octopus.Colori.Core.Share;
 using Octopus.Colori.GPU.Compute;
 using Octopus.Colori.GPU.OpenCL.Compute;
 using Octopus.Colori.GPU.Render;
-using Octopus.Colori.Media.Native;
+using static Octopus.Colori.Media.Native;
 using Octopus.Colori.UI.Styles;
 using Octopus.Colori.UI.Theme;
 using Octopus.Colori.UI.Windows;
-using IPersistentProjectWindow = Octopus.Colori.UI.Views.IPersistentProjectWindow;
 using IProjectWindow = Octopus.Colori.UI.Windows.IProjectWindow;
-using PersistentProjectWindow = Octopus.Colori.UI.Views.PersistentProjectWindow;
 
 namespace Octopus.Colori.UI;
 
@@ -28,7 +26,6 @@ using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Input;
-using Input;
 
 
 
@@ -183,7 +180,7 @@ public class App : Application, Core.IApplication
         Trace.AutoFlush = true;
 
         // Log unhandled exceptions when not running from within an attached debugger (e.g. VS Code/other IDE)
-        if (!Debugger.IsAttached)
+        if (!System.Diagnostics.Debugger.IsAttached)
         {
             AppDomain.CurrentDomain.UnhandledException += LogUnhandledException;
         }

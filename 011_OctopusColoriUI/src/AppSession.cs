@@ -1,5 +1,4 @@
 using Octopus.Colori.Core;
-using Octopus.Colori.Marketing;
 using Octopus.Colori.UI.Panels;
 using System;
 using System.IO;
@@ -118,7 +117,7 @@ namespace Octopus.Colori.UI
             RecentImports = new Session.RecentFiles();
             HueGuides = new Session.HueGuides();
             Theme = Octopus.Colori.UI.Theme.Preset.Auto;
-            MonitorZoomState = new Marketing.ZoomState();
+            MonitorZoomState = new ZoomState();
             PublishConfiguration = new Session.PublishConfiguration();
             ProjectWindowMaximised = false;
 

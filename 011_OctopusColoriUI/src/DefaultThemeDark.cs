@@ -1,4 +1,6 @@
-using Octopus.Colori.UI;
+using Avalonia;
+using OpenTK.Mathematics;
+using Octopus.Colori.UI.Theme;
 
 namespace Octopus.Colori.UI;
 

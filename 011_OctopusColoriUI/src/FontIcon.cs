@@ -171,6 +171,8 @@ namespace Octopus.Colori.UI
                 nameof(FontIconGlyph.Star) => FontIconGlyph.Star,
                 nameof(FontIconGlyph.Heart) => FontIconGlyph.Heart,
                 nameof(FontIconGlyph.Community) => FontIconGlyph.Community,
+                nameof(FontIconGlyph.Volume) => FontIconGlyph.Volume,
+                nameof(FontIconGlyph.VolumeMuted) => FontIconGlyph.VolumeMuted,
                 _ => FontIconGlyph.None,
             };
         }
@@ -248,6 +250,12 @@ namespace Octopus.Colori.UI
                 FontIconGlyph.Star => "\uE838",
                 FontIconGlyph.Heart => "\uE87D",
                 FontIconGlyph.Community => "\uE80B",
+                FontIconGlyph.Enable => "\uE9F6",
+                FontIconGlyph.Disable => "\uE9F5",
+                FontIconGlyph.Volume => "\uE050",
+                FontIconGlyph.VolumeMuted => "\uE710",
+                FontIconGlyph.Toggle_Switch_On => "\uE9F6",
+                FontIconGlyph.Toggle_Switch_Off => "\uE9F5",
                 _ => throw new ArgumentOutOfRangeException(nameof(glyph), "Unknown glyph"),
             };
         }

@@ -97,6 +97,36 @@ namespace Octopus.Colori.UI
 
             public Rect Bounds => bounds;
 
+            public bool HitTest(Point p) => false;
+
+            /// <summary>
+            /// Draws the captured surface behind the control blurred, clipped to the rounded
+            /// bounds, with the tint over it.
+            /// </summary>
+            public void Render(ImmediateDrawingContext context)
+            {
+                using var lease = (context.TryGetFeature(typeof(Avalonia.Skia.ISkiaSharpApiLeaseFeature)) as Avalonia.Skia.ISkiaSharpApiLeaseFeature)?.Lease();
+                var canvas = lease?.SkCanvas;
+                if (canvas is null)
+                {
+                    return;
+                }
+                var rect = new SKRect((float)bounds.Left, (float)bounds.Top, (float)bounds.Right, (float)bounds.Bottom);
+                canvas.Save();
+                canvas.ClipRoundRect(new SKRoundRect(rect, cornerRadius), antialias: true);
+                if (glassCapture.CaptureResult is { } capture)
+                {
+                    var matrix = canvas.TotalMatrix;
+                    canvas.ResetMatrix();
+                    using var blur = new SKPaint { ImageFilter = SKImageFilter.CreateBlur(24, 24), Color = SKColors.White.WithAlpha((byte)(255 * opacity)) };
+                    canvas.DrawImage(capture, 0, 0, blur);
+                    canvas.SetMatrix(matrix);
+                }
+                using var paint = new SKPaint { Color = new SKColor(tint.R, tint.G, tint.B, (byte)(tint.A * opacity)) };
+                canvas.DrawRect(rect, paint);
+                canvas.Restore();
+            }
+
             /// <summary>
             /// Equality lets the renderer skip redrawing when nothing changed; the capture is
             /// compared by reference, so a new snapshot inside the same source does not count as a

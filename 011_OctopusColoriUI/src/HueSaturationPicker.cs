@@ -136,9 +136,9 @@ public class HueSaturationPicker : Canvas
 
         // Bounds start empty at construction, so sizing happens here once layout assigns real
         // bounds.
-        GetObservable(BoundsProperty).Subscribe(_ => Layout());
-        GetObservable(HueProperty).Subscribe(_ => PositionIndicator());
-        GetObservable(SaturationProperty).Subscribe(_ => PositionIndicator());
+        this.GetObservable(BoundsProperty).Subscribe(_ => Layout());
+        this.GetObservable(HueProperty).Subscribe(_ => PositionIndicator());
+        this.GetObservable(SaturationProperty).Subscribe(_ => PositionIndicator());
 
         App.Instance.Session.HueGuides.Changed += (s, e) =>
         {

@@ -22,7 +22,7 @@ namespace Octopus.Colori.UI
             set
             {
                 alwaysUnderline = value;
-                TextDecorations = alwaysUnderline ? TextDecorations.Underline : null;
+                TextDecorations = alwaysUnderline ? Avalonia.Media.TextDecorations.Underline : null;
             }
         }
 
@@ -90,7 +90,7 @@ namespace Octopus.Colori.UI
                 }
                 else
                 {
-                    TextDecorations = TextDecorations.Underline;
+                    TextDecorations = Avalonia.Media.TextDecorations.Underline;
                 }
             };
             PointerExited += (s, e) =>
@@ -106,7 +106,7 @@ namespace Octopus.Colori.UI
             };
             ContextRequested += OnContextRequested;
             // The tooltip follows the text, so changing Text later updates it too.
-            Bind(ToolTip.TipProperty, GetObservable(TextProperty));
+            Bind(ToolTip.TipProperty, this.GetObservable(TextProperty));
         }
 
         protected override void OnPointerPressed(PointerPressedEventArgs e)

@@ -1,3 +1,8 @@
+using Avalonia;
+using Avalonia.Animation;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
 using Octopus.Colori.Core;
 using Octopus.Colori.UI.Windows;
 

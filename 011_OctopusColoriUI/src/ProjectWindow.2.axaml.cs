@@ -100,7 +100,7 @@ public partial class ProjectWindow : Window, IProjectWindow
 
         MenuItem ThemeItem(string header, string name, string parameter)
         {
-            var item = Named(CommandItem(header, "ThemeCommand", parameter: parameter), name);
+            var item = Named(CommandItem(header, "ChangeThemeCommand", parameter: parameter), name);
             item.StaysOpenOnClick = true;
             item.ToggleType = MenuItemToggleType.Radio;
             item.IsChecked = false;
@@ -171,11 +171,11 @@ public partial class ProjectWindow : Window, IProjectWindow
 
         var fileMenu = new MenuItem { Header = "_File" };
         fileMenu.Items.Add(CommandItem("_New Project…", "NewProjectCommand", "Control+N"));
-        fileMenu.Items.Add(CommandItem("_Open Project…", "OpenProjectCommand", "Control+O"));
+        fileMenu.Items.Add(CommandItem("_Open Project…", "OpenCommand", "Control+O"));
         fileMenu.Items.Add(OpenRecent);
         fileMenu.Items.Add(new Separator());
-        fileMenu.Items.Add(CommandItem("_Save", "SaveProjectCommand", "Control+S"));
-        fileMenu.Items.Add(CommandItem("_Save As…", "SaveProjectAsCommand", "Control+Shift+S"));
+        fileMenu.Items.Add(CommandItem("_Save", "SaveCommand", "Control+S"));
+        fileMenu.Items.Add(CommandItem("_Save As…", "SaveAsCommand", "Control+Shift+S"));
         fileMenu.Items.Add(new Separator());
         fileMenu.Items.Add(CommandItem("_Import…", "ImportCommand", "Control+I"));
         fileMenu.Items.Add(ImportRecent);
@@ -226,26 +226,26 @@ public partial class ProjectWindow : Window, IProjectWindow
 
         // Help menu
         var socialMenu = new MenuItem { Header = "Join Us on Social Media" };
-        socialMenu.Items.Add(CommandItem("Instagram", "ExternalLinkCommand", parameter: "https://www.instagram.com/examplestudio"));
-        socialMenu.Items.Add(CommandItem("YouTube", "ExternalLinkCommand", parameter: "https://www.youtube.com/channel/EXAMPLE_CHANNEL_ID"));
+        socialMenu.Items.Add(CommandItem("Instagram", "LaunchBrowserCommand", parameter: "https://www.instagram.com/examplestudio"));
+        socialMenu.Items.Add(CommandItem("YouTube", "LaunchBrowserCommand", parameter: "https://www.youtube.com/channel/EXAMPLE_CHANNEL_ID"));
 
         var troubleshootingMenu = new MenuItem { Header = "Troubleshooting" };
         troubleshootingMenu.Items.Add(CommandItem("OpenGL Information", "HelpCommand", parameter: "opengl"));
         troubleshootingMenu.Items.Add(CommandItem("OpenCL Information", "HelpCommand", parameter: "opencl"));
         troubleshootingMenu.Items.Add(CommandItem("View Logs", "HelpCommand", parameter: "logs"));
         troubleshootingMenu.Items.Add(new Separator());
-        troubleshootingMenu.Items.Add(CommandItem("Report a Problem...", "ExternalLinkCommand", parameter: "https://github.com/examplestudio/colori-support/issues"));
+        troubleshootingMenu.Items.Add(CommandItem("Report a Problem...", "LaunchBrowserCommand", parameter: "https://github.com/examplestudio/colori-support/issues"));
 
         HelpMenuAboutSeparator = Named(new Separator(), "HelpMenuAboutSeparator");
         HelpMenuAbout = Named(CommandItem("About Colori", "HelpCommand", parameter: "about"), "HelpMenuAbout");
 
         var helpMenu = new MenuItem { Header = "_Help" };
-        helpMenu.Items.Add(CommandItem("Colori User Guide...", "ExternalLinkCommand", parameter: "https://www.studio.example/wiki/index.php/Colori_User_Guide"));
+        helpMenu.Items.Add(CommandItem("Colori User Guide...", "LaunchBrowserCommand", parameter: "https://www.studio.example/wiki/index.php/Colori_User_Guide"));
         helpMenu.Items.Add(socialMenu);
         helpMenu.Items.Add(new Separator());
         helpMenu.Items.Add(troubleshootingMenu);
         helpMenu.Items.Add(CommandItem("Release Notes", "HelpCommand", parameter: "releasenotes"));
-        helpMenu.Items.Add(CommandItem("Provide Feedback...", "ExternalLinkCommand", parameter: "https://github.com/examplestudio/colori-support/issues"));
+        helpMenu.Items.Add(CommandItem("Provide Feedback...", "LaunchBrowserCommand", parameter: "https://github.com/examplestudio/colori-support/issues"));
         helpMenu.Items.Add(HelpMenuAboutSeparator);
         helpMenu.Items.Add(HelpMenuAbout);
         GenericMenu.Items.Add(helpMenu);

@@ -12,18 +12,10 @@ using Octopus.Colori.Core.Actions;
 using Octopus.Colori.Core.Playback;
 using Octopus.Colori.Core.Project;
 using Octopus.Colori.GPU.Render;
-using Octopus.Colori.UI.Actions;
 using Octopus.Colori.UI.Commands;
-using Octopus.Colori.UI.Dialogs.Privacy;
-using Octopus.Colori.UI.Dialogs.Project;
-using Octopus.Colori.UI.Dialogs.Subscription;
-using Octopus.Colori.UI.Dialogs.Support;
-using Octopus.Colori.UI.Dialogs.Version;
-using Octopus.Colori.UI.OpenCL;
 using Octopus.Colori.UI.Panels;
 using Octopus.Colori.UI.Panels.Effects;
 using Octopus.Colori.UI.Panels.Export;
-using Octopus.Colori.UI.Project;
 using Octopus.Colori.UI.Session;
 using OpenTK.Mathematics;
 using System;
@@ -33,7 +25,6 @@ using System.Runtime.InteropServices;
 using System.Windows.Input;
 
 using ContextMenu = Avalonia.Controls.ContextMenu;
-using UIFrame = Octopus.Colori.UI.Panels.Frame;
 
 
 namespace Octopus.Colori.UI

@@ -28,11 +28,9 @@ using Octopus.Colori.Core.Actions;
 using Octopus.Colori.Core.Playback;
 using Octopus.Colori.Core.Project;
 using Octopus.Colori.Core.Publish;
-using Octopus.Colori.GPU.OpenGL.Avalonia;
 using Octopus.Colori.GPU.Render;
 using Octopus.Colori.UI;
 using Octopus.Colori.UI.Commands;
-using Octopus.Colori.UI.Controls;
 using Octopus.Colori.UI.Panels;
 using Octopus.Colori.UI.Popups;
 using Octopus.Colori.UI.Session;
@@ -47,7 +45,7 @@ public partial class ProjectWindow : Window, IProjectWindow
     public ProjectWindow()
     {
         InitializeComponent();
-        NativeWindow.SetColorGammaSpace(this);
+        NativeWindow.SetColorGammaSpace(this, Correction.ColorSpace.Rec709, Correction.GammaSpace.Rec709);
 
         Actions = new Core.Actions.Actions();
         Publisher = new Publisher();
@@ -56,13 +54,13 @@ public partial class ProjectWindow : Window, IProjectWindow
 
         UndoCommand = new Undo(FocusManager, Actions);
         RedoCommand = new Redo(FocusManager, Actions);
-        RemoveCommand = new Remove(MediaPanel, this, Actions);
+        RemoveCommand = new Commands.Remove(MediaPanel, this, Actions);
         SelectAllCommand = new SelectAll(this);
         NewProjectCommand = new NewProject(this);
         OpenCommand = new Open(this);
         SaveCommand = new Save(this, App.Instance.License);
         SaveAsCommand = new SaveAs(this, App.Instance.License);
-        ImportCommand = new Import(App.Instance.License, this);
+        ImportCommand = new Commands.Import(App.Instance.License, this);
         ExitCommand = new Exit();
         ToggleFullscreenCommand = new ToggleFullscreen(this);
         ResetLayoutCommand = new ResetLayout(this);
@@ -70,7 +68,7 @@ public partial class ProjectWindow : Window, IProjectWindow
         ChangeZoomLevelCommand = new ChangeZoomLevel(this.openglMonitor);
         ClearRecentProjectsCommand = new ClearRecentList(App.Instance.Session.RecentProjects);
         ClearRecentImportsCommand = new ClearRecentList(App.Instance.Session.RecentImports);
-        PublishCommand = new Publish(this, PublishPanelTree, App.Instance.License, Publisher, App.Instance.Session.PublishConfiguration);
+        PublishCommand = new Commands.Publish(this, PublishPanelTree, App.Instance.License, Publisher, App.Instance.Session.PublishConfiguration);
         AbortPublishCommand = new AbortPublish(Publisher);
         LaunchBrowserCommand = new LaunchBrowser(this);
         HelpCommand = new Help(this);
@@ -542,7 +540,7 @@ public partial class ProjectWindow : Window, IProjectWindow
         OnColorPickerDisarmed = onDisarmed;
 
         // hide the interface if we aren't in fit mode
-        if (openglMonitor.ZoomState.Mode != GPU.OpenGL.ZoomMode.FitSpace)
+        if (openglMonitor.ZoomState.Mode != ZoomMode.FitSpace)
         {
             PanelGroup.Hide();
             LeftMonitorToolbar.Hide();

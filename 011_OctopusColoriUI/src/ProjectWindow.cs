@@ -12,31 +12,21 @@ using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using DialogHostAvalonia;
-using LexLite;
 using OpenTK.Mathematics;
 using Octopus.Colori.Audio;
 using Octopus.Colori.Audio.SoundFlow;
 using Octopus.Colori.Authentication;
 using Octopus.Colori.Core.Actions;
-using Octopus.Colori.Core.Media;
-using Octopus.Colori.Core.Utilities;
-using Octopus.Colori.GPU.OpenGL.macOS;
 using Octopus.Colori.GPU.Render;
-using Octopus.Colori.Nodes.Nodes.Sources;
 using Octopus.Colori.Server.Api;
-using Octopus.Colori.UI.Icons;
-using Octopus.Colori.UI.MarkdownGenerator;
-using Octopus.Colori.UI.Media;
 using Octopus.Colori.UI.OpenGL;
 using Octopus.Colori.UI.Panels;
 using Octopus.Colori.UI.Panels.Effects;
 using Octopus.Colori.UI.Panels.Export;
-using Octopus.Colori.UI.Panels.Nodes;
 using Octopus.Colori.UI.Popups;
-using Octopus.Colori.UI.Updates;
-using Octopus.Colori.UI.Utilities;
 using Octopus.Colori.UI.Windows;
 using RenderOptions = Avalonia.Media.RenderOptions;
+using IContext = Octopus.Colori.GPU.Render.IContext;
 
 #pragma warning disable CS0067
 
@@ -50,70 +40,10 @@ public partial class ProjectWindow : Window, IProjectWindow
     #region Properties
 
     /// <inheritdoc />
-    public ICommand ChangeThemeCommand { get; }
-
-    /// <inheritdoc />
-    public ICommand UndoCommand { get; }
-
-    /// <inheritdoc />
-    public ICommand RedoCommand { get; }
-
-    /// <inheritdoc />
-    public ICommand RemoveCommand { get; }
-
-    /// <inheritdoc />
-    public ICommand SelectAllCommand { get; }
-
-    /// <inheritdoc />
-    public ICommand NewProjectCommand { get; }
-
-    /// <inheritdoc />
-    public ICommand OpenCommand { get; }
-
-    /// <inheritdoc />
-    public ICommand SaveCommand { get; }
-
-    /// <inheritdoc />
-    public ICommand SaveAsCommand { get; }
-
-    /// <inheritdoc />
-    public ICommand ImportCommand { get; }
-
-    /// <inheritdoc />
-    public ICommand ExitCommand { get; }
-
-    /// <inheritdoc />
-    public ICommand ToggleFullscreenCommand { get; }
-
-    /// <inheritdoc />
-    public ICommand ResetLayoutCommand { get; }
-
-    /// <inheritdoc />
     public ICommand ChangeZoomModeCommand { get; }
 
     /// <inheritdoc />
     public ICommand ChangeZoomLevelCommand { get; }
-
-    /// <inheritdoc />
-    public ICommand ClearRecentProjectsCommand { get; }
-
-    /// <inheritdoc />
-    public ICommand ClearRecentImportsCommand { get; }
-
-    /// <inheritdoc />
-    public ICommand PublishCommand { get; }
-
-    /// <inheritdoc />
-    public ICommand AbortPublishCommand { get; }
-
-    /// <inheritdoc />
-    public ICommand LaunchBrowserCommand { get; }
-
-    /// <inheritdoc />
-    public ICommand HelpCommand { get; }
-
-    /// <inheritdoc />
-    public ICommand CheckForUpdatesCommand { get; }
 
     /// <inheritdoc />
     public IActions Actions { get; } = new Actions();

@@ -1,3 +1,5 @@
+using Avalonia.Controls;
+using Avalonia.Media;
 namespace Octopus.Colori.UI;
 
 public class Tool : Border

@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using OpenTK.Mathematics;
 
 namespace Octopus.Colori.UI;
 

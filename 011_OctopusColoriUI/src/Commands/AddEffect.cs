@@ -38,7 +38,7 @@ namespace Octopus.Colori.UI.Commands
                 // The effect is created on first use only, so every later run adds the same
                 // instance rather than a fresh one.
                 this.Effect ??= this.EffectProvider();
-                this.Actions.Do(new Actions.Correction(items.OfType<IClip>().ToList(), new AddEffects(this.Effect, "Add")));
+                this.Actions.Do(new Core.Actions.Correction(items.OfType<IClip>().ToList(), new AddEffects(this.Effect, "Add")));
             }
         }
 

@@ -38,7 +38,7 @@ namespace Octopus.Colori.UI.Commands
             {
                 // Items that are not clips are skipped; an empty selection still produces an
                 // action with an empty clip list.
-                this.Actions.Do(new Actions.Correction(items.OfType<IClip>().ToList(), new Correction.ChangeGamma(this.GammaSpace)));
+                this.Actions.Do(new Core.Actions.Correction(items.OfType<IClip>().ToList(), new Correction.ChangeGamma(this.GammaSpace)));
             }
         }
     }

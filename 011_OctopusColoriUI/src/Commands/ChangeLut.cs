@@ -62,7 +62,7 @@ namespace Octopus.Colori.UI.Commands
                             // The path is kept, so later runs of this command reuse it and skip
                             // the picker.
                             this.CustomLutPath = selectedPath;
-                            this.Actions.Do(new Actions.Correction(items.OfType<IClip>().ToList(), new Correction.ChangeLut(this.Lut, this.CustomLutPath)));
+                            this.Actions.Do(new Core.Actions.Correction(items.OfType<IClip>().ToList(), new Correction.ChangeLut(this.Lut, this.CustomLutPath)));
                         }
                         else
                         {
@@ -74,7 +74,7 @@ namespace Octopus.Colori.UI.Commands
                 {
                     // Built-in LUTs, and custom ones whose path is already known, are applied
                     // directly.
-                    this.Actions.Do(new Actions.Correction(items.OfType<IClip>().ToList(), new Correction.ChangeLut(this.Lut, this.CustomLutPath)));
+                    this.Actions.Do(new Core.Actions.Correction(items.OfType<IClip>().ToList(), new Correction.ChangeLut(this.Lut, this.CustomLutPath)));
                 }
             }
 

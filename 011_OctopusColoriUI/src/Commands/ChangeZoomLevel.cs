@@ -27,7 +27,7 @@ namespace Octopus.Colori.UI.Commands
             if (parameter is float level)
             {
                 // Setting an explicit level switches the zoom mode to free.
-                this.Monitor.ZoomState.Change(zoom: level, mode: ZoomMode.Free);
+                this.Monitor.ZoomState.Change(null, percent: level, mode: ZoomMode.Free);
             }
         }
 

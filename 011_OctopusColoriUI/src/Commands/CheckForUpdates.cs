@@ -25,9 +25,8 @@ namespace Octopus.Colori.UI.Commands
 
         protected async override Task ExecuteAsync(object? parameter)
         {
-            // Passing manuallyInvoked marks this as a user request, as opposed to an automatic
-            // check.
-            await App.Instance.CheckForUpdates(this.Window, manuallyInvoked: true);
+            // Passing interactive marks this as a user request, as opposed to an automatic check.
+            await App.Instance.CheckForUpdates(this.Window, interactive: true);
         }
     }
 }

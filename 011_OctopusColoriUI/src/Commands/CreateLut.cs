@@ -3,11 +3,9 @@ using Avalonia.Platform.Storage;
 using DotNext.Collections.Generic;
 using Octopus.Colori.Core;
 using Octopus.Colori.Core.IO.Lut;
-using Octopus.Colori.Core.Json;
 using Octopus.Colori.Correction;
 using Octopus.Colori.GPU.Compute;
 using Octopus.Colori.UI.OpenGL;
-using Octopus.Colori.UI.Packages;
 using System.Linq;
 using System.Windows.Input;
 

@@ -42,7 +42,7 @@ namespace Octopus.Colori.UI.Commands
             {
                 // The clipboard is only filled when the removal action succeeds, so a failed cut
                 // leaves the old clipboard in place.
-                if (this.Actions.Do(new Actions.Correction(items.OfType<IClip>().ToList(), new RemoveEffects(this.Effects, "Cut"))))
+                if (this.Actions.Do(new Core.Actions.Correction(items.OfType<IClip>().ToList(), new Octopus.Colori.Correction.RemoveEffects(this.Effects, "Cut"))))
                 {
                     this.Application.Clipboard = new Clipboard.CustomEffects(this.Effects);
                 }

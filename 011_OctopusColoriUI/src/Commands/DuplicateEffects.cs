@@ -43,7 +43,7 @@ namespace Octopus.Colori.UI.Commands
                 // Clones are made on every run, so the new effects never share instances with the
                 // originals or with earlier duplicates.
                 var newEffects = this.Effects.Select(e => (ICustomEffect)e.Clone()).ToHashSet();
-                this.Actions.Do(new Actions.Correction(items.OfType<IClip>().ToList(), new AddEffects(newEffects, "Duplicate")));
+                this.Actions.Do(new Core.Actions.Correction(items.OfType<IClip>().ToList(), new AddEffects(newEffects, "Duplicate")));
             }
         }
 

@@ -54,7 +54,7 @@ namespace Octopus.Colori.UI.Commands {
 
         public bool CanExecute(object? parameter) {
             // Disabled while a publish is running, so a second one cannot start.
-            return PublishTree.ItemsToPublish.Any() && Publisher.State != State.Publishing;
+            return PublishTree.ItemsToPublish.Any() && Publisher.State != Core.Publish.State.Publishing;
         }
 
         protected override async Task ExecuteAsync(object? parameter) {

@@ -5,7 +5,6 @@ using Octopus.Colori.Authentication;
 using System.Windows.Input;
 using Octopus.Colori.Core;
 using Octopus.Colori.Server.Api;
-using CookieService;
 using OpenTK.Mathematics;
 using Octopus.Colori.Correction;
 
@@ -68,12 +67,12 @@ public class SharePromptEffect : AsyncCommand, ICommand
             {
                 // The busy popup may already be closed or have no progress bar, so updates are
                 // dropped in those cases.
-                void OnProgress(Progress progress)
+                void OnProgress(Core.Progress progress)
                 {
                     if (this.ProjectWindow.BusyPopup?.Progress is not null)
                     {
                         if (progress.Percent != null)
-                            this.ProjectWindow.BusyPopup.Progress.Percent = (double)progress.Percent!;
+                            this.ProjectWindow.BusyPopup.Progress.Percent = (float)progress.Percent!;
                     }
                 }
                 

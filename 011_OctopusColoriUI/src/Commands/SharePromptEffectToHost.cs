@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Octopus.Colori.Core;
-using CookieService;
 using OpenTK.Mathematics;
 using Octopus.Colori.Correction;
 using Octopus.Colori.Core.Share;

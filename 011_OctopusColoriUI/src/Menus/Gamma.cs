@@ -30,7 +30,7 @@ public static class Gamma
 					ToggleType = MenuItemToggleType.Radio,
 					IsChecked = AnyItemsWithGammaSpace(clips, gammaSpace),
 					StaysOpenOnClick = true,
-					Command = new ChangeGamma(actions, gammaSpace),
+					Command = new Commands.ChangeGamma(actions, gammaSpace),
 					CommandParameter = clips.ToList().AsReadOnly()
 				});
 			}

@@ -24,7 +24,7 @@ public static class Lut
 			ToggleType = MenuItemToggleType.Radio,
 			IsChecked = AnyItemsWithLut(clips, Correction.Lut.None),
 			StaysOpenOnClick = true,
-			Command = new ChangeLut(projectWindow, license, actions, Correction.Lut.None),
+			Command = new Commands.ChangeLut(projectWindow, license, actions, Correction.Lut.None),
 			CommandParameter = clips.ToList().AsReadOnly()
 		});
 
@@ -38,7 +38,7 @@ public static class Lut
 				ToggleType = MenuItemToggleType.Radio,
 				IsChecked = AnyItemsWithLut(clips, lut),
 				StaysOpenOnClick = true,
-				Command = new ChangeLut(projectWindow, license, actions, lut),
+				Command = new Commands.ChangeLut(projectWindow, license, actions, lut),
 				CommandParameter = clips.ToList().AsReadOnly()
 			});
 		}
@@ -50,7 +50,7 @@ public static class Lut
 		container.Add(new MenuItem
 		{
 			Header = "Browse...",
-			Command = new ChangeLut(projectWindow, license, actions, Correction.Lut.Custom),
+			Command = new Commands.ChangeLut(projectWindow, license, actions, Correction.Lut.Custom),
 			CommandParameter = clips.ToList().AsReadOnly()
 		});
 
@@ -74,7 +74,7 @@ public static class Lut
 					ToggleType = MenuItemToggleType.Radio,
 					IsChecked = AnyItemsWithCustomLut(clips, customLutPath),
 					StaysOpenOnClick = true,
-					Command = new ChangeLut(projectWindow, license, actions, Correction.Lut.Custom, customLutPath),
+					Command = new Commands.ChangeLut(projectWindow, license, actions, Correction.Lut.Custom, customLutPath),
 					CommandParameter = clips.ToList().AsReadOnly()
 				});
 			}

@@ -81,7 +81,7 @@ public static class SlowMotion
 					Header = rateLabel(rate),
 					ToggleType = MenuItemToggleType.Radio,
 					IsChecked = clips.Any(clip => clip.PlaybackRate == rate),
-					Command = new Retime(actions, playbackRate: rate, monitor),
+					Command = new Commands.Retime(actions, playbackRate: rate, monitor),
 					CommandParameter = clips.ToList().AsReadOnly()
 				});
 			}
@@ -121,7 +121,7 @@ public static class SlowMotion
 			Header = "Off",
 			ToggleType = MenuItemToggleType.Radio,
 			IsChecked = clips.Any(clip => clip.PlaybackRate == null),
-			Command = new Retime(actions, playbackRate: null, monitor),
+			Command = new Commands.Retime(actions, playbackRate: null, monitor),
 			CommandParameter = clips.ToList().AsReadOnly()
 		});
 	}

@@ -69,7 +69,7 @@ internal class GLCLControlBaseResources : IAsyncDisposable
             imagePresent = _swapchain.BeginDraw(size, out var texture);
             computeImage = texture.ComputeImage;
             success = true;
-            return Avalonia.Reactive.Disposable.Create(() =>
+            return new ActionDisposable(() =>
             {
                 try
                 {

@@ -1,8 +1,7 @@
 using OpenTK.Mathematics;
 using Octopus.Colori.GPU;
 using Octopus.Colori.GPU.Render;
-using Context = OpenTK.Graphics.OpenGL4.GL;
-using TextureTarget = OpenTK.Graphics.OpenGL4.TextureTarget;
+using TextureTarget = Silk.NET.OpenGL.TextureTarget;
 
 
 namespace Octopus.Colori.UI.OpenGL;

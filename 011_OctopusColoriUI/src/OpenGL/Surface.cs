@@ -5,7 +5,6 @@ using Avalonia.OpenGL;
 using Octopus.Colori.GPU.Compute;
 using Octopus.Colori.GPU.Render;
 using OpenTK.Mathematics;
-using static Octopus.Colori.UI.Logger;
 using IContext = Octopus.Colori.GPU.Render.IContext;
 
 namespace Octopus.Colori.UI.OpenGL {

@@ -9,8 +9,12 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Octopus.Colori.Core;
+using Octopus.Colori.Core.Maths;
 using Octopus.Colori.Core.Project;
 using Vector = Avalonia.Vector;
+using Octopus.Colori.Correction;
+using IO = Octopus.Colori.Core.IO;
+using Path = System.IO.Path;
 
 namespace Octopus.Colori.UI.Panels;
 
@@ -83,7 +87,7 @@ public static class Extensions {
 
 					if (m != null) {
 						// Convert the metadata's duration in frames to a timecode, and print it for display
-						return new Timecode(m.DurationFrames, m.Framerate).PrettyPrint();
+						return new Core.Maths.Timecode(m.DurationFrames, m.Framerate).PrettyPrint();
 					}
 				}
 

@@ -345,7 +345,7 @@ public class Color : Panel
                     // never takes focus from elsewhere.
                     if (State == State.Open)
                     {
-                        var control = tab?.Child as PromptEffect;
+                        var control = tab?.Child as Effects.PromptEffect;
                         control?.Focus();
                     }
                 }
@@ -354,7 +354,7 @@ public class Color : Panel
             }
 
             // Effect effects
-            case ToggleEffects toggle:
+            case Octopus.Colori.Correction.ToggleEffects toggle:
             {
                 foreach (var effect in toggle.Effects)
                 {
@@ -371,7 +371,7 @@ public class Color : Panel
             }
 
             // Removes custom effects
-            case RemoveEffects remove:
+            case Octopus.Colori.Correction.RemoveEffects remove:
             {
                 foreach (var effect in remove.Effects)
                 {
@@ -393,7 +393,7 @@ public class Color : Panel
 
                     if (State == State.Open)
                     {
-                        var control = tab?.Child as PromptEffect;
+                        var control = tab?.Child as Effects.PromptEffect;
                         control?.Focus();
                     }
                 }

@@ -19,7 +19,6 @@ using Avalonia.Layout;
 using Avalonia.VisualTree;
 using DotNext.Collections.Generic;
 using Octopus.Colori.Core.Project;
-using Octopus.Colori.Core.Sessions;
 using Octopus.Colori.UI.Commands;
 using Octopus.Colori.UI.Windows;
 

@@ -9,9 +9,7 @@ using Avalonia.Layout;
 using Avalonia.Threading;
 using Octopus.Colori.Core;
 using Octopus.Colori.Core.Project;
-using Octopus.Colori.UI.Avalonia;
 using Octopus.Colori.UI.Commands;
-using Octopus.Colori.UI.Controls;
 using Octopus.Colori.UI.Windows;
 
 namespace Octopus.Colori.UI.Panels;

@@ -6,7 +6,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Octopus.Colori.Core;
 using Octopus.Colori.Core.Project;
-using Octopus.Colori.UI.Avalonia;
 using Octopus.Colori.UI.Windows;
 
 namespace Octopus.Colori.UI.Panels;

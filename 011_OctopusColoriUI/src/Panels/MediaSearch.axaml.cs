@@ -1,8 +1,8 @@
+using Avalonia.Input;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
-using Octopus.Colori.UI.Avalonia;
 using Octopus.Colori.UI.Windows;
 
 namespace Octopus.Colori.UI.Panels;

@@ -243,7 +243,7 @@ namespace Octopus.Colori.UI.Panels
                     {
                         Header = "Replace Clip...",
                         Icon = new MenuItemIcon(FontIconGlyph.Replace, false),
-                        Command = new Replace(mediaWindow, license, actions, null),
+                        Command = new Commands.Replace(mediaWindow, license, actions, null),
                         CommandParameter = clip
                     });
                     

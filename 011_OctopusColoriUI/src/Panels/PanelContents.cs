@@ -7,9 +7,6 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Media.Transformation;
 using Avalonia.Threading;
-using Colori.Core.Business.Render;
-using Octopus.Colori.UI.Controls;
-using Octopus.Colori.UI.Controls.SidebarView;
 using DropShadowEffect = Avalonia.Media.DropShadowEffect;
 
 namespace Octopus.Colori.UI.Panels;

@@ -2,7 +2,6 @@ using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.VisualTree;
-using Octopus.Colori.UI.Controls;
 
 namespace Octopus.Colori.UI.Panels;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Ai.Vectors;
 using Avalonia;
 using Avalonia.Animation;
 using Avalonia.Collections;
@@ -12,13 +11,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using Colori.Core.Commands;
-using Colori.Core.UI;
-using Colori.Core.UI.Organize;
-using Octopus.Colori.UI.Controls;
-using Octopus.Colori.UI.Controls.SidebarView;
-using Octopus.Colori.UI.Controls.SidebarView.Properties;
-using Octopus.Colori.UI.Properties;
 using Octopus.Colori.UI.Windows;
 using OpenTK.Mathematics;
 

@@ -1,3 +1,5 @@
+using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Animation;
 
 namespace Octopus.Colori.UI.Panels;

@@ -224,7 +224,7 @@ namespace Octopus.Colori.UI.Panels
             SelectedItemsChanged?.Invoke(this, e);
         }
 
-        private void OnProjectOpened(File project)
+        private void OnProjectOpened(Core.Project.File project)
         {
             // These subscriptions are removed in OnProjectClosed; keeping the two balanced stops a
             // closed project from updating the tree.
@@ -240,7 +240,7 @@ namespace Octopus.Colori.UI.Panels
                 HideHowTo();
             }
         }
-        private void OnProjectClosed(File project)
+        private void OnProjectClosed(Core.Project.File project)
         {
             project.NestedItemsChanged -= OnProjectItemsChanged;
             project.NestedPropertyChanged -= OnProjectItemPropertyChanged;
@@ -265,7 +265,7 @@ namespace Octopus.Colori.UI.Panels
         {
             // The sender is assumed to be the project file; any other sender would fail on the
             // next line.
-            var project = sender as File;
+            var project = sender as Core.Project.File;
 
             if (!project.Items.Any())
             {

@@ -15,7 +15,6 @@ using Avalonia.Threading;
 using Octopus.Colori.Core;
 using Octopus.Colori.Core.Playback;
 using Octopus.Colori.Core.Publish;
-using Octopus.Colori.UI.Extensions;
 using Attr = Avalonia.Controls.ToolTip;
 
 namespace Octopus.Colori.UI.Panels {
@@ -91,7 +90,7 @@ namespace Octopus.Colori.UI.Panels {
 			// The progress bar is only docked here; it joins the header in the titlebar layout.
 			DockPanel.SetDock(Progress, Dock.Right);
 
-			((IApp)App.Instance).ThemeChanged += (s, e) => {
+			App.Instance.ThemeChanged += (s, e) => {
 				Information.Foreground = ((ITheme)App.Instance.Theme).DefaultTextColor.ToAvaloniaBrush();
 			};
 		}

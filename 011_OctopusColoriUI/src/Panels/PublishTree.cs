@@ -45,7 +45,7 @@ public class PublishTree : ItemTree {
 
   public PublishTree() {
     ItemsToPublish = [];
-    ItemColumns = new() {
+    ItemColumns = new Dictionary<ItemTreeColumn, IItemTreeColumn>() {
       { ItemTreeColumn.Status, new ItemTreeStatusColumn(false) },
       { ItemTreeColumn.ColorCorrection, new ItemTreeCorrectionColumn(true) },
       { ItemTreeColumn.Dimensions, new ItemTreeTextColumn(ItemTreeColumn.Dimensions, true) },

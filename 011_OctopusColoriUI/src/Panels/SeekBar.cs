@@ -6,7 +6,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Octopus.Colori.Core.Project;
-using Octopus.Colori.UI.Extensions;
 using System;
 using System.Reactive.Linq;
 
@@ -17,7 +16,7 @@ namespace Octopus.Colori.UI.Panels
     /// sets Value directly, and seeks are bracketed by SeekStarted and SeekEnded.
     /// </summary>
     public class SeekBar
-        : Slider
+        : Avalonia.Controls.Slider
     {
         /// <summary>
         /// Event payloads are Value cast to ulong, so fractional positions are truncated toward
@@ -71,7 +70,7 @@ namespace Octopus.Colori.UI.Panels
             Orientation = Orientation.Horizontal;
             // Template builds the parts and wires pointer handling; the fill is a child of the
             // bar, left-aligned, whose width shows progress.
-            Template = new FuncControlTemplate<Slider>((parent, a) =>
+            Template = new FuncControlTemplate<Avalonia.Controls.Slider>((parent, a) =>
             {
                 TrackFill = new Border()
                 {

@@ -4,7 +4,6 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Octopus.Colori.Core.Maths;
-using Octopus.Colori.UI.Extensions;
 using OpenTK.Mathematics;
 using System;
 using System.Reactive.Linq;

@@ -9,7 +9,6 @@ using Octopus.Colori.Core;
 using Octopus.Colori.Server.Api;
 using Octopus.Colori.UI;
 using Octopus.Colori.UI.Commands;
-using Octopus.Colori.UI.Animation;
 using System;
 using System.Diagnostics;
 using System.Threading.Tasks;

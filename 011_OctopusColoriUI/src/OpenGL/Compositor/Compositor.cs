@@ -69,11 +69,11 @@ internal class Compositor :
 		// plane-count switch would send them to the RGB kernel.
 		switch(sourceFormat)
 		{
-		case PixelFormat.Yuyv:
+		case PixelFormat.Y210:
 			return Kernel.BlitYuyvToRgb;
-		case PixelFormat.Uyvy:
+		case PixelFormat.V216:
 			return Kernel.BlitUyvyToRgb;
-		case PixelFormat.Uyva:
+		case PixelFormat.Y416:
 			return Kernel.BlitUyvaToRgb;
 		}
 

@@ -5,7 +5,6 @@ using Avalonia.Media;
 using Avalonia.Media.Transformation;
 using Avalonia.Threading;
 using Octopus.Colori.Core.Actions;
-using Octopus.Colori.Core.Actions.Cluster;
 using Octopus.Colori.Core.Maths;
 using Octopus.Colori.Core.Project;
 using Octopus.Colori.Correction;

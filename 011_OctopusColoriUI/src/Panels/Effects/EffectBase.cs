@@ -6,16 +6,15 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.VisualTree;
 using Octopus.Colori.Correction;
+using IEffect = Octopus.Colori.Correction.IEffect;
 using Octopus.Colori.Core;
 using Octopus.Colori.Core.Actions;
 using Octopus.Colori.Core.Project;
 using Octopus.Colori.UI.Panels.Effects.Controls;
-using Octopus.Colori.UI.Modal;
 using SkiaSharp;
 using Avalonia.Media.Immutable;
 using Color = OpenTK.Mathematics.Color4;
 using Octopus.Colori.Core.Maths;
-using Octopus.Colori.Core.Actions.Cluster;
 using Avalonia;
 
 namespace Octopus.Colori.UI.Panels.Effects;

@@ -1,6 +1,7 @@
 using System;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
 using Avalonia.Threading;
 using Octopus.Colori.Core.Actions;
@@ -17,7 +18,7 @@ namespace Octopus.Colori.UI.Panels.Effects;
 
 public partial class EffectControls : Border {
 
-	private Panel Controls { get; }
+	private Avalonia.Controls.Panel Controls { get; }
 	private IEffect Effect { get; }
 	private IImageClip TargetClip { get; }
 	private IActions Actions { get; }
@@ -109,7 +110,7 @@ public partial class EffectControls : Border {
 		Populate();
 		// The scroll viewer, when present, already holds Controls, so only one of them becomes the
 		// child.
-		Child = scrollViewer ?? Controls;
+		Child = (Control?)scrollViewer ?? Controls;
 	}
 
 	public void Repopulate() {
@@ -141,7 +142,7 @@ public partial class EffectControls : Border {
 				case Correction.Effects.Controls.Lut lut:
 					Controls.Children.Add(new Panels.Effects.Controls.Lut(Effect as Exposure, lut, TargetClip, Actions));
 					break;
-				case Slider s:
+				case Correction.Effects.Controls.Slider s:
 					var slider = new Panels.Effects.Controls.Slider(Effect, s, TargetClip, Actions, SliderOrientation);
 					// Only slider drags and colour picks trigger previews; other controls do not
 					// preview here.

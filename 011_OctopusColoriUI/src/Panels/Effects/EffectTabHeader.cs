@@ -16,10 +16,10 @@ using Octopus.Colori.Core.Actions;
 using Octopus.Colori.Core.Project;
 using Octopus.Colori.Core.Share;
 using Octopus.Colori.Correction;
+using IEffect = Octopus.Colori.Correction.IEffect;
 using Octopus.Colori.Correction.Effects;
 using Octopus.Colori.Correction.Effects.Library;
 using Octopus.Colori.UI.Commands;
-using Octopus.Colori.UI.Models;
 using System;
 using System.Reflection;
 
@@ -41,7 +41,7 @@ namespace Octopus.Colori.UI.Panels.Effects {
 			this.EffectSwitch = new Switch(!effect.Bypass) {
 				Padding = new Thickness(0, 1, 0, 0)
 			};
-			this.EffectSwitch.Command = new ToggleEffects(actions, effect);
+			this.EffectSwitch.Command = new Commands.ToggleEffects(actions, effect);
 			this.EffectSwitch.CommandParameter = new List<IImageClip> { targetClip }.AsReadOnly();
 
 			this.EffectSwitchContainer = new Viewbox { Width = 28, Height = 28, Margin = new Thickness(-1, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Left, Stretch = Stretch.Uniform, Child = EffectSwitch };
@@ -143,7 +143,7 @@ namespace Octopus.Colori.UI.Panels.Effects {
 			var enableDisable = new MenuItem();
 			enableDisable.Header = isEnable ? "Enable" : "Disable";
 			enableDisable.Icon = new MenuItemIcon(isEnable ? FontIconGlyph.Enable : FontIconGlyph.Disable);
-			enableDisable.Command = new ToggleEffects(actions, isEnable ? disabled.ToHashSet() : enabled.ToHashSet());
+			enableDisable.Command = new Commands.ToggleEffects(actions, isEnable ? disabled.ToHashSet() : enabled.ToHashSet());
 			enableDisable.CommandParameter = new List<IImageClip> { targetClip }.AsReadOnly();
 			menu.Items.Add(enableDisable);
 
@@ -179,7 +179,7 @@ namespace Octopus.Colori.UI.Panels.Effects {
 			if (effects.All(effect => effect is ICustomEffect)) {
 				var duplicate = new MenuItem();
 				duplicate.Header = "Duplicate";
-				duplicate.Icon = new MenuItemIcon(FontIconGlyph.DuplicateEffect, hidden: false);
+				duplicate.Icon = new MenuItemIcon(FontIconGlyph.DuplicateEffect);
 				duplicate.Command = new DuplicateEffects(App.Instance, actions, effects.OfType<ICustomEffect>().ToHashSet());
 				duplicate.CommandParameter = new List<IImageClip> { targetClip }.AsReadOnly();
 				menu.Items.Add(duplicate);
@@ -192,7 +192,7 @@ namespace Octopus.Colori.UI.Panels.Effects {
 			menu.Items.Add(new Separator());
 			var createLut = new MenuItem();
 			createLut.Header = "Create LUT";
-			createLut.Icon = new MenuItemIcon(FontIconGlyph.Lut, hidden: false);
+			createLut.Icon = new MenuItemIcon(FontIconGlyph.Lut);
 			createLut.Command = new CreateLut(window, App.Instance.License.Correction, targetClip.CorrectionState, effectsToCache.ToList());
 			menu.Items.Add(createLut);
 
@@ -202,7 +202,7 @@ namespace Octopus.Colori.UI.Panels.Effects {
 			var reset = new MenuItem();
 			reset.Header = "Reset";
 			reset.Icon = new MenuItemIcon(FontIconGlyph.ResetSettings);
-			reset.Command = new ResetEffects(actions, removeEnabled.ToHashSet());
+			reset.Command = new Commands.ResetEffects(actions, removeEnabled.ToHashSet());
 			reset.CommandParameter = new List<IImageClip> { targetClip }.AsReadOnly();
 			menu.Items.Add(reset);
 
@@ -210,7 +210,7 @@ namespace Octopus.Colori.UI.Panels.Effects {
 				var remove = new MenuItem();
 				remove.Header = "Remove";
 				remove.Icon = new MenuItemIcon(FontIconGlyph.Delete);
-				remove.Command = new RemoveEffects(actions, effects.OfType<ICustomEffect>().ToHashSet());
+				remove.Command = new Commands.RemoveEffects(actions, effects.OfType<ICustomEffect>().ToHashSet());
 				remove.CommandParameter = new List<IImageClip> { targetClip }.AsReadOnly();
 				menu.Items.Add(remove);
 
@@ -219,7 +219,7 @@ namespace Octopus.Colori.UI.Panels.Effects {
 				if (selectedEffectTabs.Count == 1) {
 					ICustomEffect effect;
 
-					if (effects.First() is PromptEffect prompt) {
+					if (effects.First() is Correction.PromptEffect prompt) {
 						var hosts = App.Instance.ExternalHosts;
 						var preset = prompt as PresetPromptEffect;
 						// Unremixed presets are offered for sharing only when external hosts
@@ -293,11 +293,11 @@ namespace Octopus.Colori.UI.Panels.Effects {
 							});
 							developer.Items.Add(viewMetadata);
 						}
-						if (effect is PromptEffect prompt2) {
+						if (effect is Correction.PromptEffect prompt2) {
 							developer.Items.Add(new Separator());
 							var export = new MenuItem();
 							export.Header = "Export '" + prompt2.Name + "' as Preset...";
-							export.Command = new ExportPromptEffect(window, "preset-effect", ControlValueSerialization.All, skipConfirmation: true);
+							export.Command = new ExportPromptEffect(window, "preset-effect", ControlValueSerialization.All, filenameIsTitle: true);
 							export.CommandParameter = prompt2;
 							developer.Items.Add(export);
 						}

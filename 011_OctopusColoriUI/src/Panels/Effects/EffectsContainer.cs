@@ -38,7 +38,7 @@ public class EffectsContainer : TabContainer
 
   public EffectsContainer() : base()
   {
-    ScopesButton = new(FontIconGlyph.ScopesOff, toggle: false, fontSize: 26.0)
+    ScopesButton = new(FontIconGlyph.ScopesOff, filled: false, size: 26.0)
     {
       Margin = new(0, 0, -3, 0),
       Padding = new(0, 0, 0, 2),
@@ -63,7 +63,7 @@ public class EffectsContainer : TabContainer
     // Menu button to quickly switch tabs when there are too many effects.
     TabHeadersContainer.ColumnDefinitions.Insert(0, new(GridLength.Auto));
 
-    MenuButton = new(FontIconGlyph.Down, true, fontSize: 22.0)
+    MenuButton = new(FontIconGlyph.Down, true, size: 22.0)
     {
       Padding = new(0, 0, 4, 0),
     };
@@ -78,7 +78,7 @@ public class EffectsContainer : TabContainer
     // Button to quickly add new effects.
     TabHeadersContainer.ColumnDefinitions.Add(new(GridLength.Auto));
 
-    AddButton = new(FontIconGlyph.Add, true, fontSize: 22.0)
+    AddButton = new(FontIconGlyph.Add, true, size: 22.0)
     {
       Padding = new(8, 0, 0, 0),
     };
@@ -341,7 +341,7 @@ public class EffectsContainer : TabContainer
   /// </summary>
   private MenuItem MenuItemForLibraryEntry(IEntry entry, IActions actions)
   {
-    if (entry is Folder folder)
+    if (entry is Correction.Effects.Library.Folder folder)
     {
       var menuItem = new MenuItem()
       {

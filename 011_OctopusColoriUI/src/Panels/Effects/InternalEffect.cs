@@ -8,12 +8,10 @@ using Octopus.Colori.Core.Actions;
 using Octopus.Colori.Core.Project;
 using Octopus.Colori.UI.Commands;
 using Octopus.Colori.Correction;
-using Octopus.Colori.UI.Models;
 using MsBox.Avalonia;
 using MsBox.Avalonia.Enums;
 using Octopus.Colori.Core.Share;
 using Octopus.Colori.Correction.Effects;
-using Octopus.Colori.Correction.GPUEffect;
 using Octopus.Colori.Correction.Effects.Library;
 
 namespace Octopus.Colori.UI.Panels.Effects {
@@ -32,7 +30,7 @@ namespace Octopus.Colori.UI.Panels.Effects {
 				this.Background = App.Instance.Theme.TextBoxBackground.ToAvaloniaBrush();
 			};
 
-			var show = new EffectControls(effect, targetClip, actions, nested: true, Orientation.Vertical);
+			var show = new EffectControls(effect, targetClip, actions, wrap: true, Orientation.Vertical);
 			this.Child = show;
 			// The same control is both the visible child and the Controls reference the base class
 			// uses.

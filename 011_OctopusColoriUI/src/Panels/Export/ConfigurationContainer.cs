@@ -50,7 +50,7 @@ namespace Octopus.Colori.UI.Panels.Export
                 ProjectWindow.PublishPanelTree.ItemsToPublishChanged += ItemsToPublishChanged;
 
                 AddPage(new Configuration.Video(license, session, ProjectWindow.PublishPanelTree));
-                AddPage(new Resize(session));
+                AddPage(new Configuration.Resize(session));
                 AddPage(new Configuration.Audio(license, session));
                 Pages.OfType<Configuration.Audio>().First().CodecChanged += OnAudioCodecChanged;
 

@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
 using OpenTK.Mathematics;
-using Octopus.Colori.UI.Extensions;
 
 namespace Octopus.Colori.UI.Panels.Export
 {

@@ -15,7 +15,7 @@ namespace Octopus.Colori.UI.Panels.Effects.Controls;
 /// Color picker bound to an effect; a drag of selections is collapsed into one undoable correction
 /// when the color is finally picked.
 /// </summary>
-public class ColorPicker : Controls.ColorPickerWithLabel, IColorPicker
+public class ColorPicker : UI.ColorPickerWithLabel
 {
     protected IEffect Effect { get; set; }
     public string Id { get; protected set; }
@@ -102,7 +102,7 @@ public class ColorPicker : Controls.ColorPickerWithLabel, IColorPicker
                 }
                 break;
 
-            case ToggleEffects toggleChange:
+            case Octopus.Colori.Correction.ToggleEffects toggleChange:
                 if (toggleChange.Effects.Contains(Effect))
                 {
                     IsEnabled = !Effect.Bypass;

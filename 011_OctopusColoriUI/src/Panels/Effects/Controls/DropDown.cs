@@ -10,7 +10,7 @@ namespace Octopus.Colori.UI.Panels.Effects.Controls;
 /// <summary>
 /// Base dropdown for effect controls, carrying the control id used to identify it.
 /// </summary>
-public class DropDown : Controls.DropDownWithLabel, IOptionControl
+public class DropDown : UI.DropDownWithLabel
 {
     public string Id { get; protected set; }
 

@@ -7,6 +7,7 @@ using Octopus.Colori.Core.Project;
 using CorrectionControls = Octopus.Colori.Correction.Effects.Controls;
 using Octopus.Colori.Core.Actions;
 using Octopus.Colori.Core.IO.Image;
+using Path = System.IO.Path;
 
 namespace Octopus.Colori.UI.Panels.Effects.Controls;
 

@@ -15,7 +15,7 @@ namespace Octopus.Colori.UI.Panels.Effects.Controls;
 /// Slider bound to a range control; drags preview live and are recorded as one undoable correction
 /// on release.
 /// </summary>
-public class Slider : Controls.SliderWithLabel, IRangeControl
+public class Slider : UI.SliderWithLabel
 {
     IImageClip TargetClip { get; }
     IActions Actions { get; }
@@ -29,7 +29,7 @@ public class Slider : Controls.SliderWithLabel, IRangeControl
 
     public event EventHandler<float>? Dragging;
 
-    public Slider(IEffect effect, CorrectionControls.Slider slider, IImageClip targetClip, IActions actions, Orientation orientation) : base(orientation, Controls.SliderStyle.Handle, slider.Label)
+    public Slider(IEffect effect, CorrectionControls.Slider slider, IImageClip targetClip, IActions actions, Orientation orientation) : base(orientation, UI.SliderStyle.Handle, slider.Label)
     {
         Effect = effect;
         TargetClip = targetClip;
@@ -107,7 +107,7 @@ public class Slider : Controls.SliderWithLabel, IRangeControl
                 }
                 break;
 
-            case ToggleEffects toggleChange:
+            case Octopus.Colori.Correction.ToggleEffects toggleChange:
                 if (toggleChange.Effects.Contains(Effect))
                 {
                     IsEnabled = !Effect.Bypass;

@@ -18,6 +18,37 @@ namespace Octopus.Colori.UI.Panels.Export.Configuration
 
         private DropDownWithLabel Codec { get; }
 
+        public Audio(ILicense license, IAppSession session) : base(session, "Audio", FontIconGlyph.Volume, "Audio options", false)
+        {
+            // Match Source and No Audio come first, then the audio codecs the licence can write.
+            var codecs = license.SupportedFormats.Where(f => f is ISupportedVideoFormat && f.Operation == SupportedFormatOperation.Write && f.Codec.IsAudio())
+                .Select(f => f.Codec).Distinct();
+
+            Func<DropDown, ContextMenu> dropDownMenu = (dropDown) =>
+            {
+                var menu = new ContextMenu();
+                foreach (var codec in codecs.Prepend(Core.Codec.None).Prepend(Core.Codec.Match))
+                {
+                    menu.Items.Add(new MenuItem()
+                    {
+                        Header = codec == Core.Codec.Match ? "Match Source" : codec == Core.Codec.None ? "No Audio" : codec.CodecDescription(),
+                        IsChecked = codec == session.PublishConfiguration.AudioCodec,
+                        ToggleType = MenuItemToggleType.Radio,
+                        Command = new Lambda(() =>
+                        {
+                            session.PublishConfiguration.AudioCodec = codec;
+                            OnCodecChanged(license);
+                        })
+                    });
+                }
+                return menu;
+            };
+
+            Codec = new DropDownWithLabel("Codec", string.Empty, dropDownMenu);
+            Content.Children.Add(Codec);
+            OnCodecChanged(license);
+        }
+
         private void OnCodecChanged(ILicense license)
         {
             // Raised first so the container icon updates even if the rest fails.

@@ -35,7 +35,7 @@ public class Resize : Page
 
                 // Separators are added after these two values, splitting the menu into groups in
                 // enum order.
-                if (option == Core.Publish.Resize.NoResizing || option == Core.Publish.Resize.ResizeByShortestEdge)
+                if (option == Core.Publish.Resize.None || option == Core.Publish.Resize.ToHD)
                 {
                     menu.Items.Add(new Separator());
                 }
@@ -58,7 +58,7 @@ public class Resize : Page
         switch (Session.PublishConfiguration.Resize)
         {
             // Width ranges from 16 to 8192 and starts at 3840 when no width is stored.
-            case Core.Publish.Resize.ResizeToFill:
+            case Core.Publish.Resize.ScaleToWidth:
             {
                 var slider = new SliderWithLabel(Avalonia.Layout.Orientation.Horizontal, SliderStyle.Handle, "Width");
 
@@ -80,7 +80,7 @@ public class Resize : Page
             }
             // Height ranges from 16 to 4320 and starts at 2160 when no height is stored. Modes
             // without a case show only the drop-down.
-            case Core.Publish.Resize.ResizeByLongestEdge:
+            case Core.Publish.Resize.ScaleToHeight:
             {
                 var slider = new SliderWithLabel(Avalonia.Layout.Orientation.Horizontal, SliderStyle.Handle, "Height");
 

@@ -9,6 +9,7 @@ using Octopus.Colori.Authentication;
 using Octopus.Colori.Core;
 using Octopus.Colori.Core.Project;
 using Octopus.Colori.Core.Publish;
+using Octopus.Colori.Server.Api;
 using Octopus.Colori.UI.Commands;
 using System;
 using System.Collections.Generic;
@@ -46,7 +47,7 @@ namespace Octopus.Colori.UI.Panels.Export.Configuration
 					f.RequiredSubscription[SupportedFormatOperation.Write] == Subscription.Paid)
 				.Select(f => f.Codec).Distinct();
 
-			bool isProCodec(Codec codec) => proCodecs.Contains(codec);
+			bool isProCodec(Core.Codec codec) => proCodecs.Contains(codec);
 
 			// A stored codec the license cannot write, including Match Source (Unknown), is
 			// replaced by the first writable codec. First throws if the license has no writable
@@ -307,7 +308,7 @@ namespace Octopus.Colori.UI.Panels.Export.Configuration
 			});
 
 			var tooltip = session.User is User ? "Upgrade to Pro to publish with " + text : "Sign in to publish with " + text;
-			ToolTip.SetTip(sp, tooltip);
+			Avalonia.Controls.ToolTip.SetTip(sp, tooltip);
 
 			return sp;
 		}

@@ -1,0 +1,8 @@
+namespace Octopus.Colori.UI.Theme;
+
+public enum Preset
+{
+	Light,
+	Dark,
+	Auto,
+}
