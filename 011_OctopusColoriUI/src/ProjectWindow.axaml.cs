@@ -138,17 +138,7 @@ public partial class ProjectWindow : Window, IProjectWindow
             };
         }
 
-        TitleBar.PointerPressed += (_, e) =>
-        {
-            // A double-click with the left button is left alone so BeginMoveDrag does not swallow
-            // it; every other press starts a window drag from the custom title bar.
-            if (e.ClickCount == 2 && e.GetCurrentPoint(null).Properties.IsLeftButtonPressed)
-            {
-                return;
-            }
-
-            BeginMoveDrag(e);
-        };
+        TitleBar.PointerPressed += OnTitleBarPointerPressed;
 
         SetTitleBarColor(App.Instance.Theme.Background);
         App.Instance.ThemeChanged += (_, _) => SetTitleBarColor(App.Instance.Theme.Background);
@@ -606,7 +596,7 @@ public partial class ProjectWindow : Window, IProjectWindow
     {
         base.OnLoaded(e);
 
-        if (OperatingSystem.IsWindows())
+        if (!OperatingSystem.IsMacOS())
         {
             RegisterHotKeys(GenericMenu);
         }

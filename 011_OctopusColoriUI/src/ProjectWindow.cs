@@ -46,7 +46,7 @@ public partial class ProjectWindow : Window, IProjectWindow
     public ICommand ChangeZoomLevelCommand { get; }
 
     /// <inheritdoc />
-    public IActions Actions { get; } = new Actions();
+    public IActions Actions { get; }
 
     /// <inheritdoc />
     public IContext RenderContext => openglMonitor.Context;
@@ -134,13 +134,9 @@ public partial class ProjectWindow : Window, IProjectWindow
             if (value == old)
                 return;
 
-            // Both notifications are raised before the native toggle runs, so handlers see the
-            // requested value while WindowState still reports the old one.
-            FullscreenChanged?.Invoke(this, value);
-            OnFullscreenChanged(value);
-
-            // The native call flips the state rather than setting it, which is why the equality
-            // check above is needed to keep the two in step.
+            // The WindowState observer raises FullscreenChanged once the state has changed. The
+            // native call flips the state rather than setting it, which is why the equality check
+            // above is needed to keep the two in step.
             NativeWindow.ToggleFullScreen(this);
         }
     }
