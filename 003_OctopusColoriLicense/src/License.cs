@@ -95,10 +95,10 @@ public class License : ILicense
                 new SupportedImageFormat(Codec.Tiff, Container.Dng, SupportedFormatOperation.Import),
             };
 
-            // PCM is free in a wave file and in a QuickTime movie, as is every QuickTime codec.
-            formats.Add(new SupportedVideoFormat(Codec.LPCM, Container.Wav));
-            foreach (Codec codec in new[] { Codec.H264, Codec.H265, Codec.AAC, Codec.LPCM }.Concat(Codecs.ProRes))
+            // Every QuickTime codec is free, ProRes listed first, and PCM is also free in a wave file.
+            foreach (Codec codec in Codecs.ProRes.Concat(new[] { Codec.H264, Codec.H265, Codec.AAC, Codec.LPCM }))
                 formats.Add(new SupportedVideoFormat(codec, Container.Mov));
+            formats.Add(new SupportedVideoFormat(Codec.LPCM, Container.Wav));
 
             List<Container> mp4 = new()
             {
