@@ -470,9 +470,15 @@ public class App : Application, Core.IApplication
             fileName = "open";
             args = null;
         }
+        else if (OperatingSystem.IsLinux())
+        {
+            // xdg-open shows a folder in the desktop's file manager; for a file, its folder.
+            fileName = "xdg-open";
+            args = $"\"{(isFile ? System.IO.Path.GetDirectoryName(path) : path)}\"";
+        }
         else
         {
-            // Platforms other than Windows and macOS report false without launching anything.
+            // Other platforms report false without launching anything.
             return false;
         }
 
