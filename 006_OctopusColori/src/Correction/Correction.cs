@@ -430,7 +430,8 @@ namespace Octopus.Colori.Correction
             {
                 buffer?.Dispose();
                 var bufferDimensions = imageReader.Dimensions;
-                buffer = ComputeContext.CreateImage(ref bufferDimensions, Format.Rgba32f);
+                // 8-bit, as the image writer encodes the mapped bytes as RGBA8.
+                buffer = ComputeContext.CreateImage(ref bufferDimensions, Format.RGBA8_UNorm);
             }
             
             var sourceFrame = new Frame(new Octopus.Colori.Core.IO.Image.Metadata(imageReader), ComputeContext);

@@ -94,7 +94,7 @@ public partial class EffectControls : Border {
 				HorizontalAlignment = HorizontalAlignment,
 				VerticalAlignment = VerticalAlignment,
 				Spacing = effect.Controls.Count < 4 ? 4 : 0,
-				Margin = new Thickness(0, 8, effect.Controls.Count > 4 ? 15 : 0, 8)
+				Margin = new Thickness(0, 8, effect.Controls.Count > 2 ? 15 : 0, 8)
 			};
 			scrollViewer = new ScrollViewer() {
 				Content = Controls,

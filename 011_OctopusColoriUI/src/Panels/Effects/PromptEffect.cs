@@ -268,13 +268,14 @@ public class PromptEffect : EffectBase {
 	}
 
 	/// <summary>
-	/// The effect's controls are rebuilt whole, since their layout depends on how many there are.
+	/// The effect's controls are rebuilt whole, since their layout depends on how many there are;
+	/// more than two scroll, as they do not fit under the prompt at the panel's height.
 	/// </summary>
 	private void ShowControls() {
 		if (Controls is not null) {
 			Body.Children.Remove(Controls);
 		}
-		Controls = new EffectControls(Model, TargetClip, Actions, wrap: true, Orientation.Vertical);
+		Controls = new EffectControls(Model, TargetClip, Actions, wrap: Model.Controls.Count <= 2, Orientation.Vertical);
 		Grid.SetRow(Controls, 2);
 		Body.Children.Insert(2, Controls);
 	}
