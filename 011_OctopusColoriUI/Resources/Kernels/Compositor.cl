@@ -1,6 +1,6 @@
 // Blit* kernels: draw a frame into the monitor's RGBA8 target (Compositor.cs Blit).
-// Target rows run bottom to top, as the GL texture's, and offset, lastPos and size are target
-// pixels with Y up; the frame's row 0 lands on the top row of its rectangle.
+// The frame's stored row 0 lands on the first row of its rectangle; the monitor's surface turns
+// the picture the right way up for frames stored top-down (Surface.UpsideDown).
 
 constant sampler_t nearest = CLK_NORMALIZED_COORDS_FALSE | CLK_ADDRESS_CLAMP_TO_EDGE | CLK_FILTER_NEAREST;
 constant sampler_t linear = CLK_NORMALIZED_COORDS_TRUE | CLK_ADDRESS_CLAMP_TO_EDGE | CLK_FILTER_LINEAR;
@@ -13,7 +13,7 @@ constant sampler_t linear = CLK_NORMALIZED_COORDS_TRUE | CLK_ADDRESS_CLAMP_TO_ED
 	if (p.x >= get_image_width(target) || p.y >= get_image_height(target)) return; \
 	if (any(p < offset) || any(p >= lastPos)) { write_imagef(target, p, bg); return; } \
 	float2 d = (convert_float2(p - offset) + 0.5f) / convert_float2(size); \
-	float2 uv = stored((float2)(d.x, 1.0f - d.y), orientation);
+	float2 uv = stored(d, orientation);
 
 float2 stored(float2 d, int o)
 {

@@ -18,7 +18,7 @@ public class BlitTests
 	/// <summary>
 	/// A 16x8 frame at the zoom's origin and scale in a 48x32 target on a background of (0.1, 0.2, 0.3):
 	/// RGBA8 with a colour per pixel (linear sampling, so at 1:1), NV12 with a grey per pixel at 2x.
-	/// The target's rows run bottom up, the frame's row 0 on the rectangle's top row.
+	/// The frame's stored row 0 lands on the rectangle's first row.
 	/// </summary>
 	[Theory]
 	[InlineData(PixelFormat.RGBA8, 1f)]
@@ -58,7 +58,7 @@ public class BlitTests
 			for (var x = 0; x < targetSize.X; x++)
 			{
 				var (fx, fy) = ((x - origin.X) / percent, (y - origin.Y) / percent);
-				var want = fx >= 0 && fy >= 0 && fx < size.X && fy < size.Y ? expected((int)fx, size.Y - 1 - (int)fy) : [26, 51, 77, 255];
+				var want = fx >= 0 && fy >= 0 && fx < size.X && fy < size.Y ? expected((int)fx, (int)fy) : [26, 51, 77, 255];
 				var got = pixels.AsSpan((y * targetSize.X + x) * 4, 4).ToArray();
 				Assert.True(want.Zip(got).All(c => Math.Abs(c.First - c.Second) <= 1), $"({x}, {y}): [{string.Join(", ", got)}], not [{string.Join(", ", want)}]");
 			}
