@@ -29,13 +29,24 @@ internal static class NativePointer
     [DllImport ("/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics")]
     private static extern IntPtr CGEventCreate (IntPtr source);
 
+    [DllImport ("libX11.so.6")]
+    private static extern IntPtr XOpenDisplay (IntPtr name);
+    [DllImport ("libX11.so.6")]
+    private static extern IntPtr XDefaultRootWindow (IntPtr display);
+    [DllImport ("libX11.so.6")]
+    private static extern bool XQueryPointer (IntPtr display, IntPtr window, out IntPtr root, out IntPtr child, out int rootX, out int rootY, out int winX, out int winY, out uint mask);
+    /// <summary>
+    /// The X11 connection of the queries, opened on first use and kept.
+    /// </summary>
+    private static IntPtr x11Display;
+
     /// <summary>
     /// The absolute position on screen.
     /// </summary>
     public static Point Position
     {
-        // Returns screen coordinates in each platform's own space; Linux and other systems throw
-        // instead.
+        // Returns screen coordinates in each platform's own space (the X11 root window's on Linux);
+        // other systems, and Linux without an X display, throw instead.
         get
         {
             if (RuntimeInformation.IsOSPlatform (OSPlatform.Windows))
@@ -51,6 +62,11 @@ internal static class NativePointer
                 var pt = CGEventGetLocation (evt);
                 // Fractional macOS coordinates are truncated to whole units.
                 return new Point ((int)pt.x, (int)pt.y);
+            }
+            else if (OperatingSystem.IsLinux () && (x11Display != IntPtr.Zero || (x11Display = XOpenDisplay (IntPtr.Zero)) != IntPtr.Zero))
+            {
+                XQueryPointer (x11Display, XDefaultRootWindow (x11Display), out _, out _, out var x, out var y, out _, out _, out _);
+                return new Point (x, y);
             }
             else
             {

@@ -336,7 +336,8 @@ namespace Octopus.Colori.UI
         {
             // On Windows the frame size is multiplied by RenderScaling to match Position and the
             // pointer. For example, 1000×600 at a scaling of 1.5 becomes 1500×900.
-            var frameSize = OperatingSystem.IsWindows() ? FrameSize!.Value * RenderScaling : FrameSize!.Value;
+            // X11 reports no frame size without a window manager: the client area stands in.
+            var frameSize = OperatingSystem.IsWindows() ? FrameSize!.Value * RenderScaling : FrameSize ?? ClientSize;
             var frameBounds = new Rect(new Point(Position.X, Position.Y), frameSize);
             Point pointerPosition = NativePointer.Position;
             if (frameBounds.Contains(pointerPosition))

@@ -9,21 +9,29 @@ kernel void WaveformResetRgb(int2 dims, global uint* h0, global uint* h1, global
 	h0[i] = h1[i] = h2[i] = 0;
 }
 
-// One work item per 2x2 block of the stored frame, reading its top-left pixel. The column is the
-// pixel's displayed x under the EXIF orientation.
+// Displayed x (0-1) of a stored position (0-1) under the EXIF orientation.
+float displayedX(float2 s, int o)
+{
+	return o == 5 || o == 8 ? s.y : o == 6 || o == 7 ? 1.0f - s.y : o == 2 || o == 3 ? 1.0f - s.x : s.x;
+}
+
+// One work item per 2x2 block of the stored frame, reading its top-left pixel and counting it in
+// every column its block covers when displayed, so that no column is left empty.
 kernel void WaveformAccumulateRgb(int2 halfDims, float2 bounds, int orientation, read_only image2d_t src, int2 dims,
 	global uint* h0, global uint* h1, global uint* h2)
 {
 	int2 p = (int2)(get_global_id(0), get_global_id(1));
-	float2 s = (convert_float2(p) + 0.25f) / convert_float2(halfDims);
-	float x = orientation == 5 || orientation == 8 ? s.y : orientation == 6 || orientation == 7 ? 1.0f - s.y
-		: orientation == 2 || orientation == 3 ? 1.0f - s.x : s.x;
-	int column = min((int)(x * dims.x), dims.x - 1);
+	float2 h = convert_float2(halfDims);
+	float a = displayedX(convert_float2(p) / h, orientation), b = displayedX(convert_float2(p + 1) / h, orientation);
+	int first = (int)(fmin(a, b) * dims.x), last = min(max(first + 1, (int)(fmax(a, b) * dims.x)), dims.x);
 	float3 c = clamp((read_imagef(src, nearest, p * 2).xyz - bounds.x) / (bounds.y - bounds.x), 0.0f, 1.0f);
 	int3 row = dims.y - 1 - convert_int3(c * (dims.y - 1) + 0.5f);
-	atomic_inc(&h0[row.x * dims.x + column]);
-	atomic_inc(&h1[row.y * dims.x + column]);
-	atomic_inc(&h2[row.z * dims.x + column]);
+	for (int column = first; column < last; column++)
+	{
+		atomic_inc(&h0[row.x * dims.x + column]);
+		atomic_inc(&h1[row.y * dims.x + column]);
+		atomic_inc(&h2[row.z * dims.x + column]);
+	}
 }
 
 // The three channels over each other in their colours.

@@ -223,6 +223,8 @@ public class PlaybackControls : StackPanel
 					SeekBar.Value = (double)Playback.FirstFrame;
 					Playback.Velocity = PlaybackVelocity.Normal;
 					break;
+				case Core.Playback.State.Paused:
+				case Core.Playback.State.PausedEnd:
 				case Core.Playback.State.ReachedEnd:
 					PlayPauseButton.Icon = FontIconGlyph.Play;
 					break;

@@ -184,7 +184,6 @@ namespace Octopus.Colori.UI.Panels
 
             newScope.Updated += OnScopeUpdated;
             newScope.RangeLabelsUpdated += OnScopeRangeUpdated;
-            newScope.Enabled = oldScopeEnabled;
 
             Image.Stretch = newScope.LockedAspectRatio ? Stretch.Uniform : Stretch.Fill;
             
@@ -205,6 +204,10 @@ namespace Octopus.Colori.UI.Panels
                         AlphaFormat.Unpremul);
                 }
             }
+
+            // Enabled last: enabling processes the current frame at once, into the bitmap sized
+            // for the new scope.
+            newScope.Enabled = oldScopeEnabled;
         }
 
         private void OnScopeRangeUpdated(object? sender, EventArgs e)

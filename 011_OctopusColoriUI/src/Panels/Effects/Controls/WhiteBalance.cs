@@ -51,7 +51,7 @@ public class WhiteBalance : ColorPicker
             var gammaSpace = targetClip.CorrectionState.ExplicitGammaSpace ?? metadata!.GammaSpace;
             {
                 var c = new Vector3(color.Value.R, color.Value.G, color.Value.B);
-                var offset = Octopus.Colori.Core.Maths.Color.Temperature.CalculateTemperatureTintOffset(ref c, gammaSpace, gammaSpace.ColorSpaceForGamma(), WhitePoint.D50, 5000, 150);
+                var offset = Octopus.Colori.Core.Maths.Color.Temperature.CalculateTemperatureTintOffset(ref c, gammaSpace, gammaSpace.ColorSpaceForGamma(), WhitePoint.D65, 5000, 150);
                 // Raw offsets are divided by the effect's sensitivities to bring them into control
                 // units.
                 newValues[effect.ControlById("temperature")] = (float)offset.Item1 / Octopus.Colori.Correction.Effects.Temperature.TemperatureSensitivity;
