@@ -91,8 +91,12 @@ public class PromptEffect : ICustomEffect
     /// An effect read from a library or imported file; its source joins the effect cache so that
     /// projects using it can store it.
     /// </summary>
-    public PromptEffect(in Entry entry, IEffectCache effectCache)
-        : this(entry.Source?.ParseMetadata().Title ?? entry.Name, entry.Prompt, entry.Source, entry.Source?.ParseMetadata().Controls ?? [])
+    public PromptEffect(in Entry entry, IEffectCache effectCache) : this(entry, entry.Source?.ParseMetadata(), effectCache)
+    {
+    }
+
+    private PromptEffect(Entry entry, EffectSourceMetadata? metadata, IEffectCache effectCache)
+        : this(metadata?.Title ?? entry.Name, entry.Prompt, entry.Source, metadata?.Controls ?? [])
     {
         if (Source is { } source)
         {
