@@ -138,7 +138,7 @@ public class App : Application, Core.IApplication
     }
 
     public Uri LocalApplicationDataPath => new(Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
         "ZALNEFEN",
         "OCTOPUS Colori"));
 

@@ -43,8 +43,8 @@ namespace Octopus.Colori.UI.Session
 			ImageCodec      = Codec.PNG;
 			AudioCodec      = Codec.AAC;
 			VideoContainer  = Container.QuickTime;
-			VideoOutputFolder  = new Uri(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos, Environment.SpecialFolderOption.DoNotVerify));
-			ImageOutputFolder  = new Uri(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures, Environment.SpecialFolderOption.DoNotVerify));
+			VideoOutputFolder  = new Uri(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos, Environment.SpecialFolderOption.Create));
+			ImageOutputFolder  = new Uri(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures, Environment.SpecialFolderOption.Create));
 			CustomQuality = new Dictionary<string, string>();
 		}
 

@@ -99,9 +99,10 @@ public class EffectTests(ProgramFixture program) : IClassFixture<ProgramFixture>
 	public async Task LutFromOneClipGivesAnotherTheSameResult()
 	{
 		// A movie, whose Rec. 709 gamma is the one the LUT is baked in when the state sets none, smooth
-		// so that its colours decode inside the cube's 0 to 1, and a grade that keeps them there.
+		// so that its colours decode inside the cube's 0 to 1, and a grade that keeps them there. The
+		// colours and the seed are fixed: by default the source picks random ones on every run.
 		var project = new Project.File(program.Application, "Lut");
-		program.Media.Ffmpeg("-f lavfi -i gradients=s=320x240:r=25:d=1 -c:v libx264 -pix_fmt yuv420p gradients.mp4");
+		program.Media.Ffmpeg("-f lavfi -i gradients=s=320x240:r=25:d=1:c0=steelblue:c1=tan:seed=1 -c:v libx264 -pix_fmt yuv420p gradients.mp4");
 		var (graded, other) = (program.Import(project, "gradients.mp4").Single(), program.Import(project, "gradients.mp4").Single());
 		program.Slide(graded, graded.CorrectionState.Exposure, "exposure", -1);
 		program.Slide(graded, graded.CorrectionState.Temperature, "temperature", 60);
