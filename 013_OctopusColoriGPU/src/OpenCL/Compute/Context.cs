@@ -28,7 +28,8 @@ public sealed unsafe class Context : GPU.Compute.IContext
 		this.device = device;
 		int error;
 		var d = device;
-		NativeHandle = Native.Cl.CreateContext(null, 1, &d, default, null, &error);
+		lock (Native.CallbackPin)
+			NativeHandle = Native.Cl.CreateContext(null, 1, &d, default, null, &error);
 		Native.Check(error, "clCreateContext");
 		ApiVersion = DeviceString(DeviceInfo.Version);
 		ApiName = DeviceString(DeviceInfo.Name);
@@ -156,6 +157,12 @@ public sealed unsafe class Context : GPU.Compute.IContext
 internal static class Native
 {
 	public static readonly CL Cl = CL.GetApi();
+
+	/// <summary>
+	/// Held around the calls that take a notify callback: Silk.NET pins the callback in one slot per
+	/// entry point, and two threads in the same entry point at once corrupt that slot.
+	/// </summary>
+	public static readonly object CallbackPin = new();
 
 	public static void Check(int error, string what)
 	{

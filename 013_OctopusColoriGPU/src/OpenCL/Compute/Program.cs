@@ -25,7 +25,10 @@ internal sealed unsafe class Program : IProgram
 		handle = Native.Cl.CreateProgramWithSource(context, 1, [source], null, &error);
 		Native.Check(error, "clCreateProgramWithSource");
 		var options = "-cl-std=CL1.2" + string.Concat((defines ?? []).Select(d => " -D " + d));
-		if (Native.Cl.BuildProgram(handle, 1, &device, options, default, null) != 0)
+		int built;
+		lock (Native.CallbackPin)
+			built = Native.Cl.BuildProgram(handle, 1, &device, options, default, null);
+		if (built != 0)
 		{
 			nuint size;
 			Native.Cl.GetProgramBuildInfo(handle, device, ProgramBuildInfo.BuildLog, 0, null, &size);
