@@ -97,7 +97,7 @@ namespace Octopus.Colori.UI
 
             public Rect Bounds => bounds;
 
-            public bool HitTest(Point p) => false;
+            public bool HitTest(Point p) => bounds.Contains(p);
 
             /// <summary>
             /// Draws the captured surface behind the control blurred, clipped to the rounded

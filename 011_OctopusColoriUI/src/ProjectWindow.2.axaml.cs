@@ -268,10 +268,10 @@ public partial class ProjectWindow : Window, IProjectWindow
         }, "glassCapture");
         mainGrid.Children.Add(glassCapture);
 
-        LeftMonitorToolbar = Named(new MonitorToolbar { HorizontalAlignment = HorizontalAlignment.Left }, "LeftMonitorToolbar");
+        LeftMonitorToolbar = Named(new MonitorToolbar { HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top }, "LeftMonitorToolbar");
         mainGrid.Children.Add(LeftMonitorToolbar);
 
-        RightMonitorToolbar = Named(new MonitorToolbar { HorizontalAlignment = HorizontalAlignment.Right }, "RightMonitorToolbar");
+        RightMonitorToolbar = Named(new MonitorToolbar { HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top }, "RightMonitorToolbar");
         mainGrid.Children.Add(RightMonitorToolbar);
 
         PanelGroup = Named(new Panels.PanelGroup(), "PanelGroup");

@@ -386,9 +386,8 @@ namespace Octopus.Colori.UI.OpenGL {
 
 		private void OnZoomStateChanged( object sender, ZoomStateChange[] changes ) {
 			if ( changes.Contains( ZoomStateChange.Mode ) ) {
-				// Switching to Free or FitSpace re-runs the fit; ZoomToFit has no case for Free,
-				// so that leaves the view as it is.
-				if ( ZoomState.Mode == ZoomMode.Free || ZoomState.Mode == ZoomMode.FitSpace ) {
+				// Switching to FitWindow or FitSpace re-runs the fit; Free leaves the view as it is.
+				if ( ZoomState.Mode == ZoomMode.FitWindow || ZoomState.Mode == ZoomMode.FitSpace ) {
 					ZoomToFit();
 				}
 			}

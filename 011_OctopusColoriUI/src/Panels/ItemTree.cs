@@ -421,7 +421,9 @@ public abstract class ItemTree : TreeDataGrid
     }
 
     /// <summary>
-    /// Unlike ForceUpdate, this blocks the caller until the UI thread has rebuilt the rows.
+    /// Unlike ForceUpdate, this blocks the caller until the UI thread has rebuilt the rows. The
+    /// rebuild is queued behind the layout already pending, so it is not swallowed by the first
+    /// layout of a source that was just built.
     /// </summary>
     public void ForceQueuedUpdate()
     {
@@ -431,7 +433,7 @@ public abstract class ItemTree : TreeDataGrid
                 var source = Source;
                 Source = null;
                 Source = source;
-            });
+            }, DispatcherPriority.Default);
     }
 
     /// <summary>

@@ -3,6 +3,7 @@ using Octopus.Colori.Authentication;
 using Octopus.Colori.Core;
 using Octopus.Colori.Core.Actions;
 using Octopus.Colori.Core.Maths;
+using Octopus.Colori.Core.Playback;
 using Octopus.Colori.Core.Publish;
 using Project = Octopus.Colori.Core.Project;
 using State = Octopus.Colori.Core.Publish.State;
@@ -88,5 +89,22 @@ public class VideoPublishTests(ProgramFixture program) : IClassFixture<ProgramFi
 		Assert.Equal(State.Completed, clip.PublishState);
 		// Every frame, shown half as fast, with the sound slowed to match.
 		AssertStreams(program, Output(configuration, "grey.mov"), "prores", 320, 240, "25/2", 50, "pcm_", 24000);
+	}
+
+	[Fact]
+	public void RetimedClipPlaysItsSoundSlower()
+	{
+		var (clip, _) = Graded("slow-sound");
+		using var audio = Octopus.Colori.Audio.SoundFlow.Context.CreateContext();
+		using var playback = new AudioPlayback(audio);
+		Assert.Equal(Error.None, playback.Open(clip, program.License));
+		float Speed() => ((Octopus.Colori.Audio.IStream)typeof(AudioPlayback).GetProperty("Stream", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(playback)!).PlaybackSpeed;
+
+		// 25 fps shown at 12.5 plays its sound at half speed, whether retimed before or after the stream exists.
+		Assert.True(program.Actions.Do(new Retime([clip], new Rational(25, 2))));
+		playback.Prime();
+		Assert.Equal(0.5f, Speed(), 3);
+		Assert.True(program.Actions.Do(new Retime([clip], new Rational(25, 4))));
+		Assert.Equal(0.25f, Speed(), 3);
 	}
 }

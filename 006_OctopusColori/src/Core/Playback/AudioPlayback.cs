@@ -128,8 +128,8 @@ public class AudioPlayback : IAudioPlayback
 
         if (clip.Metadata is IVideoMetadata metadata)
         {
-            // Speed is native frame rate over playback rate, e.g. 24 fps shown at 25 gives 0.96.
-            Stream.PlaybackSpeed = (float)(metadata.Framerate.ToDouble() / clip.PlaybackRate.Value.ToDouble());
+            // Speed is playback rate over native frame rate, e.g. 60 fps shown at 24 gives 0.4.
+            Stream.PlaybackSpeed = (float)(clip.PlaybackRate.Value.ToDouble() / metadata.Framerate.ToDouble());
         }
     }
 
@@ -212,7 +212,7 @@ public class AudioPlayback : IAudioPlayback
             if (Clip is IVideoClip clipWithAudio)
                 if (clipWithAudio.PlaybackRate.HasValue)
                     if (clipWithAudio.Metadata is IVideoMetadata videoMetadata)
-                        Stream.PlaybackSpeed = (float)(videoMetadata.Framerate.ToDouble() / clipWithAudio.PlaybackRate.Value.ToDouble());
+                        Stream.PlaybackSpeed = (float)(clipWithAudio.PlaybackRate.Value.ToDouble() / videoMetadata.Framerate.ToDouble());
         }
     }
 
