@@ -220,6 +220,10 @@ public class User : IUser
                     case ControlValueSerialization.SerializeControlDefaults:
                         source.ModifyMetadataControlDefaults(effect.Controls);
                         break;
+                    case ControlValueSerialization.All:
+                        source.ModifyMetadataControlInitials(effect.Controls);
+                        source.ModifyMetadataControlDefaults(effect.Controls);
+                        break;
                 }
 
                 onProgress?.Invoke(new Progress("Synchronising effect...", 0.7f));

@@ -1,7 +1,9 @@
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Octopus.Colori.Authentication;
 using Octopus.Colori.Core;
 using Octopus.Colori.Correction;
+using Octopus.Colori.Correction.Effects;
 using Octopus.Colori.Correction.Effects.Library;
 using Octopus.Colori.Server.Api;
 using Octopus.Colori.Tests.Authentication;
@@ -54,8 +56,13 @@ public class AccountTests(ProgramFixture program, StandIns standIns) : IClassFix
 		{
 			var preset = application.License.Correction.EffectLibrary.Entries.OfType<Preset>().Single(p => p.Name == "Black and White");
 			var effect = new PresetPromptEffect(preset, application.License.Correction.EffectCache);
-			var result = await user.CreateCommunityEffect(application, effect, ControlValueSerialization.AsInitialValue, _ => { });
+			((IRangeControl)effect.ControlById("strength")!).Value = 0.6f;
+			// As the tab menu's Share to Community does: the moved control travels as initial and default value.
+			var result = await user.CreateCommunityEffect(application, effect, ControlValueSerialization.All, _ => { });
 			Assert.Equal(Error.OK, result.Error);
+			var stored = JsonNode.Parse(File.ReadAllText(Path.Combine(standIns.Folder, "effects", result.Value.Segments[^1], "effect.json")))!;
+			var strength = JsonNode.Parse(stored["Metadata"]!.GetValue<string>())!["controls"]![0]!;
+			Assert.Equal((0.6f, 0.6f), (strength["initial"]!.GetValue<float>(), strength["default"]!.GetValue<float>()));
 
 			using var browser = new HttpClient();
 			var page = await browser.GetStringAsync(result.Value);

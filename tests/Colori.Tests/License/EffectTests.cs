@@ -70,6 +70,12 @@ public class EffectTests(ProgramFixture program) : IClassFixture<ProgramFixture>
 		Assert.Equal("Strong Vignette", read.Name);
 		Assert.Equal([0.9f, 0.4f], read.Controls.Cast<IRangeControl>().Select(c => c.Value));
 		Assert.Equal(0.6f, ((IRangeControl)read.ControlById("amount")!).DefaultValue);
+
+		// Export as Preset carries the moved value as both initial and default value.
+		var presetFile = new Uri(Path.Combine(program.Folder("export"), "Vignette.preset-effect"));
+		Entry.Serialise(effect, presetFile, ControlValueSerialization.All);
+		var amount = (IRangeControl)new PresetPromptEffect(new Preset(presetFile), Correction.EffectCache).ControlById("amount")!;
+		Assert.Equal((0.9f, 0.9f), (amount.Value, amount.DefaultValue));
 	}
 
 	[Fact]

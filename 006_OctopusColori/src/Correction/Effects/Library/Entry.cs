@@ -119,6 +119,11 @@ public class Entry : IEntry
             case ControlValueSerialization.AsDefaultValue:
                 source.ModifyMetadataControlDefaults(effect.Controls);
                 break;
+
+            case ControlValueSerialization.All:
+                source.ModifyMetadataControlInitials(effect.Controls);
+                source.ModifyMetadataControlDefaults(effect.Controls);
+                break;
         }
 
         Serialise(source, effect.Prompt, stream);

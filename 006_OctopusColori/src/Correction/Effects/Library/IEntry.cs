@@ -1,7 +1,8 @@
 namespace Octopus.Colori.Correction.Effects.Library;
 
 /// <summary>
-/// How a library entry stores control values: as initial values, as defaults or not at all.
+/// How a library entry stores control values: as initial values, as defaults, as both (All) or
+/// not at all.
 /// </summary>
 public enum ControlValueSerialization {
     AsInitialValue,
