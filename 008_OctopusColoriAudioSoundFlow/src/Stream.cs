@@ -52,7 +52,11 @@ namespace Octopus.Colori.Audio.SoundFlow
                 return audioProvider(buffer, numFrames, startFrame) * properties.ChannelCount;
             };
 
-            this.AudioProvider = new AudioProvider(properties, ReadSamples);
+            // At a speed other than 1 the SoundPlayer reads 8192 frames at once for its time
+            // stretcher, and the provider pads what it does not hold with silence: twice that read
+            // keeps a whole read buffered, and the refill (below half) ahead of the next one.
+            var preload = TimeSpan.FromSeconds(2 * 8192.0 / properties.SampleRate);
+            this.AudioProvider = new AudioProvider(properties, ReadSamples, preload);
 
             var config = new AudioFormat
             {

@@ -98,12 +98,17 @@ public class VideoPublishTests(ProgramFixture program) : IClassFixture<ProgramFi
 		using var audio = Octopus.Colori.Audio.SoundFlow.Context.CreateContext();
 		using var playback = new AudioPlayback(audio);
 		Assert.Equal(Error.None, playback.Open(clip, program.License));
-		float Speed() => ((Octopus.Colori.Audio.IStream)typeof(AudioPlayback).GetProperty("Stream", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(playback)!).PlaybackSpeed;
+		const System.Reflection.BindingFlags hidden = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+		object Stream() => typeof(AudioPlayback).GetProperty("Stream", hidden)!.GetValue(playback)!;
+		float Speed() => ((Octopus.Colori.Audio.IStream)Stream()).PlaybackSpeed;
 
 		// 25 fps shown at 12.5 plays its sound at half speed, whether retimed before or after the stream exists.
 		Assert.True(program.Actions.Do(new Retime([clip], new Rational(25, 2))));
 		playback.Prime();
 		Assert.Equal(0.5f, Speed(), 3);
+		// The stretcher reads 8192 stereo frames at once; the stream holds them, so none is silence.
+		var provider = (SoundFlow.Interfaces.ISoundDataProvider)Stream().GetType().GetProperty("AudioProvider", hidden)!.GetValue(Stream())!;
+		Assert.Equal(8192 * 2, provider.ReadBytes(new float[8192 * 2]));
 		Assert.True(program.Actions.Do(new Retime([clip], new Rational(25, 4))));
 		Assert.Equal(0.25f, Speed(), 3);
 	}
