@@ -107,7 +107,8 @@ public class VideoPublishTests(ProgramFixture program) : IClassFixture<ProgramFi
 		playback.Prime();
 		Assert.Equal(0.5f, Speed(), 3);
 		// The stretcher reads 8192 stereo frames at once; the stream holds them, so none is silence.
-		var provider = (SoundFlow.Interfaces.ISoundDataProvider)Stream().GetType().GetProperty("AudioProvider", hidden)!.GetValue(Stream())!;
+		var stream = Stream();
+		var provider = (SoundFlow.Interfaces.ISoundDataProvider)stream.GetType().GetProperty("AudioProvider", hidden)!.GetValue(stream)!;
 		Assert.Equal(8192 * 2, provider.ReadBytes(new float[8192 * 2]));
 		Assert.True(program.Actions.Do(new Retime([clip], new Rational(25, 4))));
 		Assert.Equal(0.25f, Speed(), 3);

@@ -5,6 +5,7 @@ using Octopus.Colori.Core.Playback;
 using Octopus.Colori.Correction;
 using Octopus.Colori.GPU;
 using Octopus.Colori.GPU.Compute;
+using Octopus.Colori.Tests.Media;
 using Octopus.Colori.UI.OpenGL.Visualisation;
 using OpenCLContext = Octopus.Colori.GPU.OpenCL.Compute.Context;
 
@@ -35,7 +36,7 @@ public class ScopeTests
 		await (Task)typeof(Scope).GetProperty("CreateProgramTask", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(waveform)!;
 		typeof(Waveform).GetMethod("Process", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(waveform, [frame]);
 		var dims = waveform.Dimensions;
-		var output = Read(context.DefaultQueue, waveform.Output!, dims.X * dims.Y * 4);
+		var output = MediaFixture.ReadPlane(context.DefaultQueue, waveform.Output!);
 		waveform.Dispose();
 
 		for (var x = 0; x < dims.X; x++)
@@ -50,14 +51,6 @@ public class ScopeTests
 				Assert.True(got.SequenceEqual(want.GetValueOrDefault(y, [0, 0, 0])), $"({x}, {y}): [{string.Join(", ", got)}]");
 			}
 		}
-	}
-
-	static unsafe byte[] Read(IQueue queue, IImage2D image, int length)
-	{
-		var bytes = new byte[length];
-		fixed (byte* p = bytes)
-			queue.ReadImage(image, (nint)p);
-		return bytes;
 	}
 
 	sealed class NoMonitor : IMonitor
