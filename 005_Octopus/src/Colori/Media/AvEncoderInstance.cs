@@ -155,9 +155,9 @@ public class AvEncoderInstance : IVideoEncoderInstance
 				}
 				else
 				{
-					// Non-hardware errors are not blacklisted; the loop retries only if the
-					// accelerator just tried was not None.
+					// Non-hardware errors are not blacklisted and end the loop.
 					Trace.WriteLine("Unexpected error preparing software video encoder: " + LastError.ToString());
+					break;
 				}
 			} while(bestHardwareEncoder != MediaAccelerator.None);
 			
