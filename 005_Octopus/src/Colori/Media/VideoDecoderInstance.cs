@@ -171,9 +171,13 @@ public sealed class VideoDecoderInstance : IVideoDecoderInstance
                 }
                 else
                 {
-                    // Other errors do not blacklist; the loop ends only if this accelerator was
-                    // already Ffmpeg, otherwise it retries the same one.
+                    // Other errors blacklist a hardware accelerator too, so the next pass picks a
+                    // different one; the loop ends once this accelerator was Ffmpeg.
                     Trace.WriteLine($"Unexpected error preparing hardware video decoder: {mediaAccelerator}");
+                    if (mediaAccelerator != MediaAccelerator.Ffmpeg)
+                    {
+                        Decoder.BlacklistHardwareDecoder(mediaAccelerator);
+                    }
                 }
             } while (mediaAccelerator != MediaAccelerator.Ffmpeg);
 
