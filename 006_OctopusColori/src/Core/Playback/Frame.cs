@@ -178,8 +178,8 @@ namespace Octopus.Colori.Core.Playback
                 {
                     var data = computeQueue.ReadImagePixel<ushort>(Buffers[0], coord);
                     
-                    // Components 1 to 3 are used as Y, U and V. Component 0 is not read.
-                    var normalizedValues = Color.Yuv.Normalize(PixelFormat, new Vector3i(data[1], data[2], data[3]), gammaSpace ?? Metadata.GammaSpace);
+                    // Components are stored as U, Y, V and A. Component 3 (alpha) is not read.
+                    var normalizedValues = Color.Yuv.Normalize(PixelFormat, new Vector3i(data[1], data[0], data[2]), gammaSpace ?? Metadata.GammaSpace);
                     return Color.Yuv.ToRgbx(normalizedValues);
                 }
                 default:
