@@ -238,6 +238,19 @@ namespace Octopus.Colori.Core.Playback
                 Stop();
             }
 
+            if (SeekWork is not null)
+            {
+                if (SeekWork.IsBusy == true)
+                {
+                    SeekWork.WaitForWork();
+                }
+
+                SeekWork.Dispose();
+                SeekWork = null;
+                ActiveSeekRequest = null;
+            }
+            PreSeekState = null;
+
             if (DecoderInstance is not null)
             {
                 DecoderInstance.Dispose();
@@ -639,10 +652,13 @@ namespace Octopus.Colori.Core.Playback
                 // Presentation starts BufferDuration after the first decoded frame is ready, which
                 // lets decoding run ahead. The handler removes itself so later FrameReady events
                 // do not start a second timer.
-                if (PresentScheduler == null && State == State.Buffering)
+                if (PresentScheduler == null && (State == State.Buffering || State == State.PlayingFromBuffer))
                 {
                     PresentScheduler = new PlaybackTimer(() => { SchedulePresentFrame(); }, BufferDuration, PlaybackRate);
-                    State = State.Playing;
+                    if (State == State.Buffering)
+                    {
+                        State = State.Playing;
+                    }
                 }
 
                 if (Cache is not null)
