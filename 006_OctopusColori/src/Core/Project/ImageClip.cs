@@ -46,18 +46,18 @@ public class ImageClip : Clip, IImageClip {
             if (!reader.Valid)
                 return Error.BadFile;
 
-            // Only these codecs validate; the container is taken from the reader, not the
-            // extension.
+            // Only PNG validates, no video codec; the container is taken from the reader, not
+            // the extension.
             switch (reader.Codec) {
-            case Codec.PNG:
-            case Codec.NDI:
-            case Codec.DNxHD:
-            case Codec.ProRes:
-            case Codec.H264: {
+            case Codec.PNG: {
                 Container = reader.Container;
                 Valid = true;
                 return Error.None;
             }
+            case Codec.NDI:
+            case Codec.DNxHD:
+            case Codec.ProRes:
+            case Codec.H264:
             default:
                 return Error.UnsupportedFormat;
             }
