@@ -156,7 +156,7 @@ internal class ImagePublisher(ImageClip clip) : IItemPublisher
 
             // Intermediary format is always a floating-point or required higher precision format
             // of at least minimum size to capture decoded image exactly
-            var intermediaryFormat = encoderFormat.DataPrecisionBits() <= 8 ? PixelFormat.Rgb32F : PixelFormat.Rgb16;
+            var intermediaryFormat = encoderFormat.DataPrecisionBits() <= 8 ? PixelFormat.Rgb16 : PixelFormat.Rgb32F;
 
             // Ensure correction supports transfer to encoder format
             if (!license.Correction.CanTransfer(intermediaryFormat, encoderFormat))
