@@ -205,6 +205,11 @@ public class Publisher : IPublisher
                 else
                     Failed?.Invoke(this, string.IsNullOrEmpty(LastError) ? "Unknown publish error" : LastError);
             }
+            catch (Exception ex)
+            {
+                LastError = ex.Message;
+                Failed?.Invoke(this, string.IsNullOrEmpty(LastError) ? "Unknown publish error" : LastError);
+            }
             finally
             {
                 // Runs even if an event handler throws, so State returns to Idle and Stopped is
