@@ -283,7 +283,7 @@ class VideoPublisher: IItemPublisher
             var encoderPixelFormat = videoEncoderFormats.First();
 
             // Create intermediate pixel format based on the source bit depth
-            var intermediateFormat = encoderPixelFormat.DataPrecisionBits() > 8 ? PixelFormat.rgbaf16 : PixelFormat.rgbaf32;
+            var intermediateFormat = encoderPixelFormat.DataPrecisionBits() > 8 ? PixelFormat.rgbaf32 : PixelFormat.rgbaf16;
             // Checked before the loop so an impossible conversion fails before any frame is
             // decoded or written.
             if (!license.Correction.CanTransfer(intermediateFormat, encoderPixelFormat))
