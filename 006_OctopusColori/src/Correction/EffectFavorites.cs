@@ -61,7 +61,11 @@ namespace Octopus.Colori.Correction {
                 var preset = effect is PresetPromptEffect { Remixed: false };
 
                 // Save effect to disk
-                var path = new Uri(System.IO.Path.Combine(Path.LocalPath, effect.Name + (preset ? ".preset-effect" : ".colori-effect")));
+                var extension = preset ? ".preset-effect" : ".colori-effect";
+                var path = new Uri(System.IO.Path.Combine(Path.LocalPath, effect.Name + extension));
+                for (var i = 2; File.Exists(path.LocalPath); i++) {
+                    path = new Uri(System.IO.Path.Combine(Path.LocalPath, $"{effect.Name} ({i}){extension}"));
+                }
 
                 Entry.Serialise(effect, path, ControlValueSerialization.AsInitialValue);
 
