@@ -23,8 +23,7 @@ public struct EffectSource
     public string Metadata { get; private set; }
 
     /// <summary>
-    /// Set lazily by GetSHA1; nothing else shown resets it, so after a metadata edit it can still
-    /// hold the hash of the earlier metadata.
+    /// Set lazily by GetSHA1 and cleared whenever the metadata is edited.
     /// </summary>
     private string? CachedSHA1;
 
@@ -76,6 +75,7 @@ public struct EffectSource
                 metadataJson["title"] = title;
 
                 Metadata = metadataJson.ToJsonString();
+                CachedSHA1 = null;
                 return true;
             }
         }
@@ -167,6 +167,7 @@ public struct EffectSource
 
 
                         Metadata = metadataJson.ToJsonString();
+                        CachedSHA1 = null;
                         return true;
                     }
                     
