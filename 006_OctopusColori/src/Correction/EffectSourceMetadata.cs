@@ -61,7 +61,7 @@ namespace Octopus.Colori.Correction
                                 var jsonDefaultValue = jsonControl.GetProperty("default");
 
                                 // Is initial value present and of suitable type?
-                                if (jsonControl.TryGetProperty("initial", out var jsonInitialValue) && jsonInitialValue.TryGetDouble(out var initialValue))
+                                if (jsonControl.TryGetProperty("initial", out var jsonInitialValue) && jsonInitialValue.ValueKind == JsonValueKind.Number && jsonInitialValue.TryGetDouble(out var initialValue))
                                 {
                                     controls.Add(new Slider(
                                         id,
@@ -113,7 +113,7 @@ namespace Octopus.Colori.Correction
 
                                 // An initial choice that is missing or not an integer is ignored,
                                 // and the default index is used.
-                                if (jsonControl.TryGetProperty("initial", out var jsonInitialValue) && jsonInitialValue.TryGetInt32(out var initialValue))
+                                if (jsonControl.TryGetProperty("initial", out var jsonInitialValue) && jsonInitialValue.ValueKind == JsonValueKind.Number && jsonInitialValue.TryGetInt32(out var initialValue))
                                 {
                                     controls.Add(new Choice(id, label, options, initialValue, defaultValue));
                                 }
