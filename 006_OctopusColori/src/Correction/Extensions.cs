@@ -120,12 +120,12 @@ public static class Extensions
 
     /// <summary>
     /// This depends on the numeric order of GammaSpace. A curve counts as log only if its value
-    /// lies between LogC3 and ACEScct inclusive, so adding or reordering members changes the
-    /// result.
+    /// lies between LogC3 and ACEScct inclusive, or it is FilmGen1, so adding or reordering members
+    /// changes the result.
     /// </summary>
     public static bool IsLog(this GammaSpace gammaSpace)
     {
-        return gammaSpace is >= GammaSpace.LogC3 and <= GammaSpace.ACEScct;
+        return gammaSpace is >= GammaSpace.LogC3 and <= GammaSpace.ACEScct or GammaSpace.FilmGen1;
     }
 
     /// <summary>
