@@ -30,6 +30,11 @@ public class MergeEffects(
     public IReadOnlySet<ICustomEffect> Add { get; } = add;
     public IReadOnlySet<ICustomEffect> Remove { get; } = remove;
     private string Verb { get; } = verb;
+
+    /// <summary>
+    /// Effect order to restore after applying, recorded when this change is built as a reverse.
+    /// </summary>
+    private IReadOnlyList<ICustomEffect> Order { get; init; }
     
     /// <summary>
     /// Removed effects are not counted in the description.
@@ -46,6 +51,17 @@ public class MergeEffects(
         foreach (var effect in Remove)
         {
             state.Effects.Remove(effect);
+        }
+
+        if (Order != null)
+        {
+            var current = state.Effects.ToList();
+            var ordered = Order.Where(current.Contains).Concat(current.Where(e => !Order.Contains(e))).ToList();
+            if (!ordered.SequenceEqual(current))
+            {
+                foreach (var effect in current) state.Effects.Remove(effect);
+                foreach (var effect in ordered) state.Effects.Add(effect);
+            }
         }
         
         // Only Exposure and Temperature values are merged; other internal effects are ignored.
@@ -80,6 +96,6 @@ public class MergeEffects(
             state.Temperature
         };
 
-        return new MergeEffects(Remove, Add, merge, Verb);
+        return new MergeEffects(Remove, Add, merge, Verb) { Order = state.Effects.ToList() };
     }
 }
