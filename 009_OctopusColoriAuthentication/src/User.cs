@@ -74,7 +74,11 @@ public class User : IUser
         if (!await Connection.AuthenticateAsync())
             return Error.InvalidAuthToken;
         
-        var response = await Connection.GetFromJsonAsync<AccountResponse>(Endpoints.Account.Path("me"));
+        var httpResponse = await Connection.GetAsync(Endpoints.Account.Path("me"));
+        if (!httpResponse.IsSuccessStatusCode)
+            return httpResponse.StatusCode.ToError();
+        
+        var response = await httpResponse.Content.ReadFromJsonAsync<AccountResponse>();
         if (response == null)
             return Error.APIError;
         
