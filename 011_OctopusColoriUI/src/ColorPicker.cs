@@ -42,8 +42,15 @@ public class ColorPicker : StackPanel
                 // Swatch is null for styles without a swatch; the value is still stored.
                 if (Swatch != null)
                 {
-                    // Setting Value to null with a swatch present reaches Value.Value here.
-                    Swatch.Background = Value.Value.ToAvaloniaBrush();
+                    // A null value shows the swatch as transparent, as it starts.
+                    if (Value.HasValue)
+                    {
+                        Swatch.Background = Value.Value.ToAvaloniaBrush();
+                    }
+                    else
+                    {
+                        Swatch.Background = Brushes.Transparent;
+                    }
                 }
             }
         }
