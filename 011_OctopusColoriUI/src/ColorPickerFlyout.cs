@@ -63,7 +63,7 @@ public class ColorPickerFlyout : Flyout, IColorPicker
     {
         // Runs before the children exist; selectedColor is set, and the children read it below as
         // their start value.
-        SelectedColor = initialSelectedColor;
+        selectedColor = initialSelectedColor;
 
         Mixer = new StackPanel()
         {
