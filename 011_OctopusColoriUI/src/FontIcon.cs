@@ -87,10 +87,8 @@ namespace Octopus.Colori.UI
 
         public FontIcon(string code, bool filled = true) : this()
         {
-            // The constructor converts the hex text to a glyph before assigning, so Code receives
-            // that glyph rather than hex digits and parses it again as hex, which throws
-            // FormatException for any glyph character that is not itself a hex digit.
-            Code = char.ConvertFromUtf32(Convert.ToInt32(code, 16));
+            // The hex text is passed to Code as is, and Code converts it to the glyph.
+            Code = code;
             Filled = filled;
         }
 
