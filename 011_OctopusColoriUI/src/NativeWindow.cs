@@ -43,9 +43,13 @@ internal static class NativeWindow
             var platformHandle = window.TryGetPlatformHandle();
             if (platformHandle != null)
             {
+                // The platform handle may be an NSView; resolve its window in that case.
+                IntPtr nsWindowPointer = platformHandle.HandleDescriptor == "NSView"
+                    ? objc_msgSend(platformHandle.Handle, sel_registerName("window"))
+                    : platformHandle.Handle;
                 var toggleFullScreenSelector = sel_registerName("toggleFullScreen:");
                 // The sender argument is not used by the toggle, so zero is passed.
-                objc_msgSend(platformHandle.Handle, toggleFullScreenSelector, IntPtr.Zero);
+                objc_msgSend(nsWindowPointer, toggleFullScreenSelector, IntPtr.Zero);
                 return;
             }
         }
