@@ -13,6 +13,8 @@ namespace Octopus.Colori.UI.OpenGL.Visualisation;
 public abstract class Scope : IScope
 {
     private bool enabled;
+    private readonly IMonitor sourceMonitor;
+    private IImagePlayback? watchedSource;
 
     public string Label { get; private set; }
     public Format Format { get; private set; }
@@ -67,11 +69,24 @@ public abstract class Scope : IScope
                     null,
                     "waveform");
             });
+        sourceMonitor = monitor;
         monitor.SourceChanged += OnSourceChanged;
     }
 
     public virtual void Dispose()
     {
+        sourceMonitor.SourceChanged -= OnSourceChanged;
+        if (watchedSource != null)
+        {
+            watchedSource.Opened -= OnSourceOpened;
+            watchedSource.Closed -= OnSourceClosed;
+            watchedSource = null;
+        }
+        if (Source != null)
+        {
+            Source.DisplayFrameUpdated -= OnSourceFrameUpdated;
+            Source = null;
+        }
         // Waits for the build so Program is not assigned after release. Wait rethrows a failed
         // build as an AggregateException.
         CreateProgramTask.Wait();
@@ -90,6 +105,7 @@ public abstract class Scope : IScope
     private void OnSourceChanged(object? sender, Tuple<IImagePlayback?, IImagePlayback?> oldAndNewSource)
     {
         var (old, new_) = oldAndNewSource;
+        watchedSource = new_;
         if (old != null)
         {
             old.Opened -= OnSourceOpened;
