@@ -315,9 +315,16 @@ public class ItemTreeCorrectionColumn : IItemTreeColumn {
 public class ItemTreeStatusColumn : IItemTreeColumn {
 	public bool Visible { get; set; }
 	private TemplateColumn<IItem> Column { get; set; }
+	private readonly HashSet<TextBlock> textBlocks = new();
 
 	public ItemTreeStatusColumn(bool visible = false) {
 		Visible = visible;
+
+		App.Instance.ThemeChanged += (_, theme) => {
+			foreach (var block in textBlocks) {
+				block.Foreground = App.Instance.Theme.DefaultTextColor.ToAvaloniaBrush();
+			}
+		};
 
 		Func<string, TextBlock> createTextBlock = text => {
 			var textBlock = new TextBlock {
@@ -331,11 +338,13 @@ public class ItemTreeStatusColumn : IItemTreeColumn {
 				Padding = new Thickness(4, 0, 2, 0),
 			};
 
-			// Each text block subscribes to theme changes so it picks up the new text colour. The
-			// subscription is never removed, so it keeps the block alive.
-			App.Instance.ThemeChanged += (_, theme) => {
+			// Each text block is tracked while it is attached so it picks up the new text colour
+			// on theme changes.
+			textBlock.AttachedToVisualTree += (_, _) => {
 				textBlock.Foreground = App.Instance.Theme.DefaultTextColor.ToAvaloniaBrush();
+				textBlocks.Add(textBlock);
 			};
+			textBlock.DetachedFromVisualTree += (_, _) => textBlocks.Remove(textBlock);
 
 			return textBlock;
 		};
