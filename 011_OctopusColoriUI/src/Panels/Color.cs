@@ -32,6 +32,8 @@ public class Color : Panel
 
     IImageClip? target;
 
+    ProjectWindow? hostWindow;
+
     /// <summary>
     /// Invoked when the target changes.
     /// </summary>
@@ -59,9 +61,6 @@ public class Color : Panel
     {
         base.OnLoaded(e);
         EffectsContainer = this.FindControlByName<EffectsContainer>("ColorEffects");
-        // The scopes menu is built on each click, so it reflects the current sidebar state and the
-        // monitor's scopes at that moment.
-        EffectsContainer.ScopesButton.Click += OnScopesButtonClick;
 
         // The scopes sidebar and project events are wired only when the panel is hosted in a
         // project window that has a monitor; otherwise the panel works without them.
@@ -72,6 +71,10 @@ public class Color : Panel
                 PanelSidebar = new Scopes(monitor);
                 Grid.SetColumn(PanelSidebar, 1);
                 contents.Children.Add(PanelSidebar);
+
+                // The scopes menu is built on each click, so it reflects the current sidebar state and the
+                // monitor's scopes at that moment.
+                EffectsContainer.ScopesButton.Click += OnScopesButtonClick;
 
                 PanelSidebar.StateChanged += OnSidebarStateChanged;
                 // Animating column spacing lets the gap beside the sidebar grow and shrink
@@ -89,10 +92,14 @@ public class Color : Panel
 
             window.ProjectOpened += OnProjectOpened;
             window.ProjectClosed += OnProjectClosed;
+            hostWindow = window;
         }
 
-        // Starts by asking to import, since no project is known yet when the panel loads.
-        ShowHowToImport(null);
+        // Takes up a project that is already open; otherwise starts by asking to import.
+        if (hostWindow?.Project is Core.Project.File project)
+            OnProjectOpened(project);
+        else
+            ShowHowToImport(null);
     }
 
     /// <inheritdoc/>
@@ -103,6 +110,18 @@ public class Color : Panel
         // old one in the grid.
         if (PanelSidebar is not null && Contents?.Child is Grid contents && contents.Children.Contains(PanelSidebar))
             contents.Children.Remove(PanelSidebar);
+
+        if (EffectsContainer is not null)
+            EffectsContainer.ScopesButton.Click -= OnScopesButtonClick;
+
+        if (hostWindow is not null)
+        {
+            hostWindow.ProjectOpened -= OnProjectOpened;
+            hostWindow.ProjectClosed -= OnProjectClosed;
+            if (hostWindow.Project is Core.Project.File project)
+                project.NestedItemsChanged -= OnProjectItemsChanged;
+            hostWindow = null;
+        }
     }
 
     /// <inheritdoc/>
