@@ -36,6 +36,8 @@ public class EffectsContainer : TabContainer
 
   private UInt32 CustomEffectStartIndex { get; set; } = 0;
 
+  private bool IsCustomEffectStartIndexSet { get; set; } = false;
+
   public EffectsContainer() : base()
   {
     ScopesButton = new(FontIconGlyph.ScopesOff, filled: false, size: 26.0)
@@ -153,11 +155,11 @@ public class EffectsContainer : TabContainer
     var headersContainer = (TabHeaders.Content as StackPanel);
     headersContainer.Children.Add(tabHeader);
 
-    // Zero doubles as "not yet set", so the first custom header fixes the offset once. A custom
-    // header at position 0 would leave it at zero and let a later custom header overwrite it.
-    if (effect is ICustomEffect && CustomEffectStartIndex == 0)
+    // The first custom header fixes the offset once, including when it sits at position 0.
+    if (effect is ICustomEffect && !IsCustomEffectStartIndexSet)
     {
       CustomEffectStartIndex = (uint)headersContainer.Children.IndexOf(tabHeader);
+      IsCustomEffectStartIndexSet = true;
     }
     
     TabItems.Add(tabItem);
