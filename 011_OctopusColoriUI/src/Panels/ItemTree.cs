@@ -319,13 +319,20 @@ public abstract class ItemTree : TreeDataGrid
                     Foreground = App.Instance.Theme.DefaultTextColor.ToAvaloniaBrush(),
                 };
                 
-                // Each cell built by this template subscribes to the app-wide theme event and
-                // never unsubscribes.
-                App.Instance.ThemeChanged += (_, theme) =>
+                // Each cell built by this template subscribes to the app-wide theme event only
+                // while it is attached to the visual tree.
+                void OnThemeChanged(object? sender, Core.ITheme theme)
                 {
                     title.Foreground = theme.DefaultTextColor.ToAvaloniaBrush();
                     icon.Foreground = theme.DefaultTextColor.ToAvaloniaBrush();
+                }
+
+                stackPanel.AttachedToVisualTree += (_, _) =>
+                {
+                    OnThemeChanged(null, App.Instance.Theme);
+                    App.Instance.ThemeChanged += OnThemeChanged;
                 };
+                stackPanel.DetachedFromVisualTree += (_, _) => App.Instance.ThemeChanged -= OnThemeChanged;
                 
                 var toolTip = item.Metadata?.ToolTip;
                 if (!string.IsNullOrEmpty(toolTip))
