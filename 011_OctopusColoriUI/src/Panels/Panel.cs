@@ -318,9 +318,13 @@ namespace Octopus.Colori.UI.Panels
             }
             
             Contents = this.FindLogicalDescendantOfType<PanelContents>();
-            // This registers a class-wide handler each time a panel loads. Any Panel's width
-            // change clears this instance's contents MinWidth, and it fails if Contents is null.
-            WidthProperty.Changed.AddClassHandler<Panel>((s, b) => Contents.MinWidth = 0);
+            // This registers a class-wide handler each time a panel loads. Only this panel's width
+            // change clears this instance's contents MinWidth, and only when Contents exists.
+            WidthProperty.Changed.AddClassHandler<Panel>((s, b) =>
+            {
+                if (s == this && Contents != null)
+                    Contents.MinWidth = 0;
+            });
 
             Footer = this.FindLogicalDescendantOfType<PanelFooter>();
             if (Footer is not null)
@@ -337,8 +341,11 @@ namespace Octopus.Colori.UI.Panels
             }
 
             // Setting Closed is a no-op when the state is already Closed, since the constructor
-            // only called Close and left the field at its default.
-            State = State.Closed;
+            // only called Close and left the field at its default, so Close is called directly then.
+            if (State == State.Closed)
+                Close();
+            else
+                State = State.Closed;
 
         }
 
