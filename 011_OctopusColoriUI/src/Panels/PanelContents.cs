@@ -76,6 +76,7 @@ public class PanelContents : Border
 		var (before, hyperText, after) = ParseHowTo(text);
 		if (string.IsNullOrEmpty(hyperText))
 		{
+			HowTo.Inlines?.Clear();
 			HowTo.Text = text;
 			Child = HowTo;
 			return;
