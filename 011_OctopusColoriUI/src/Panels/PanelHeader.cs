@@ -19,6 +19,7 @@ public class PanelHeader : DockPanel
 	protected StackPanel LeftDock { get; private set; }
 	protected TextBlock Label { get; private set; }
 	private PanelHeaderLayout layout;
+	private bool layoutApplied;
 
 	public PanelHeader()
 	{
@@ -40,19 +41,28 @@ public class PanelHeader : DockPanel
 		});
 		DockPanel.SetDock(LeftDock, Dock.Left);
 		Children.Add(LeftDock);
+	}
 
-		// The brushes are rebuilt on each theme change because they were created once from the
-		// theme of the time.
-		App.Instance.ThemeChanged += (s, e) =>
-		{
-			Icon.Foreground = App.Instance.Theme.PanelLabel.ToAvaloniaBrush();
-			Label.Foreground = App.Instance.Theme.PanelLabel.ToAvaloniaBrush();
-		};
+	// The brushes are rebuilt on each theme change because they were created once from the
+	// theme of the time.
+	private void OnThemeChanged(object? s, object? e)
+	{
+		Icon.Foreground = App.Instance.Theme.PanelLabel.ToAvaloniaBrush();
+		Label.Foreground = App.Instance.Theme.PanelLabel.ToAvaloniaBrush();
+	}
+
+	protected override void OnUnloaded(RoutedEventArgs e)
+	{
+		App.Instance.ThemeChanged -= OnThemeChanged;
+		base.OnUnloaded(e);
 	}
 
 	protected override void OnLoaded(RoutedEventArgs e)
 	{
 		base.OnLoaded(e);
+		App.Instance.ThemeChanged -= OnThemeChanged;
+		App.Instance.ThemeChanged += OnThemeChanged;
+		OnThemeChanged(this, e);
 		// Nearest Panel ancestor, resolved only once the control is in the visual tree; it stays
 		// null until then.
 		Panel = this.GetVisualAncestors().OfType<Panel>().FirstOrDefault();
@@ -65,13 +75,13 @@ public class PanelHeader : DockPanel
 		get => this.layout;
 		set
 		{
-			// Setting the same layout again does nothing, so the first assignment of the default
-			// value applies no styling.
-			if (this.layout == value)
+			// Setting the same layout again does nothing once a layout has been applied.
+			if (this.layoutApplied && this.layout == value)
 			{
 				return;
 			}
 			this.layout = value;
+			this.layoutApplied = true;
 			switch (layout)
 			{
 				case PanelHeaderLayout.Tile:
