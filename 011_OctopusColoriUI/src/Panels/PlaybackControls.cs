@@ -181,6 +181,32 @@ public class PlaybackControls : StackPanel
 		Playback.PresentedSeekFrame += OnPlaybackPresentedSeekFrame;
 	}
 
+	protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
+	{
+		base.OnAttachedToVisualTree(e);
+		UnsubscribePlayback();
+		Playback.StateChanged += OnPlaybackStateChanged;
+		Playback.PresentedFrame += OnPlaybackPresentedFrame;
+		Playback.FrameDropped += OnPlaybackFrameDropped;
+		Playback.FrameMissing += OnPlaybackFrameMissing;
+		Playback.PresentedSeekFrame += OnPlaybackPresentedSeekFrame;
+	}
+
+	protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
+	{
+		base.OnDetachedFromVisualTree(e);
+		UnsubscribePlayback();
+	}
+
+	private void UnsubscribePlayback()
+	{
+		Playback.StateChanged -= OnPlaybackStateChanged;
+		Playback.PresentedFrame -= OnPlaybackPresentedFrame;
+		Playback.FrameDropped -= OnPlaybackFrameDropped;
+		Playback.FrameMissing -= OnPlaybackFrameMissing;
+		Playback.PresentedSeekFrame -= OnPlaybackPresentedSeekFrame;
+	}
+
 	private void MuteOrUnmute(object? sender, EventArgs e)
 	{
 		if (Playback.HasAudio)
