@@ -207,6 +207,7 @@ namespace Octopus.Colori.UI.Panels
             if (playback is IVideoPlayback videoPlayback)
             {
                 PlaybackControls = new PlaybackControls(videoPlayback);
+                PlaybackControls.IsVisible = !playbackControlsHidden;
                 Children!.Add(PlaybackControls);
                 DockPanel.SetDock(PlaybackControls, Dock.Right);
                 // Unlike the resize handler, the extra width here is floored at zero before it is
