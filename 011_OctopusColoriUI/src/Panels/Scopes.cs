@@ -250,6 +250,7 @@ namespace Octopus.Colori.UI.Panels
                         (uint)framebuffer.RowBytes
                     );
                 }
+                Image.InvalidateVisual();
             }
         }
     }
