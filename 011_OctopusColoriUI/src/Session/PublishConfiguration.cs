@@ -29,8 +29,9 @@ namespace Octopus.Colori.UI.Session
 
 		public string?                      VideoQualityPreset { get; set; }
 		/// <summary>
-		/// The setter is private, so only Clone replaces the dictionary.
+		/// The setter is private, so only Clone and the JSON loader replace the dictionary.
 		/// </summary>
+		[JsonInclude]
 		public Dictionary<string, string>   CustomQuality { get; private set; }
 
 		public Resize          Resize { get; set; }
