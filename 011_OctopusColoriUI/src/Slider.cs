@@ -520,7 +520,9 @@ public class Slider : Avalonia.Controls.Slider
                     ? RepeatingBrush.Ticks(
                         App.Instance.Theme.SliderTickColor,
                         TickSize,
-                        new Vector2d(Bounds.Width, ActiveHeight), 
+                        Orientation == Avalonia.Layout.Orientation.Vertical
+                            ? new Vector2d(ActiveWidth, Bounds.Height)
+                            : new Vector2d(Bounds.Width, ActiveHeight), 
                         Orientation, 
                         Ticks.Value,
                         minimumValueBrush)
