@@ -76,12 +76,14 @@ public class TabContainer : DockPanel
 
         // Keeps the content row and every page as wide as the container, so the horizontal
         // StackPanel holds one page per width and clips the rest.
-        BoundsProperty.Changed.AddClassHandler((TabContainer s, AvaloniaPropertyChangedEventArgs e) =>
+        PropertyChanged += (s, e) =>
         {
+            if (e.Property != BoundsProperty)
+                return;
             TabContent.Width = Bounds.Width;
             foreach (var item in TabItems)
                 item.Width = Bounds.Width;
-        });
+        };
     }
 
     protected virtual void OnTabBarContextRequested(object? sender, ContextRequestedEventArgs e)
@@ -128,9 +130,8 @@ public class TabContainer : DockPanel
             header.IsVisible = false;
             if (header.Active)
             {
-                // The replacement is the first other header, even when that header is itself
-                // hidden.
-                var other = (TabHeaders.Content as StackPanel).Children.OfType<TabHeader>().FirstOrDefault(h => h != header);
+                // The replacement is the first other header that is still visible.
+                var other = (TabHeaders.Content as StackPanel).Children.OfType<TabHeader>().FirstOrDefault(h => h != header && h.IsVisible);
                 if (other != null)
                     other.Active = true;
             }
@@ -195,9 +196,10 @@ public class TabContainer : DockPanel
         if (IsFirstLoad)
         {
             // Add any declared XAML content tabs
-            TabItems = this.GetLogicalDescendants().OfType<TabItem>().ToList();
+            var declared = this.GetLogicalDescendants().OfType<TabItem>().Where(t => !TabItems.Contains(t)).ToList();
+            TabItems = TabItems.Concat(declared).ToList();
             var headers = TabHeaders.Content as StackPanel;
-            foreach (var tab in TabItems)
+            foreach (var tab in declared)
             {
                 var header = new TabHeader(tab, true);
                 header.Activated += OnTabActivated;
