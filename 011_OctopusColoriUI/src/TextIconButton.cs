@@ -123,7 +123,7 @@ public class TextIconButton : Button
     {
         base.OnPointerPressed(e);
 
-        Icon.RenderTransform = TransformOperations.Parse($"scale({App.Instance.Theme.ButtonPressedScale})");
+        Icon.RenderTransform = TransformOperations.Parse(System.FormattableString.Invariant($"scale({App.Instance.Theme.ButtonPressedScale})"));
     }
 
     protected override void OnPointerReleased(PointerReleasedEventArgs e)
@@ -139,7 +139,7 @@ public class TextIconButton : Button
     {
         base.OnPointerEntered(e);
 
-        Icon.RenderTransform = TransformOperations.Parse($"scale({App.Instance.Theme.ButtonHoverScale})");
+        Icon.RenderTransform = TransformOperations.Parse(System.FormattableString.Invariant($"scale({App.Instance.Theme.ButtonHoverScale})"));
     }
 
     protected override void OnPointerExited(PointerEventArgs e)
