@@ -34,7 +34,7 @@ public class ZoomState
         if (mode != Mode)
         {
             Mode = mode;
-            Changed?.Invoke(this, new ZoomStateChange[1]);
+            Changed?.Invoke(this, new[] { ZoomStateChange.Mode });
         }
     }
 
