@@ -158,11 +158,11 @@ kernel void CorrectUyvy(write_only image2d_t out, int2 dims, float2 luma, float2
 	grade(out, p, yuvToRgb(read_imagef(uyvy, nearest, s).y, u, v, luma, chroma), 1.0f, GRADE_PASS);
 }
 
-// Y416: alpha in .x, then Y, U, V in .y, .z, .w (as Frame.ReadPixel).
+// Y416: U, Y, V and alpha in .x, .y, .z, .w (as Frame.ReadPixel).
 kernel void CorrectUyva(write_only image2d_t out, int2 dims, float2 luma, float2 chroma, int upsideDown,
 	read_only image2d_t uyva, GRADE_ARGS)
 {
 	PROLOGUE
 	float4 c = read_imagef(uyva, nearest, s);
-	grade(out, p, yuvToRgb(c.y, c.z, c.w, luma, chroma), c.x, GRADE_PASS);
+	grade(out, p, yuvToRgb(c.y, c.x, c.z, luma, chroma), c.w, GRADE_PASS);
 }

@@ -80,12 +80,13 @@ kernel void TransferRgbToUyvy(ARGS, write_only image2d_t uyvy)
 	write_imagef(uyvy, p + (int2)(1, 0), (float4)(uv.y, c1.x, 0.0f, 1.0f));
 }
 
-// Y416: alpha in .x, then Y, U, V in .y, .z, .w (as Frame.ReadPixel).
+// Y416: U, Y, V and alpha in .x, .y, .z, .w (as Frame.ReadPixel).
 kernel void TransferRgbToUyva(ARGS, write_only image2d_t uyva)
 {
 	BLOCK(1, 1)
 	float4 c = sample(in, p, outDims);
-	write_imagef(uyva, p, (float4)(c.w, toRange(toYuv(c.xyz), luma, chroma)));
+	float3 yuv = toRange(toYuv(c.xyz), luma, chroma);
+	write_imagef(uyva, p, (float4)(yuv.y, yuv.x, yuv.z, c.w));
 }
 
 kernel void TransferRgbToLumaChroma444(ARGS, write_only image2d_t y, write_only image2d_t uv)

@@ -96,10 +96,10 @@ kernel void BlitUyvyToRgb(BLIT_ARGS, read_only image2d_t uyvy)
 	write_imagef(target, p, yuvToRgb(read_imagef(uyvy, nearest, s).y, u, v, luma, chroma));
 }
 
-// Y416: alpha in .x, then Y, U, V in .y, .z, .w (as Correction.cl).
+// Y416: U, Y, V and alpha in .x, .y, .z, .w (as Correction.cl).
 kernel void BlitUyvaToRgb(BLIT_ARGS, read_only image2d_t uyva)
 {
 	PROLOGUE
 	float4 c = read_imagef(uyva, nearest, texel(uv, uyva));
-	write_imagef(target, p, yuvToRgb(c.y, c.z, c.w, luma, chroma));
+	write_imagef(target, p, yuvToRgb(c.y, c.x, c.z, luma, chroma));
 }
