@@ -141,7 +141,7 @@ namespace Octopus.Colori.UI
 
             // A press shrinks the icon to the theme's pressed scale; release or exit brings it
             // back to 1.
-            FontIcon.RenderTransform = TransformOperations.Parse($"scale({App.Instance.Theme.ButtonPressedScale})");
+            FontIcon.RenderTransform = TransformOperations.Parse(FormattableString.Invariant($"scale({App.Instance.Theme.ButtonPressedScale})"));
         }
 
         protected override void OnPointerReleased(PointerReleasedEventArgs e)
@@ -157,7 +157,7 @@ namespace Octopus.Colori.UI
         {
             base.OnPointerEntered(e);
 
-            FontIcon.RenderTransform = TransformOperations.Parse($"scale({App.Instance.Theme.ButtonHoverScale})");
+            FontIcon.RenderTransform = TransformOperations.Parse(FormattableString.Invariant($"scale({App.Instance.Theme.ButtonHoverScale})"));
         }
 
         protected override void OnPointerExited(PointerEventArgs e)

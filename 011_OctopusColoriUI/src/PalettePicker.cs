@@ -174,7 +174,7 @@ class PalettePicker : Grid, IColorPicker
 
     private void PushSwatch(Border swatch)
     {
-        swatch.RenderTransform = TransformOperations.Parse($"scale({App.Instance.Theme.ColorSwatchHoverScale})");
+        swatch.RenderTransform = TransformOperations.Parse(FormattableString.Invariant($"scale({App.Instance.Theme.ColorSwatchHoverScale})"));
         swatch.ZIndex = 1;
         swatch.CornerRadius = new CornerRadius(2);
         swatch.Effect = DropShadow;
