@@ -79,6 +79,20 @@ public class EffectTests(ProgramFixture program) : IClassFixture<ProgramFixture>
 	}
 
 	[Fact]
+	public void FavouritesOfOneNameKeepTheirOwnFiles()
+	{
+		// Two prompts whose effects came back under the same name, starred one after the other.
+		var favorites = Correction.EffectFavorites;
+		var source = Preset("Vignette").Source;
+		var (first, second) = (new PromptEffect("Warm", "warm it", source, []), new PromptEffect("Warm", "warm it more", source, []));
+		Assert.True(favorites.Add(first));
+		Assert.True(favorites.Add(second));
+		var kept = favorites.Entries[second.Prompt].Path;
+		Assert.True(favorites.Remove(first));
+		Assert.Equal("warm it more", new Favorite(kept).Prompt);
+	}
+
+	[Fact]
 	public void CorrectionStateIsCopiedPastedAndReset()
 	{
 		var project = new Project.File(program.Application, "States");
