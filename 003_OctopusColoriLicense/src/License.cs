@@ -130,11 +130,11 @@ public class License : ILicense
 
         // A factory hit creates one instance and caches it, so later calls reuse it instead of
         // calling the factory again.
-        var tmp = Tuple.Create(codec, container);
-        if (this.RegisteredDecoders.TryGetValue(tmp, out Func<IMediaDecoder>? decoder))
+        var key = Tuple.Create(codec, container);
+        if (this.RegisteredDecoders.TryGetValue(key, out Func<IMediaDecoder>? decoderFactory))
         {
-            var dec = decoder();
-            this.Decoders[tmp] = dec;
+            var dec = decoderFactory();
+            this.Decoders[key] = dec;
             return dec;
         }
         else return null;
@@ -160,12 +160,12 @@ public class License : ILicense
                 return kv.Value;
         }
 
-        var tmp = Tuple.Create(codec, container);
-        if (this.RegisteredEncoders.TryGetValue(tmp, out Func<IMediaEncoder>? encoder))
+        var key = Tuple.Create(codec, container);
+        if (this.RegisteredEncoders.TryGetValue(key, out Func<IMediaEncoder>? encoderFactory))
         {
-            var dec = encoder();
-            this.Encoders[tmp] = dec;
-            return dec;
+            var enc = encoderFactory();
+            this.Encoders[key] = enc;
+            return enc;
         }
         else return null;
     }

@@ -26,9 +26,9 @@ public class ChatGptResponse : Octopus.Colori.ML.Language.IResponse
 	/// <summary>
 	/// Wraps text that has no stored response, so nothing is deleted.
 	/// </summary>
-	public ChatGptResponse(string response, ChatGptSession session, bool complete = false)
+	public ChatGptResponse(string text, ChatGptSession session, bool complete = false)
 	{
-		Text = response;
+		Text = text;
 		Complete = complete;
 	}
 }

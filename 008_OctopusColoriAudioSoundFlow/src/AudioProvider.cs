@@ -57,7 +57,7 @@ namespace Octopus.Colori.Audio.SoundFlow
         public SoundFormatInfo FormatInfo { get; }
 
         private AutoResetEvent Sleep { get; set; }
-        private ManualResetEvent Busy { get; set; }
+        private ManualResetEvent FeederIdle { get; set; }
         private Thread Feeder { get; set; }
 
         internal AudioProvider(ITrackProperties properties, Func<int, Span<float>, int> readSamples, TimeSpan? preload = null)
@@ -85,14 +85,14 @@ namespace Octopus.Colori.Audio.SoundFlow
             this.feederBufferAccess = new object();
 
             Sleep = new AutoResetEvent(false);
-            Busy = new ManualResetEvent(false);
+            FeederIdle = new ManualResetEvent(false);
             Feeder = new Thread(() =>
             {
                 while (!terminateFeeder)
                 {
-                    // Busy stays reset while the feeder is inside a pass, so waiters block until
-                    // that pass is finished.
-                    Busy.Reset();
+                    // FeederIdle stays reset while the feeder is inside a pass, so waiters block
+                    // until that pass is finished.
+                    FeederIdle.Reset();
                     lock (feederBufferAccess)
                     {
                         // check if we need to do work
@@ -113,14 +113,14 @@ namespace Octopus.Colori.Audio.SoundFlow
                             feederBufferSize += count;
                         }
                     }
-                    Busy.Set();
+                    FeederIdle.Set();
                     Sleep.WaitOne();
                 }
             });
             Feeder.Start();
             // Blocks until the first fill pass has run, so playback starts with data already
             // buffered.
-            Busy.WaitOne();
+            FeederIdle.WaitOne();
         }
 
         public void Dispose()
@@ -209,7 +209,7 @@ namespace Octopus.Colori.Audio.SoundFlow
                 Sleep.Set();
             }
             // wait for feeder to stop working
-            Busy.WaitOne();
+            FeederIdle.WaitOne();
 
             Position = offset;
             PositionChanged?.Invoke(this, new PositionChangedEventArgs(Position));

@@ -166,7 +166,7 @@ public class User : IUser
         
         // The effect is cloned so that writing control initials or defaults into its source
         // metadata below never alters the caller's instance.
-        effect = (ICustomEffect)((IEffect)effect).Clone();
+        effect = (ICustomEffect)effect.Clone();
         // Only prompt effects that have a source can be published; anything else fails before
         // authentication is attempted.
         if (effect.Source == null || effect is not PromptEffect promptEffect)
@@ -175,12 +175,12 @@ public class User : IUser
         if (!await Connection.AuthenticateAsync())
             return new Result<Uri>(Error.InvalidAuthToken);
 
-        var urlsResponse = await Connection.GetAsync(Endpoints.CommunityLibrary.Path("stills"), cancellationToken);
-        if (urlsResponse.IsSuccessStatusCode)
+        var response = await Connection.GetAsync(Endpoints.CommunityLibrary.Path("stills"), cancellationToken);
+        if (response.IsSuccessStatusCode)
         {
             onProgress?.Invoke(new Progress("Generating previews...", 0.1f));
             
-            var previewImageList = await urlsResponse.Content.ReadFromJsonAsync<List<string>>();
+            var previewImageList = await response.Content.ReadFromJsonAsync<List<string>>();
             if (previewImageList == null || previewImageList.Count <= 0)
                 return new Result<Uri>(Error.APIError);
             
@@ -233,7 +233,7 @@ public class User : IUser
                 onProgress?.Invoke(new Progress("Synchronising effect...", 0.7f));
                 
                 var request = new NewCommunityEffectRequest(effect.Name, source.Source, source.Metadata, promptEffect.Prompt);
-                urlsResponse = await Connection.PostFilesAsync(Endpoints.CommunityLibrary.Path("new"),
+                response = await Connection.PostFilesAsync(Endpoints.CommunityLibrary.Path("new"),
                     previews, 
                     "previews", 
                     JsonSerializer.Serialize(request),
@@ -248,9 +248,9 @@ public class User : IUser
                 previews?.ForEach(p => p.Value.Dispose());
             }
             
-            if (urlsResponse.IsSuccessStatusCode)
+            if (response.IsSuccessStatusCode)
             {
-                var url = (await urlsResponse.Content.ReadFromJsonAsync<NewCommunityEffectResponse>())?.Url;
+                var url = (await response.Content.ReadFromJsonAsync<NewCommunityEffectResponse>())?.Url;
                 if (!string.IsNullOrEmpty(url))
                 {
                     onProgress?.Invoke(new Progress(1f));
@@ -261,9 +261,9 @@ public class User : IUser
             }
         }
         
-        // Reached only when fetching the stills list failed; a failed upload also reuses this
-        // variable, so its status code is mapped here too.
-        return new Result<Uri>(urlsResponse.StatusCode.ToError());
+        // Reached when fetching the stills list or the upload failed; its status code is mapped
+        // here.
+        return new Result<Uri>(response.StatusCode.ToError());
     }
 
     public async Task<bool> Logout(IApplication application, IAuthenticator authenticator)
