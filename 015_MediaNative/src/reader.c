@@ -332,7 +332,7 @@ static int32_t load_image(MediaReader *r)
 		return e == AVERROR_EOF ? MN_BAD_IMAGE_DATA : mn_error(e);
 	AVDictionaryEntry *o = av_dict_get(r->frame->metadata, "Orientation", NULL, 0);
 	int v = o ? atoi(o->value) : 0;
-	r->orientation = v >= 1 && v <= 8 ? v : MN_ORIENT_NORMAL;
+	r->orientation = v >= MN_ORIENT_NORMAL && v <= MN_ORIENT_ROTATED90 ? v : MN_ORIENT_NORMAL;
 	return keep_picture(r, 0);
 }
 

@@ -161,7 +161,7 @@ public sealed class AudioDecoderInstance : IAudioDecoderInstance
             return LastError;
         }
 
-        if (!(Reader as IMediaReader).DecoderPrepared)
+        if (!Reader.DecoderPrepared)
         {
             // Preparation runs once; its error is both stored and returned so DecodeFrames sees
             // it.

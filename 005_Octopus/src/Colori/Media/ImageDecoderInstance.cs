@@ -123,7 +123,7 @@ public sealed class ImageDecoderInstance : IImageDecoderInstance
         }
 
         // Prepare only once; later calls skip straight to decoding.
-        if (!(Reader as IMediaReader).DecoderPrepared)
+        if (!Reader.DecoderPrepared)
         {
             LastError = Reader.PrepareDecoder();
             return LastError;

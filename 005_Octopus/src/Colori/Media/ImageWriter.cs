@@ -21,7 +21,7 @@ public sealed class ImageWriter : IImageWriter, IMediaWriter
     public ImageWriter(IImageEncoderConfiguration configuration) {
         // Cloned so later changes to the caller's configuration object do not alter this writer's
         // codec or quality.
-        Configuration = (IImageEncoderConfiguration)((IMediaEncoderConfiguration)configuration).Clone();
+        Configuration = (IImageEncoderConfiguration)configuration.Clone();
     }
 
     public Error Encode(Uri path, IFrame frame, IQueue queue) {
@@ -54,14 +54,14 @@ public sealed class ImageWriter : IImageWriter, IMediaWriter
                     Codec.Jpeg => 
                         buffer.Encode(stream,
                             new SKJpegEncoderOptions(
-                                ((IMediaEncoderConfiguration)Configuration).Options.TryGetValue("jpeg-quality", out string? quality) && int.TryParse(quality, out int level) ? int.Clamp(level, 1, 100) : 75,
+                                Configuration.Options.TryGetValue("jpeg-quality", out string? quality) && int.TryParse(quality, out int level) ? int.Clamp(level, 1, 100) : 75,
                                 SKJpegEncoderDownsample.Downsample420, SKJpegEncoderAlphaOption.Ignore)) ? 
                         Error.NoError : Error.UnknownEncoderError,
                     Codec.WebP => 
                         buffer.Encode(stream,
                             new SKWebpEncoderOptions(
                                 SKWebpEncoderCompression.Lossy,
-                                ((IMediaEncoderConfiguration)Configuration).Options.TryGetValue("webp-quality", out string? quality) && int.TryParse(quality, out int level) ? int.Clamp(level, 1, 100) : 75
+                                Configuration.Options.TryGetValue("webp-quality", out string? quality) && int.TryParse(quality, out int level) ? int.Clamp(level, 1, 100) : 75
                             )) ?
                         Error.NoError : Error.UnknownEncoderError,
                     _ => Error.UnsupportedPixelFormat

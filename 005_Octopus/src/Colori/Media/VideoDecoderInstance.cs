@@ -140,12 +140,11 @@ public sealed class VideoDecoderInstance : IVideoDecoderInstance
                 LastError = readerResult.Error;
                 return LastError;
             }
-            var reader = readerResult.Value as IMediaReader;
             // A reader that is not a video reader leaves Reader null and the next line throws.
-            Reader = reader as IVideoReader;
+            Reader = readerResult.Value as IVideoReader;
         }
 
-        if (!(Reader as IMediaReader)!.DecoderPrepared)
+        if (!Reader.DecoderPrepared)
         {
             // Capped at six decode threads, e.g. a 16-core machine uses 6 and a 4-core machine
             // uses 4.

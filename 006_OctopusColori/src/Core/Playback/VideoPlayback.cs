@@ -3,7 +3,7 @@ using Octopus.Colori.Correction;
 using Octopus.Colori.GPU.Compute;
 using Octopus.Colori.Core.Maths;
 using Metadata = Octopus.Colori.Core.IO.Video.Metadata;
-using VideoClip = Octopus.Colori.Core.Project.IVideoClip;
+using IVideoClip = Octopus.Colori.Core.Project.IVideoClip;
 
 namespace Octopus.Colori.Core.Playback
 {
@@ -69,7 +69,7 @@ namespace Octopus.Colori.Core.Playback
             // frame rate.
             get
             {
-                if (Clip is VideoClip videoClip)
+                if (Clip is IVideoClip videoClip)
                 {
                     if (videoClip.PlaybackRate.HasValue == true)
                     {
@@ -302,7 +302,7 @@ namespace Octopus.Colori.Core.Playback
                 Close();
             }
 
-            var sourceClip = clip as VideoClip;
+            var sourceClip = clip as IVideoClip;
 
             if (clip.Valid == false)
             {
@@ -377,7 +377,7 @@ namespace Octopus.Colori.Core.Playback
 
         public bool SupportsClip(Project.IClip clip)
         {
-            return clip is VideoClip;
+            return clip is IVideoClip;
         }
 
         public void BeginSeek()
@@ -852,8 +852,7 @@ namespace Octopus.Colori.Core.Playback
                 }
 
                 var metadata = Clip!.Metadata as Metadata;
-                var displayFrameNumber = displayFrame!.Value;
-                var displayFrameMetadata = new VideoFrameMetadata(metadata!, (ulong)displayFrameNumber);
+                var displayFrameMetadata = new VideoFrameMetadata(metadata!, (ulong)displayFrame!.Value);
 
                 var error = PresentFrame((ulong)displayFrame!.Value, Velocity, displayFrameMetadata);
                 var displayFrameTimecode = displayFrameMetadata.Timecode ?? GenerateTimecode(displayFrameMetadata.FrameNumber);
