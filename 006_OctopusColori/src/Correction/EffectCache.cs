@@ -129,11 +129,11 @@ namespace Octopus.Colori.Correction
                         // Token progress occupies 0.5 to 1, scaled by lines received against the
                         // estimate and capped at 0.99 of that range so the bar never completes
                         // before the response ends.
-                        var progressDelta = initialProgress + MathF.Min(0.99f, lines.Length / (float)estimatedLineCount) * (1 - initialProgress);
+                        var newProgress = initialProgress + MathF.Min(0.99f, lines.Length / (float)estimatedLineCount) * (1 - initialProgress);
                         // Progress must be monotonic
-                        if (progressDelta > progress)
+                        if (newProgress > progress)
                         {
-                            progress = progressDelta;
+                            progress = newProgress;
                             onProgress?.Invoke(new Progress(progress));
                         }
                     }
@@ -167,12 +167,12 @@ namespace Octopus.Colori.Correction
                     // Fills the first half of the bar while waiting for the first token, reaching
                     // 0.5 at the average wait, e.g. 3s of a 6s average gives 0.25; it never goes
                     // past 0.5.
-                    var progressDelta = MathF.Min(initialProgress, (float)firstTokenTimer.Elapsed.TotalMilliseconds / (float)AverageTimeToFirstToken.TotalMilliseconds * initialProgress);
+                    var newProgress = MathF.Min(initialProgress, (float)firstTokenTimer.Elapsed.TotalMilliseconds / (float)AverageTimeToFirstToken.TotalMilliseconds * initialProgress);
 
                     // Progress must be monotonic
-                    if (progressDelta > progress)
+                    if (newProgress > progress)
                     {
-                        progress = progressDelta;
+                        progress = newProgress;
                         onProgress?.Invoke(new Progress(progress));
                     }
                 };

@@ -107,8 +107,8 @@ public struct EffectSource
 
         foreach (var control in controls)
         {
-            var defaultValue = control.GetValue();
-            if (defaultValue != null && !ModifyMetadataControlValue(control.Id, defaultValue, key))
+            var value = control.GetValue();
+            if (value != null && !ModifyMetadataControlValue(control.Id, value, key))
             {
                 result = false;
             }

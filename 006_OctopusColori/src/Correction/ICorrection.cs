@@ -57,7 +57,7 @@ public enum GammaSpace {
     Log = Rec709
 }
 
-// Important:  #: When changing the order or presence of these enums, don't forget to update keys in stored .pal files!
+// Important: When changing the order or presence of these enums, don't forget to update keys in stored .pal files!
 //
 public enum Lut {
     /// <summary>

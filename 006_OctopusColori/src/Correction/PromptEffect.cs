@@ -266,15 +266,15 @@ public class PromptEffect : ICustomEffect
     {
         foreach (var c in newControls)
         {
-            var controlValue = ControlById(c.Id);
-            if (controlValue == null)
+            var oldControl = ControlById(c.Id);
+            if (oldControl == null)
             {
                 continue;
             }
             
             if (c is IRangeControl rS)
             {
-                if (controlValue is IRangeControl rC)
+                if (oldControl is IRangeControl rC)
                 {
                     rS.Value = rC.Value;
                     continue;
@@ -283,7 +283,7 @@ public class PromptEffect : ICustomEffect
                 
             if (c is ColorPicker cS)
             {
-                if (controlValue is ColorPicker cC)
+                if (oldControl is ColorPicker cC)
                 {
                     cS.Value = cC.Value;
                     continue;
@@ -292,7 +292,7 @@ public class PromptEffect : ICustomEffect
                 
             if (c is Choice chS)
             {
-                if (controlValue is Choice chC && chC.Value < chS.Options.Count)
+                if (oldControl is Choice chC && chC.Value < chS.Options.Count)
                 {
                     // chC.Value is not checked against chC.Options.Count, so this read can go past
                     // the old list.

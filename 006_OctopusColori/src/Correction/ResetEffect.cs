@@ -47,7 +47,7 @@ public class ResetEffect : ModifyEffect {
 	/// Captures current values for the same controls, with the same skips, so both maps share keys.
 	/// </summary>
 	static IDictionary<IControl, object> EffectControlValues(IEffect effect) {
-		Dictionary<IControl, object> defaults = new();
+		Dictionary<IControl, object> values = new();
 
 		foreach (IControl control in effect.Controls) {
 			switch (control) {
@@ -57,19 +57,19 @@ public class ResetEffect : ModifyEffect {
 					// ignored
 					break;
 				case IRangeControl range:
-					defaults.Add(control, range.Value);
+					values.Add(control, range.Value);
 					break;
 				case IColorControl colorPicker:
-					defaults.Add(control, colorPicker.Value);
+					values.Add(control, colorPicker.Value);
 					break;
 				case Choice choice:
-					defaults.Add(control, choice.Value);
+					values.Add(control, choice.Value);
 					break;
 				default:
 					throw new NotSupportedException();
 			}
 		}
 
-		return defaults;
+		return values;
 	}
 }

@@ -159,13 +159,13 @@ public class AvEncoder : IVideoEncoder
 		if(codec is Codec.H265)
 		{
 			// Apple Hardware Encoder quickly fails on 10-bit 444 encoding w/ Seg Fault
-			IMediaEncoderOption[] hevcProfiles = [
+			IMediaEncoderOption[] hevcProfilesWindows = [
 				HevcProfileOption(HevcProfile.Main),
 				HevcProfileOption(HevcProfile.Main10),
 				HevcProfileOption(HevcProfile.Main42210)
 			];
 			
-			IMediaEncoderOption[] hevcProfilesWindows = [
+			IMediaEncoderOption[] hevcProfilesOther = [
 				HevcProfileOption(HevcProfile.Main),
 				HevcProfileOption(HevcProfile.Main10)
 			];
@@ -176,7 +176,7 @@ public class AvEncoder : IVideoEncoder
 				Label 		= "Profile",
 				Category	= "Quality",
 				Description = "Determines colour depth and chroma support",
-				Choices 	= OperatingSystem.IsWindows() ? hevcProfiles : hevcProfilesWindows,
+				Choices 	= OperatingSystem.IsWindows() ? hevcProfilesWindows : hevcProfilesOther,
 				Default 	= HevcProfileOption(HevcProfile.Main)
 			});
 		}

@@ -117,7 +117,7 @@ internal class ImagePublisher(ImageClip clip) : IItemPublisher
                 out var outputContainer, out var outputFile);
 
             // Rejects a missing encoder, or one that is not an image encoder.
-            IImageEncoder encoderMetadata =
+            IImageEncoder imageEncoder =
                 license.FindEncoder(outputCodec, outputContainer, user) is not IImageEncoder encoder
                     ? throw new NotSupportedException($"No image encoder found for {outputCodec} codec with {outputContainer} container")
                     : encoder;
@@ -128,11 +128,11 @@ internal class ImagePublisher(ImageClip clip) : IItemPublisher
                     metadata.Dimensions,
                     configuration.ResizeWidth,
                     configuration.ResizeHeight));
-            ApplyImageEncoderOptions(encoderMetadata, outputCodec, configuration, encoderConfiguration);
+            ApplyImageEncoderOptions(imageEncoder, outputCodec, configuration, encoderConfiguration);
 
             // The using declarations dispose the encoder, decoder, frames and queue in reverse
             // order on success or on any exception.
-            using var encoderInstance = encoderMetadata.CreateInstance(outputPath, outputContainer, encoderConfiguration, computeContext);
+            using var encoderInstance = imageEncoder.CreateInstance(outputPath, outputContainer, encoderConfiguration, computeContext);
 
             if (encoderInstance is not IImageEncoderInstance imageEncoderInstance)
                 throw new NotSupportedException($"No image encoder found for {outputCodec} codec with {outputContainer} container");

@@ -200,7 +200,7 @@ public class Publisher : IPublisher
                 State = State.Idle;
                 // The run reports Completed only if every item completed. An aborted run reports
                 // Failed with the last item error.
-                if (Items.All(Items => Items.PublishState == State.Completed))
+                if (Items.All(item => item.PublishState == State.Completed))
                     Completed?.Invoke(this, EventArgs.Empty);
                 else
                     Failed?.Invoke(this, string.IsNullOrEmpty(LastError) ? "Unknown publish error" : LastError);

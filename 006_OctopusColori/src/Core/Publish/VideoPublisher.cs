@@ -308,12 +308,12 @@ class VideoPublisher: IItemPublisher
             // Create decode queue
             using var decodeQueue = computeContext.CreateQueue();
 
-            // Track frames decoded and draw time for progress reporting
+            // Track frames decoded and speed for progress reporting
             uint decodedFramesInWindow = 0;
             // Null until the first window of frames completes, so early progress reports carry no
-            // latency estimate.
-            float? averageDrawLatency = null;
-            double drawTimeInWindow = 0;
+            // speed estimate.
+            float? averageSpeed = null;
+            double speedSumInWindow = 0;
             var stopwatch = new Stopwatch();
 
             // Cast decoder instances
@@ -417,20 +417,20 @@ class VideoPublisher: IItemPublisher
                         throw new ExceptionWithError(Error.Aborted, "Publish was cancelled");
                     }
 
-                    // Update average draw latency estimate
-                    drawTimeInWindow += encoderConfiguration.Dimensions.Area() / 1000000.0 / stopwatch.Elapsed.TotalSeconds;
+                    // Update the average speed estimate, in megapixels per second
+                    speedSumInWindow += encoderConfiguration.Dimensions.Area() / 1000000.0 / stopwatch.Elapsed.TotalSeconds;
                     decodedFramesInWindow++;
                     // Every six frames the window average is blended in with weight 0.25,
                     // smoothing the reported figure.
                     if (decodedFramesInWindow > 5)
                     {
-                        averageDrawLatency = (averageDrawLatency ?? 0.0f) * 0.75f + (float)(drawTimeInWindow / decodedFramesInWindow) * 0.25f;
+                        averageSpeed = (averageSpeed ?? 0.0f) * 0.75f + (float)(speedSumInWindow / decodedFramesInWindow) * 0.25f;
                         decodedFramesInWindow = 0;
-                        drawTimeInWindow = 0.0;
+                        speedSumInWindow = 0.0;
                     }
 
                     // Report progress
-                    var progress = new Progress((float)(videoFrameNumber + 1) / sourceMetadata.DurationFrames, null, averageDrawLatency);
+                    var progress = new Progress((float)(videoFrameNumber + 1) / sourceMetadata.DurationFrames, null, averageSpeed);
                     // Stored on the clip as well as raised, so observers of the clip see the same
                     // value.
                     Clip.PublishProgress = progress;

@@ -9,8 +9,8 @@ public static class Share
 	{
 		var hosts = new List<IExternalHost>();
 
-		var production = await Premiere.Find();
-		if (production != null) hosts.Add(production);
+		var premiere = await Premiere.Find();
+		if (premiere != null) hosts.Add(premiere);
 		
 		return hosts;
 	}

@@ -25,19 +25,20 @@ public static class EffectBuilder {
       return true;
 
     // Longest Common Subsequence Algorithm
-    int[] a1 = new int[b.Length + 1];
-    // Two rolling rows are used, swapped after each outer step, so the finished row ends in a1.
-    int[] b1 = new int[b.Length + 1];
+    int[] previousRow = new int[b.Length + 1];
+    // Two rolling rows are used, swapped after each outer step, so the finished row ends in
+    // previousRow.
+    int[] currentRow = new int[b.Length + 1];
 
     for (int i = 1; i <= a.Length; i++) {
       for (int j = 1; j <= b.Length; j++) {
-        b1[j] = a[i - 1] == b[j - 1] ? a1[j - 1] + 1 : Math.Max(a1[j], b1[j - 1]);
+        currentRow[j] = a[i - 1] == b[j - 1] ? previousRow[j - 1] + 1 : Math.Max(previousRow[j], currentRow[j - 1]);
       }
 
-      (a1, b1) = (b1, a1);
+      (previousRow, currentRow) = (currentRow, previousRow);
     }
 
-    int lcs = a1[b.Length];
+    int lcs = previousRow[b.Length];
     return (double)lcs / a.Length >= 0.8;
   }
 
@@ -64,16 +65,16 @@ public static class EffectBuilder {
       // Counts down from three attempts; the tuple passed on reports attempts as 1, 2, 3.
       for (uint attempt = attemptCount; attempt > 0;) {
         attempt--;
-        Result<EffectSource?> eExtractSource = effectCache.SourceForPrompt(user, license, prompt, feedback, progressSource, Tuple.Create(attemptCount - attempt, attemptCount), cancellationToken, marketingMode).GetAwaiter().GetResult();
-        artifact.Source = eExtractSource.Value;
+        Result<EffectSource?> sourceResult = effectCache.SourceForPrompt(user, license, prompt, feedback, progressSource, Tuple.Create(attemptCount - attempt, attemptCount), cancellationToken, marketingMode).GetAwaiter().GetResult();
+        artifact.Source = sourceResult.Value;
         // A missing source ends the build at once, without retrying.
         if (artifact.Source is null)
-          return new Result<BuildArtifact>(artifact, eExtractSource.Error);
+          return new Result<BuildArtifact>(artifact, sourceResult.Error);
 
         EffectSourceMetadata metadata = artifact.Source.Value.ParseMetadata();
         artifact.Name = !string.IsNullOrEmpty(metadata.Title) ? metadata.Title : "Effect";
-        Result<Guid?> eProgram = effectCache.ProgramForSource(artifact.Source.Value, progressCompile);
-        artifact.Program = eProgram.Value;
+        Result<Guid?> programResult = effectCache.ProgramForSource(artifact.Source.Value, progressCompile);
+        artifact.Program = programResult.Value;
 
         if (artifact.Program is not null) {
           GPU.Compute.IProgram program = effectCache.Program(artifact.Program.Value);
@@ -98,12 +99,12 @@ public static class EffectBuilder {
             feedback = attempt == 1 ? "This is the final attempt to generate compilable code. " : "This is the second attempt to generate compilable code. ";
             feedback += "The previous attempt failed to compile. ";
 
-            if (eProgram.Information is not null) {
+            if (programResult.Information is not null) {
               // Build logs are cut to 1024 characters to bound the feedback size.
-              if (eProgram.Information.Length >= 1024) {
-                feedback += "Previous attempt's build log (truncated to 1024 characters):\n" + eProgram.Information[..1024];
+              if (programResult.Information.Length >= 1024) {
+                feedback += "Previous attempt's build log (truncated to 1024 characters):\n" + programResult.Information[..1024];
               }	else {
-                feedback += "Previous attempt's build log:\n" + eProgram.Information;
+                feedback += "Previous attempt's build log:\n" + programResult.Information;
               }
             }
 

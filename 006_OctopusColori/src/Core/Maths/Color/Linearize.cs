@@ -239,20 +239,20 @@ public static class Linearize
 
         // Below the cutoff the mirrored formula is used, which gives negative output. Both
         // formulas give 0 exactly at the cutoff.
-        Vector3 log = new(
+        Vector3 belowCutoff = new(
             (1f - MathF.Pow(10f, -(gammaRgb.X - cutoff) / a)) / b,
             (1f - MathF.Pow(10f, -(gammaRgb.Y - cutoff) / a)) / b,
             (1f - MathF.Pow(10f, -(gammaRgb.Z - cutoff) / a)) / b);
 
-        Vector3 linear = new(
+        Vector3 aboveCutoff = new(
             (MathF.Pow(10f, (gammaRgb.X - cutoff) / a) - 1f) / b,
             (MathF.Pow(10f, (gammaRgb.Y - cutoff) / a) - 1f) / b,
             (MathF.Pow(10f, (gammaRgb.Z - cutoff) / a) - 1f) / b);
 
         return new Vector3(
-            gammaRgb.X < cutoff ? log.X : linear.X,
-            gammaRgb.Y < cutoff ? log.Y : linear.Y,
-            gammaRgb.Z < cutoff ? log.Z : linear.Z);
+            gammaRgb.X < cutoff ? belowCutoff.X : aboveCutoff.X,
+            gammaRgb.Y < cutoff ? belowCutoff.Y : aboveCutoff.Y,
+            gammaRgb.Z < cutoff ? belowCutoff.Z : aboveCutoff.Z);
     }
 
     /// <summary>
@@ -285,17 +285,16 @@ public static class Linearize
     /// <returns>線性色彩空間 (RGB) 的向量。</returns>
     public static Vector3 FromVLog(Vector3 gammaRgb)
     {
-        float cutoff = 0.008_73f;
+        float offset = 0.008_73f;
         float a = 0.241_514f;
         float b = 0.598_206f;
 
         Vector3 lowArea = (gammaRgb - new Vector3(0.125f)) / 5.6f;
-        // The local named cutoff is used here as the offset subtracted from the power term. The
-        // segment threshold is the literal 0.181 below.
+        // The segment threshold is the literal 0.181 below.
         Vector3 topArea = new(
-            MathF.Pow(10f, (gammaRgb.X - b) / a) - cutoff,
-            MathF.Pow(10f, (gammaRgb.Y - b) / a) - cutoff,
-            MathF.Pow(10f, (gammaRgb.Z - b) / a) - cutoff);
+            MathF.Pow(10f, (gammaRgb.X - b) / a) - offset,
+            MathF.Pow(10f, (gammaRgb.Y - b) / a) - offset,
+            MathF.Pow(10f, (gammaRgb.Z - b) / a) - offset);
 
         // At 0.181 the low segment gives (0.181 - 0.125) / 5.6 = 0.01 and the power segment about
         // 0.0100.

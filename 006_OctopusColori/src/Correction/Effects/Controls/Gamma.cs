@@ -21,9 +21,9 @@ public class Gamma : IOptionControl<GammaSpace>
     /// </summary>
     public bool SetValue(object value)
     {
-        if (value is GammaSpace color)
+        if (value is GammaSpace gammaSpace)
         {
-            Value = color;
+            Value = gammaSpace;
             return true;
         }
         return false;

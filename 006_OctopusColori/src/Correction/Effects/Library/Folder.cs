@@ -38,17 +38,17 @@ public class Folder : IEntry
     /// "[abc] Name" gives icon "abc" and name "Name"; without a leading bracket the whole name
     /// stays and the icon is null.
     /// </summary>
-    public static void ParseName(string name, out string? iconCode, out string realPath)
+    public static void ParseName(string name, out string? iconCode, out string realName)
     {
         var openingBracketPosition = name.IndexOf('[');
         var closingBracketPosition = name.IndexOf(']');
         if (openingBracketPosition != 0 || closingBracketPosition < 0)
         {
             iconCode = null;
-            realPath = name;
+            realName = name;
             return;
         }
         iconCode = name.Substring(1, closingBracketPosition - 1);
-        realPath = name[(closingBracketPosition + 1)..].TrimStart();
+        realName = name[(closingBracketPosition + 1)..].TrimStart();
     }
 }
