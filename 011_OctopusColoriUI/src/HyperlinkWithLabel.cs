@@ -46,7 +46,7 @@ namespace Octopus.Colori.UI
             MinWidth = 200;
             VerticalAlignment = VerticalAlignment.Center;
 
-            TextBlock label = new TextBlock
+            Label = new TextBlock
             {
                 Margin = new Avalonia.Thickness(0, 0, 24, -2.5),
                 Text = title,
@@ -57,8 +57,6 @@ namespace Octopus.Colori.UI
                 HorizontalAlignment = HorizontalAlignment.Left,
                 Foreground = App.Instance.Theme.DefaultTextColor.ToAvaloniaBrush()
             };
-
-            Label = label;
 
             // The handler is never removed, so App.Instance keeps this control reachable for as
             // long as the app lives.

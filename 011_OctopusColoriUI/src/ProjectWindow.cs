@@ -130,8 +130,7 @@ public partial class ProjectWindow : Window, IProjectWindow
         {
             // Reassigning the current state returns early, so no event is raised and the native
             // toggle is never called twice in a row.
-            var old = Fullscreen;
-            if (value == old)
+            if (value == Fullscreen)
                 return;
 
             // The WindowState observer raises FullscreenChanged once the state has changed. The

@@ -50,7 +50,7 @@ namespace Octopus.Colori.UI.Commands {
                 var fileTypes = FilePicker.FormatFileTypes(License.SupportedFormats);
                 // The project window must be an Avalonia Window here, since the storage provider
                 // is taken from it as a TopLevel.
-                var provider = ((TopLevel)(ProjectWindow as Avalonia.Controls.Window)!).StorageProvider;
+                var provider = (ProjectWindow as Avalonia.Controls.Window)!.StorageProvider;
                 var results = await provider.OpenFilePickerAsync(new FilePickerOpenOptions{ Title = "Import", AllowMultiple = true, FileTypeFilter = fileTypes });
                 foreach (var file in results)
                     paths.Add(file.Path);

@@ -43,7 +43,7 @@ namespace Octopus.Colori.UI.Commands {
             if (parameter is IReadOnlyList<Core.Project.IItem> items) {
                 // The picker only offers files ending in the configured extension.
                 var fileTypes = new FilePickerFileType[]{ new("Colori Effect") { Patterns = new string[]{ $"*.{FileExtension}"}, } };
-                var imports = await ((TopLevel)(ProjectWindow as Avalonia.Controls.Window)!).StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions{ Title = "Import Colori Effect", AllowMultiple = false, FileTypeFilter = fileTypes });
+                var imports = await (ProjectWindow as Avalonia.Controls.Window)!.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions{ Title = "Import Colori Effect", AllowMultiple = false, FileTypeFilter = fileTypes });
                 if (imports.Any()) {
                     var entry = new Entry(imports.First().Path);
                     var effect = new PromptEffect(entry, EffectCache);

@@ -411,7 +411,7 @@ namespace Octopus.Colori.UI.OpenGL {
 					break;
 				case ZoomMode.FitSpace:
 					// Get the biggest area not obscured
-					Func<Vector2i, Vector4i> particularSpace = container => {
+					Func<Vector2i, Vector4i> fitInContainer = container => {
 						container.FitAspectRatio( frame.Dimensions.AspectRatio( frame.Metadata.Orientation.IsTransposed() ), out Vector2i pos, out Vector2i size );
 						return new Vector4i( pos, size );
 					};
@@ -425,13 +425,13 @@ namespace Octopus.Colori.UI.OpenGL {
 						Rect ib = InterfaceBounds.Value;
 
 						// Top
-						Vector4i top = particularSpace( new Vector2i( Dimensions.X, (int)ib.Top ) );
+						Vector4i top = fitInContainer( new Vector2i( Dimensions.X, (int)ib.Top ) );
 						if ( top.Zw.Area() > r.Area() ) {
 							s = top.Xy;
 							r = top.Zw;
 						}
 						// Bottom
-						Vector4i bot = particularSpace( new Vector2i( Dimensions.X, Dimensions.Y - (int)ib.Bottom ) );
+						Vector4i bot = fitInContainer( new Vector2i( Dimensions.X, Dimensions.Y - (int)ib.Bottom ) );
 						if ( bot.Zw.Area() > r.Area() ) {
 							// The bottom strip begins at the interface's bottom edge, so its
 							// fitted Y is replaced by that edge.
@@ -439,13 +439,13 @@ namespace Octopus.Colori.UI.OpenGL {
 							r = bot.Zw;
 						}
 						// Left
-						Vector4i left = particularSpace( new Vector2i( (int)ib.Left, Dimensions.Y ) );
+						Vector4i left = fitInContainer( new Vector2i( (int)ib.Left, Dimensions.Y ) );
 						if ( left.Zw.Area() > r.Area() ) {
 							s = left.Xy;
 							r = left.Zw;
 						}
 						// Right
-						Vector4i right = particularSpace( new Vector2i( Dimensions.X - (int)ib.Right, Dimensions.Y ) );
+						Vector4i right = fitInContainer( new Vector2i( Dimensions.X - (int)ib.Right, Dimensions.Y ) );
 						if ( right.Zw.Area() > r.Area() ) {
 							// The right strip begins at the interface's right edge, so the fitted
 							// X is offset by it.

@@ -104,8 +104,8 @@ namespace Octopus.Colori.UI.Panels
                     {
                         // A neighbour that is not a clip leaves playback unchanged; the item is
                         // also disabled in that case.
-                        if (nextClip is IClip __clip)
-                            PlaybackSource = __clip;
+                        if (nextClip is IClip clip)
+                            PlaybackSource = clip;
                     })),
                     IsEnabled = nextClip is IClip
                 }
@@ -117,8 +117,8 @@ namespace Octopus.Colori.UI.Panels
                     Icon = new MenuItemIcon(FontIconGlyph.Previous, true),
                     Command = new Lambda(new Action(() =>
                     {
-                        if (previousClip is IClip __clip)
-                            PlaybackSource = __clip;
+                        if (previousClip is IClip clip)
+                            PlaybackSource = clip;
                     })),
                     IsEnabled = previousClip is IClip,
                 }

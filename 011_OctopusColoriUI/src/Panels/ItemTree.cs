@@ -250,14 +250,14 @@ public abstract class ItemTree : TreeDataGrid
             : root.Items;
 
         // ReSharper disable once SuspiciousTypeConversion.Global
-        var flatSource = new HierarchicalTreeDataGridSource<IItem>(dataSource);
+        var hierarchicalSource = new HierarchicalTreeDataGridSource<IItem>(dataSource);
 
         // Selection handlers are hooked before subclasses see the source in OnSourceCreated, so
         // the subclass can adjust the selection or columns of a fully wired source.
-        flatSource.RowSelection.SingleSelect = false;
-        flatSource.RowSelection.SelectionChanged += OnSelectionChanged;
+        hierarchicalSource.RowSelection.SingleSelect = false;
+        hierarchicalSource.RowSelection.SelectionChanged += OnSelectionChanged;
 
-        OnSourceCreated(flatSource);
+        OnSourceCreated(hierarchicalSource);
 
         // With a filter active, a folder is only expandable if one of its direct children matches,
         // so this agrees with ItemChildren below. A folder that matches only through deeper
@@ -286,14 +286,14 @@ public abstract class ItemTree : TreeDataGrid
             {
                 if (item == null)
                     return null;
-                var stackPanel = new Grid
+                var nameCell = new Grid
                 {
                     VerticalAlignment = VerticalAlignment.Center,
                     HorizontalAlignment = HorizontalAlignment.Left,
                 };
 
-                stackPanel.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
-                stackPanel.ColumnDefinitions.Add(new ColumnDefinition(1f, GridUnitType.Star));
+                nameCell.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
+                nameCell.ColumnDefinitions.Add(new ColumnDefinition(1f, GridUnitType.Star));
 
                 var icon = new FontIcon
                 {
@@ -327,12 +327,12 @@ public abstract class ItemTree : TreeDataGrid
                     icon.Foreground = theme.DefaultTextColor.ToAvaloniaBrush();
                 }
 
-                stackPanel.AttachedToVisualTree += (_, _) =>
+                nameCell.AttachedToVisualTree += (_, _) =>
                 {
                     OnThemeChanged(null, App.Instance.Theme);
                     App.Instance.ThemeChanged += OnThemeChanged;
                 };
-                stackPanel.DetachedFromVisualTree += (_, _) => App.Instance.ThemeChanged -= OnThemeChanged;
+                nameCell.DetachedFromVisualTree += (_, _) => App.Instance.ThemeChanged -= OnThemeChanged;
                 
                 var toolTip = item.Metadata?.ToolTip;
                 if (!string.IsNullOrEmpty(toolTip))
@@ -342,13 +342,13 @@ public abstract class ItemTree : TreeDataGrid
 
                 Grid.SetColumn(title, 1);
                 
-                stackPanel.Children.Add(icon);
-                stackPanel.Children.Add(title);
+                nameCell.Children.Add(icon);
+                nameCell.Children.Add(title);
 
-                return stackPanel;
+                return nameCell;
             }), options: nameColumnOptions);
 
-        flatSource.Columns.Add(new HierarchicalExpanderColumn<IItem>(nameColumn, ItemChildren,
+        hierarchicalSource.Columns.Add(new HierarchicalExpanderColumn<IItem>(nameColumn, ItemChildren,
             x => itemHasChildren(x)));
         
         // Columns are added in the enum's declared order, not the dictionary's order, so column
@@ -356,10 +356,10 @@ public abstract class ItemTree : TreeDataGrid
         foreach (var column in Enum.GetValues(typeof(ItemTreeColumn)).Cast<ItemTreeColumn>())
         {
             if (ItemColumns.ContainsKey(column))
-                ItemColumns[column].AddIfVisible(flatSource.Columns);
+                ItemColumns[column].AddIfVisible(hierarchicalSource.Columns);
         }
 
-        Source = flatSource;
+        Source = hierarchicalSource;
     }
 
     public void Deselect(IItem item)

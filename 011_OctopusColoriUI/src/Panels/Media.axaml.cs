@@ -261,7 +261,7 @@ public class Media : Panel
         }
     }
 
-    void OnProjectItemsAdded(IReadOnlyList<IItem> item)
+    void OnProjectItemsAdded(IReadOnlyList<IItem> items)
     {
         if (VisualRoot is ProjectWindow window)
         {
@@ -277,9 +277,9 @@ public class Media : Panel
 
                 // If a single, pending clip is added while an import or drag and drop is in progress, we 'mark the clip as pending'
                 // to automatically select it once it's healthy
-                if (item.OfType<IClip>().Count() == 1)
+                if (items.OfType<IClip>().Count() == 1)
                 {
-                    if (item.FirstOrDefault() is IClip clip)
+                    if (items.FirstOrDefault() is IClip clip)
                     {
                         // Pending clip, mark current clip as pending (=> selection on healthy clip status change)
                         if (clip.Status == ClipStatus.Pending)

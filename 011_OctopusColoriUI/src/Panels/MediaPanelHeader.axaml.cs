@@ -22,7 +22,7 @@ public class MediaPanelHeader : PlaybackPanelHeader
 
     public MediaPanelHeader() : base()
     {
-        var info = new TextBlock
+        Info = new TextBlock
         {
             Foreground = App.Instance.Theme.DefaultTextColor.ToAvaloniaBrush(),
             VerticalAlignment = VerticalAlignment.Center,
@@ -33,8 +33,6 @@ public class MediaPanelHeader : PlaybackPanelHeader
             MaxWidth = 200,
             IsVisible = false
         };
-
-        Info = info;
 
         LeftDock.Children.Add(Info);
 

@@ -476,11 +476,11 @@ namespace Octopus.Colori.UI.Panels
 
         protected virtual void OnClosed()
         {
-            // When closing, a playback header hands its playback over from the group's active
+            // When closing, a playback header hands its playback over to the group's active
             // panel header if both are playback headers. Otherwise it drops its own playback
             // source.
-            if (PanelGroup?.ActivePanel?.PanelHeader is PlaybackPanelHeader source && PanelHeader is PlaybackPanelHeader target)
-                target.Migrate(source);
+            if (PanelGroup?.ActivePanel?.PanelHeader is PlaybackPanelHeader activeHeader && PanelHeader is PlaybackPanelHeader closingHeader)
+                closingHeader.Migrate(activeHeader);
             else if (PanelHeader is PlaybackPanelHeader ph)
                 ph.PlaybackSource = null;
         }

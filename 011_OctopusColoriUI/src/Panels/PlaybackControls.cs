@@ -330,7 +330,7 @@ public class PlaybackControls : StackPanel
 
 		// Each menu item is a checkbox ticked for the current mode, and choosing it re-renders the
 		// last shown timecode.
-		Action<string, TimeDisplayMode> value = (label, mode) =>
+		Action<string, TimeDisplayMode> addModeItem = (label, mode) =>
 		{
 			contextMenu.Items.Add(new MenuItem
 			{
@@ -350,10 +350,10 @@ public class PlaybackControls : StackPanel
 
 		if (Playback.Clip?.Metadata is IMetadata metadata && metadata.StartTimecode is not null)
 		{
-			value("Timecode", TimeDisplayMode.Timecode);
+			addModeItem("Timecode", TimeDisplayMode.Timecode);
 		}
-		value("Frame", TimeDisplayMode.Frame);
-		value("Time", TimeDisplayMode.Time);
+		addModeItem("Frame", TimeDisplayMode.Frame);
+		addModeItem("Time", TimeDisplayMode.Time);
 
 		contextMenu.Open(Timecode);
 	}
@@ -380,8 +380,7 @@ public class PlaybackControls : StackPanel
 						return new Octopus.Colori.Core.Maths.Timecode((uint)(currentFrames - startFrames), 0, 0, null);
 					case TimeDisplayMode.Time:
 						Timecode.ShowFrameOnly = false;
-						var currentFrames_ = currentFrames - startFrames;
-						return new Octopus.Colori.Core.Maths.Timecode(currentFrames_, metadata.Framerate, null);
+						return new Octopus.Colori.Core.Maths.Timecode(currentFrames - startFrames, metadata.Framerate, null);
 				}
 			}
 		}

@@ -88,12 +88,12 @@ namespace Octopus.Colori.UI.Panels
             Contents.Margin = new Thickness(10);
 
             // Assumes the root is a ProjectWindow; any other root would throw on the next line.
-            var window_ = VisualRoot as ProjectWindow;
+            var window = VisualRoot as ProjectWindow;
 
-            window_.ProjectOpened += OnProjectOpened;
-            window_.ProjectClosed += OnProjectClosed;
+            window.ProjectOpened += OnProjectOpened;
+            window.ProjectClosed += OnProjectClosed;
 
-            window_.Publisher.Started += (s, e) =>
+            window.Publisher.Started += (s, e) =>
             {
                 // Publisher events may arrive off the UI thread, so every UI change is posted to
                 // the dispatcher.
@@ -108,7 +108,7 @@ namespace Octopus.Colori.UI.Panels
                 });
             };
 
-            window_.Publisher.Stopped += (s, e) =>
+            window.Publisher.Stopped += (s, e) =>
             {
                 Dispatcher.UIThread.Post(() =>
                 {
@@ -117,7 +117,7 @@ namespace Octopus.Colori.UI.Panels
                     Title = "Publish";
                 });
             };
-            window_.Publisher.Aborted += (s, e) =>
+            window.Publisher.Aborted += (s, e) =>
             {
                 Dispatcher.UIThread.Post(() =>
                 {

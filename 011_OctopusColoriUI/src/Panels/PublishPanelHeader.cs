@@ -38,7 +38,7 @@ namespace Octopus.Colori.UI.Panels {
 
 		public PublishPanelHeader(): base() {
 			Information = new TextBlock() {
-				Foreground = ((ITheme)App.Instance.Theme).DefaultTextColor.ToAvaloniaBrush(),
+				Foreground = App.Instance.Theme.DefaultTextColor.ToAvaloniaBrush(),
 				VerticalAlignment = VerticalAlignment.Center,
 				HorizontalAlignment = HorizontalAlignment.Left,
 				FontSize = 10,
@@ -50,7 +50,7 @@ namespace Octopus.Colori.UI.Panels {
 			};
 			InformationIcon = new FontIcon() {
 				Filled = false,
-				Foreground = ((ITheme)App.Instance.Theme).DefaultTextColor.ToAvaloniaBrush(),
+				Foreground = App.Instance.Theme.DefaultTextColor.ToAvaloniaBrush(),
 				VerticalAlignment = VerticalAlignment.Bottom,
 				HorizontalAlignment = HorizontalAlignment.Left,
 				FontSize = 16,
@@ -69,8 +69,8 @@ namespace Octopus.Colori.UI.Panels {
 				Transitions = new Transitions {
 					new DoubleTransition {
 						Property = Visual.OpacityProperty,
-						Duration = ((ITheme)App.Instance.Theme).DefaultTransitionDuration,
-						Easing = ((ITheme)App.Instance.Theme).DefaultTransitionEasing
+						Duration = App.Instance.Theme.DefaultTransitionDuration,
+						Easing = App.Instance.Theme.DefaultTransitionEasing
 					}
 				}
 			};
@@ -80,7 +80,7 @@ namespace Octopus.Colori.UI.Panels {
 				FontSize = 10,
 				Margin = new Thickness(-6, 3.5, 0 ,0),
 				Padding = new Thickness(0),
-				Foreground = ((ITheme)App.Instance.Theme).DefaultSuccessTextColor.ToAvaloniaBrush(),
+				Foreground = App.Instance.Theme.DefaultSuccessTextColor.ToAvaloniaBrush(),
 				IsVisible = false,
 				AlwaysUnderline = true
 			};
@@ -91,7 +91,7 @@ namespace Octopus.Colori.UI.Panels {
 			DockPanel.SetDock(Progress, Dock.Right);
 
 			App.Instance.ThemeChanged += (s, e) => {
-				Information.Foreground = ((ITheme)App.Instance.Theme).DefaultTextColor.ToAvaloniaBrush();
+				Information.Foreground = App.Instance.Theme.DefaultTextColor.ToAvaloniaBrush();
 			};
 		}
 
@@ -302,13 +302,13 @@ namespace Octopus.Colori.UI.Panels {
 				InformationIcon.Icon = FontIconGlyph.None;
 				switch(style) {
 					case InformationStyle.Status:
-						Information.Foreground = ((ITheme)App.Instance.Theme).DefaultTextColor.ToAvaloniaBrush();
+						Information.Foreground = App.Instance.Theme.DefaultTextColor.ToAvaloniaBrush();
 						Information.Opacity = 0.5;
 						if(moreInformation != null) InformationIcon.Icon = FontIconGlyph.Info;
 						Hyperlink.IsVisible = false;
 						break;
 					case InformationStyle.Success:
-						Information.Foreground = ((ITheme)App.Instance.Theme).DefaultSuccessTextColor.ToAvaloniaBrush();
+						Information.Foreground = App.Instance.Theme.DefaultSuccessTextColor.ToAvaloniaBrush();
 						Information.Opacity = 1;
 						if(moreInformation != null) InformationIcon.Icon = FontIconGlyph.Info;
 						// The "Show in" link appears only with the success style; every other
@@ -316,13 +316,13 @@ namespace Octopus.Colori.UI.Panels {
 						Hyperlink.IsVisible = true;
 						break;
 					case InformationStyle.Warning:
-						Information.Foreground = ((ITheme)App.Instance.Theme).DefaultWarningTextColor.ToAvaloniaBrush();
+						Information.Foreground = App.Instance.Theme.DefaultWarningTextColor.ToAvaloniaBrush();
 						Information.Opacity = 1;
 						if(moreInformation != null) InformationIcon.Icon = FontIconGlyph.Error;
 						Hyperlink.IsVisible = false;
 						break;
 					case InformationStyle.Error:
-						Information.Foreground = ((ITheme)App.Instance.Theme).DefaultErrorTextColor.ToAvaloniaBrush();
+						Information.Foreground = App.Instance.Theme.DefaultErrorTextColor.ToAvaloniaBrush();
 						Information.Opacity = 1;
 						if(moreInformation != null) InformationIcon.Icon = FontIconGlyph.Error;
 						Hyperlink.IsVisible = false;

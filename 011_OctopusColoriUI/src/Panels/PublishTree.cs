@@ -90,10 +90,10 @@ public class PublishTree : ItemTree {
     // yield null here.
     var window = TopLevel.GetTopLevel(this) as ProjectWindow;
     // The tree is redrawn on each publisher event so that status cells follow the run's progress.
-    window.Publisher.Started += (s, b) => ForceUpdate();
-    window.Publisher.ItemStarted += (s, g) => ForceUpdate();
-    window.Publisher.ItemFailed += (s, h) => ForceUpdate();
-    window.Publisher.ItemCompleted += (s, i) => ForceUpdate();
+    window.Publisher.Started += (s, e) => ForceUpdate();
+    window.Publisher.ItemStarted += (s, e) => ForceUpdate();
+    window.Publisher.ItemFailed += (s, e) => ForceUpdate();
+    window.Publisher.ItemCompleted += (s, e) => ForceUpdate();
   }
 
   protected override void OnSourceCreated(HierarchicalTreeDataGridSource<Project.IItem> source) {

@@ -240,9 +240,9 @@ namespace Octopus.Colori.UI.Panels
         private void OnScopeUpdated(object? sender, GPU.Compute.IQueue queue)
         {
             IScope scope = sender as IScope;
-            if (Image.Source is WriteableBitmap renderTargetBitmap)
+            if (Image.Source is WriteableBitmap bitmap)
             {
-                using (ILockedFramebuffer framebuffer = renderTargetBitmap.Lock())
+                using (ILockedFramebuffer framebuffer = bitmap.Lock())
                 {
                     queue.ReadImage(
                         scope.Output,

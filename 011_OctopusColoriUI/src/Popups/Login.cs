@@ -146,12 +146,12 @@ internal class Login : BaseDialog
                 content.Children.Add(buttonImage);
             }
 
-            var textBox = new TextBlock
+            var caption = new TextBlock
             {
                 Text = "Continue with " + label,
                 VerticalAlignment = VerticalAlignment.Center
             };    
-            content.Children.Add(textBox);
+            content.Children.Add(caption);
              
             var button = new Border 
             {

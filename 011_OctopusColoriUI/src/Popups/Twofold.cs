@@ -61,11 +61,11 @@ class Twofold : TwofoldDialog
             
             if (inlines is not null)
             {
-                var textText = new Run(text);
-                textText.Foreground = App.Instance.Theme.DefaultTextColor.ToAvaloniaBrush();
-                textText.FontSize = 13.5;
+                var messageRun = new Run(text);
+                messageRun.Foreground = App.Instance.Theme.DefaultTextColor.ToAvaloniaBrush();
+                messageRun.FontSize = 13.5;
 
-                inlines.Add(textText);
+                inlines.Add(messageRun);
             }
         }
 
@@ -84,12 +84,12 @@ class Twofold : TwofoldDialog
             // With no background given, the positive button takes the platform accent colour, so
             // it follows the user's system setting.
             var defaultAccent = App.Instance.PlatformSettings.GetColorValues().AccentColor1;
-            positiveButton.Background = new SolidColorBrush((Avalonia.Media.Color)defaultAccent);
+            positiveButton.Background = new SolidColorBrush(defaultAccent);
         }
 
         // The text colour falls back to the theme's positive button text colour when none is
         // passed.
-        positiveButton.Foreground = ((Color4)(positiveButtonText ?? App.Instance.Theme.DialogPositiveButtonText)).ToAvaloniaBrush();
+        positiveButton.Foreground = (positiveButtonText ?? App.Instance.Theme.DialogPositiveButtonText).ToAvaloniaBrush();
 
         // Adds a small gap between the message and the button row.
         this.FindControl<Grid>("PART_GridButtons")!.Margin = new Thickness(0, 4, 0, 0);

@@ -239,7 +239,7 @@ public class User : Tool
                             this.ProjectWindow.ShowNotSignedInPopup();
                             await user.Logout(App.Instance, App.Instance.Authenticator);
                         }
-                        else if (result.Error.IsError() || result.Value is null || !await ((TopLevel)this.ProjectWindow).Launcher.LaunchUriAsync(result.Value))
+                        else if (result.Error.IsError() || result.Value is null || !await this.ProjectWindow.Launcher.LaunchUriAsync(result.Value))
                         {
                             this.ProjectWindow.ShowPopup("Unable to open the manage account page. Please try again later.", "Error");
                         }
@@ -281,7 +281,7 @@ public class User : Tool
                         this.ProjectWindow.ShowNotSignedInPopup();
                         await communityUser.Logout(App.Instance, App.Instance.Authenticator);
                     }
-                    else if (result.Error.IsError() || result.Value is null || !await ((TopLevel)this.ProjectWindow).Launcher.LaunchUriAsync(result.Value))
+                    else if (result.Error.IsError() || result.Value is null || !await this.ProjectWindow.Launcher.LaunchUriAsync(result.Value))
                     {
                         this.ProjectWindow.ShowPopup("Unable to open the community library. Please try again later.", "Error");
                     }
@@ -301,9 +301,9 @@ public class User : Tool
             {
                 // Read the user when clicked, not when the menu was built, because the session may
                 // have changed meanwhile.
-                var temp = this.Session.User as Octopus.Colori.Authentication.User;
-                if (temp is not null)
-                    await temp.Logout(App.Instance, App.Instance.Authenticator);
+                var signedInUser = this.Session.User as Octopus.Colori.Authentication.User;
+                if (signedInUser is not null)
+                    await signedInUser.Logout(App.Instance, App.Instance.Authenticator);
             })
         });
 

@@ -383,8 +383,8 @@ public class EffectsContainer : TabContainer
           {
             // The favourite is copied into a local Entry so it can be passed by ref without
             // changing the captured variable.
-            Entry loop = favorite;
-            return new Correction.PromptEffect(ref loop, App.Instance.License.Correction.EffectCache);
+            Entry favoriteEntry = favorite;
+            return new Correction.PromptEffect(ref favoriteEntry, App.Instance.License.Correction.EffectCache);
           }),
         CommandParameter = new List<IImageClip>(){ ((Panel as Color).Target) }.AsReadOnly(),
       };

@@ -30,11 +30,11 @@ namespace Octopus.Colori.UI.Panels.Effects {
 				this.Background = App.Instance.Theme.TextBoxBackground.ToAvaloniaBrush();
 			};
 
-			var show = new EffectControls(effect, targetClip, actions, wrap: true, Orientation.Vertical);
-			this.Child = show;
+			var controls = new EffectControls(effect, targetClip, actions, wrap: true, Orientation.Vertical);
+			this.Child = controls;
 			// The same control is both the visible child and the Controls reference the base class
 			// uses.
-			this.Controls = show;
+			this.Controls = controls;
 		}
 	}
 }
