@@ -238,17 +238,7 @@ namespace Octopus.Colori.Core.Playback
                 Stop();
             }
 
-            if (SeekWork is not null)
-            {
-                if (SeekWork.IsBusy == true)
-                {
-                    SeekWork.WaitForWork();
-                }
-
-                SeekWork.Dispose();
-                SeekWork = null;
-                ActiveSeekRequest = null;
-            }
+            EndSeekWork();
             PreSeekState = null;
 
             if (DecoderInstance is not null)
@@ -492,20 +482,8 @@ namespace Octopus.Colori.Core.Playback
             // last frame asked for.
             var seekFrame = ActiveSeekRequest ?? (uint?)(DisplayFrame?.Metadata as IVideoFrameMetadata)?.FrameNumber;
 
-            if (SeekWork is not null)
-            {
-                if (SeekWork.IsBusy == true)
-                {
-                    // This waits for an in-flight decode so the worker is not disposed while it
-                    // writes UncorrectedFrame and DisplayFrame.
-                    SeekWork.WaitForWork();
-                }
-
-                SeekWork.Dispose();
-                // SeekWork must be null before Play below, or Play returns without starting.
-                SeekWork = null;
-                ActiveSeekRequest = null;
-            }
+            // SeekWork must be null before Play below, or Play returns without starting.
+            EndSeekWork();
 
             if (seekFrame is null == false)
             {
@@ -523,6 +501,23 @@ namespace Octopus.Colori.Core.Playback
                 State = FirstFrame == LastFrame ? State.Stopped : State.Paused;
             }
             PreSeekState = null;
+        }
+
+        private void EndSeekWork()
+        {
+            if (SeekWork is not null)
+            {
+                if (SeekWork.IsBusy == true)
+                {
+                    // This waits for an in-flight decode so the worker is not disposed while it
+                    // writes UncorrectedFrame and DisplayFrame.
+                    SeekWork.WaitForWork();
+                }
+
+                SeekWork.Dispose();
+                SeekWork = null;
+                ActiveSeekRequest = null;
+            }
         }
 
         public void Stop()
