@@ -173,29 +173,29 @@ public class PlaybackControls : StackPanel
 		timecodeButton.PointerPressed += OnTimecodePressed;
 		Children.Add(timecodeButton);
 
-		Playback.StateChanged += OnPlaybackStateChanged;
-
-		Playback.PresentedFrame += OnPlaybackPresentedFrame;
-		Playback.FrameDropped += OnPlaybackFrameDropped;
-		Playback.FrameMissing += OnPlaybackFrameMissing;
-		Playback.PresentedSeekFrame += OnPlaybackPresentedSeekFrame;
+		SubscribePlayback();
 	}
 
 	protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
 	{
 		base.OnAttachedToVisualTree(e);
 		UnsubscribePlayback();
-		Playback.StateChanged += OnPlaybackStateChanged;
-		Playback.PresentedFrame += OnPlaybackPresentedFrame;
-		Playback.FrameDropped += OnPlaybackFrameDropped;
-		Playback.FrameMissing += OnPlaybackFrameMissing;
-		Playback.PresentedSeekFrame += OnPlaybackPresentedSeekFrame;
+		SubscribePlayback();
 	}
 
 	protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
 	{
 		base.OnDetachedFromVisualTree(e);
 		UnsubscribePlayback();
+	}
+
+	private void SubscribePlayback()
+	{
+		Playback.StateChanged += OnPlaybackStateChanged;
+		Playback.PresentedFrame += OnPlaybackPresentedFrame;
+		Playback.FrameDropped += OnPlaybackFrameDropped;
+		Playback.FrameMissing += OnPlaybackFrameMissing;
+		Playback.PresentedSeekFrame += OnPlaybackPresentedSeekFrame;
 	}
 
 	private void UnsubscribePlayback()
