@@ -14,7 +14,6 @@ public abstract class Scope : IScope
 {
     private bool enabled;
     private readonly IMonitor sourceMonitor;
-    private IImagePlayback? watchedSource;
 
     public string Label { get; private set; }
     public Format Format { get; private set; }
@@ -76,11 +75,10 @@ public abstract class Scope : IScope
     public virtual void Dispose()
     {
         sourceMonitor.SourceChanged -= OnSourceChanged;
-        if (watchedSource != null)
+        if (sourceMonitor.Source != null)
         {
-            watchedSource.Opened -= OnSourceOpened;
-            watchedSource.Closed -= OnSourceClosed;
-            watchedSource = null;
+            sourceMonitor.Source.Opened -= OnSourceOpened;
+            sourceMonitor.Source.Closed -= OnSourceClosed;
         }
         if (Source != null)
         {
@@ -105,7 +103,6 @@ public abstract class Scope : IScope
     private void OnSourceChanged(object? sender, Tuple<IImagePlayback?, IImagePlayback?> oldAndNewSource)
     {
         var (old, new_) = oldAndNewSource;
-        watchedSource = new_;
         if (old != null)
         {
             old.Opened -= OnSourceOpened;
