@@ -315,16 +315,9 @@ public class ItemTreeCorrectionColumn : IItemTreeColumn {
 public class ItemTreeStatusColumn : IItemTreeColumn {
 	public bool Visible { get; set; }
 	private TemplateColumn<IItem> Column { get; set; }
-	private readonly HashSet<TextBlock> textBlocks = new();
 
 	public ItemTreeStatusColumn(bool visible = false) {
 		Visible = visible;
-
-		App.Instance.ThemeChanged += (_, theme) => {
-			foreach (var block in textBlocks) {
-				block.Foreground = App.Instance.Theme.DefaultTextColor.ToAvaloniaBrush();
-			}
-		};
 
 		Func<string, TextBlock> createTextBlock = text => {
 			var textBlock = new TextBlock {
@@ -338,13 +331,17 @@ public class ItemTreeStatusColumn : IItemTreeColumn {
 				Padding = new Thickness(4, 0, 2, 0),
 			};
 
-			// Each text block is tracked while it is attached so it picks up the new text colour
-			// on theme changes.
+			// Each text block subscribes to the app-wide theme event only while it is attached to
+			// the visual tree, as the name cells of ItemTree do.
+			void OnThemeChanged(object? sender, Core.ITheme theme) {
+				textBlock.Foreground = theme.DefaultTextColor.ToAvaloniaBrush();
+			}
+
 			textBlock.AttachedToVisualTree += (_, _) => {
-				textBlock.Foreground = App.Instance.Theme.DefaultTextColor.ToAvaloniaBrush();
-				textBlocks.Add(textBlock);
+				OnThemeChanged(null, App.Instance.Theme);
+				App.Instance.ThemeChanged += OnThemeChanged;
 			};
-			textBlock.DetachedFromVisualTree += (_, _) => textBlocks.Remove(textBlock);
+			textBlock.DetachedFromVisualTree += (_, _) => App.Instance.ThemeChanged -= OnThemeChanged;
 
 			return textBlock;
 		};
