@@ -434,7 +434,7 @@ namespace Octopus.Colori.Correction
                 buffer = ComputeContext.CreateImage(ref bufferDimensions, Format.RGBA8_UNorm);
             }
             
-            var sourceFrame = new Frame(new Octopus.Colori.Core.IO.Image.Metadata(imageReader), ComputeContext);
+            using var sourceFrame = new Frame(new Octopus.Colori.Core.IO.Image.Metadata(imageReader), ComputeContext);
             if (imageReader.Decode(sourceFrame, queue).IsError() ||
                 !effect.Apply(this.EffectCache, sourceFrame.Buffers[0], buffer, queue,
                     imageReader.Dimensions))
