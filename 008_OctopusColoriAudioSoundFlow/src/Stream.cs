@@ -110,14 +110,15 @@ namespace Octopus.Colori.Audio.SoundFlow
             }
             this.SoundPlayer.Stop();
             State = State.Idle;
+            this.SeekFrame = null;
         }
 
         public void Seek(ulong frame)
         {
             if (State == State.Playing)
                 return;
-            // Repeating a seek to the same frame while not playing does nothing; Play clears the
-            // stored frame.
+            // Repeating a seek to the same frame while not playing does nothing; Play and Stop,
+            // which moves the player back to the start, clear the stored frame.
             if (this.SeekFrame != null)
             {
                 if (this.SeekFrame == frame)
