@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
@@ -100,9 +101,10 @@ public class SliderWithLabel : DockPanel
             if (e.Text is not null)
             {
                 // The whole inserted string is rejected if any character is not a digit, '-' or
-                // '.'. This filters each keystroke or paste, but not the text as a whole, so "1-2"
-                // can still be typed. Such text is discarded by OnValueLostFocus.
-                if (!e.Text.All(c => char.IsDigit(c) || c == '-' || c == '.'))
+                // the culture's decimal separator, which the value is shown and parsed with. This
+                // filters each keystroke or paste, but not the text as a whole, so "1-2" can still
+                // be typed. Such text is discarded by OnValueLostFocus.
+                if (!e.Text.All(c => char.IsDigit(c) || c == '-' || CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator.Contains(c)))
                 {
                     e.Handled = true;
                 }
@@ -119,8 +121,8 @@ public class SliderWithLabel : DockPanel
             }
             else if (e.Key == Key.Escape)
             {
-                // The text is restored before focus moves, so the lost-focus handler parses the
-                // current value and nothing typed is applied.
+                // The text is restored before focus moves, so the lost-focus handler finds the
+                // slider's own text and nothing typed is applied.
                 Value.Text = ValueString();
                 Slider.Focus();
                 e.Handled = true;
@@ -160,9 +162,10 @@ public class SliderWithLabel : DockPanel
 
     private void OnValueLostFocus(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
-        // Text that fails to parse leaves the slider unchanged. The box is then rewritten from the
-        // slider, so the invalid text is discarded.
-        if (double.TryParse(Value.Text, out double val))
+        // Text that fails to parse, or the slider's own rounded text left as it was, leaves the
+        // slider unchanged. The box is then rewritten from the slider, so the invalid text is
+        // discarded.
+        if (Value.Text != ValueString() && double.TryParse(Value.Text, out double val))
         {
             // The slider may clamp or snap the assigned value. The text is therefore refreshed
             // from Slider.Value afterwards rather than from the typed number.
