@@ -67,11 +67,17 @@ public class Switch : Button
             }
         ];
         // Recolours using the new theme argument, because App.Instance.Theme may not be updated
-        // when this runs.
-        App.Instance.ThemeChanged += (s, t) =>
+        // when this runs. It listens only while shown, so switches that are gone can be freed.
+        EventHandler<ITheme> onThemeChanged = (s, t) =>
         {
             FontIcon.Foreground = On ? t.SwitchOnColor.ToAvaloniaBrush() : t.SwitchOffColor.ToAvaloniaBrush();
         };
+        AttachedToVisualTree += (_, _) =>
+        {
+            onThemeChanged(null, App.Instance.Theme);
+            App.Instance.ThemeChanged += onThemeChanged;
+        };
+        DetachedFromVisualTree += (_, _) => App.Instance.ThemeChanged -= onThemeChanged;
     }
 
     public void Toggle()

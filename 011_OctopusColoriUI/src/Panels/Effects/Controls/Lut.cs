@@ -1,3 +1,4 @@
+using System;
 using Avalonia.Controls;
 using Avalonia.Data;
 using Octopus.Colori.Core.Maths.Color;
@@ -25,9 +26,11 @@ public class Lut : DropDown
         UpdateValueString();
 
         // With no correction license there is no LUT library, so failure notices are not watched.
+        // They are watched only while the drop-down is shown, so drop-downs of earlier clips go.
         if (App.Instance.License.Correction != null)
         {
-            App.Instance.License.Correction.LutLibrary.CustomLutFailed += (_, args) =>
+            var lutLibrary = App.Instance.License.Correction.LutLibrary;
+            EventHandler<Tuple<Uri, string>> onCustomLutFailed = (_, args) =>
             {
                 // Refresh only when the failed file is the custom LUT this clip currently uses.
                 if (TargetClip.CorrectionState.Lut == Correction.Lut.LookupTable && TargetClip.CorrectionState.CustomLutPath == args.Item1)
@@ -35,6 +38,12 @@ public class Lut : DropDown
                     UpdateValueString();
                 }
             };
+            AttachedToVisualTree += (_, _) =>
+            {
+                UpdateValueString();
+                lutLibrary.CustomLutFailed += onCustomLutFailed;
+            };
+            DetachedFromVisualTree += (_, _) => lutLibrary.CustomLutFailed -= onCustomLutFailed;
         }
     }
 
