@@ -266,15 +266,16 @@ public class ItemTreeCorrectionColumn : IItemTreeColumn {
 							) {
 								handleLutFailed(reason);
 							} else {
-								// A subscription is added each time a cell is built, and nothing
-								// here removes it. The handler holds the icon, so it keeps working
-								// after the cell is rebuilt, and every earlier handler for the
-								// same path still runs.
-								App.Instance.License.Correction.LutLibrary.CustomLutFailed += (_, args) => {
+								// The icon listens only while it is shown, so icons of cells
+								// rebuilt while scrolling go with their cells.
+								var lutLibrary = App.Instance.License.Correction.LutLibrary;
+								EventHandler<Tuple<Uri, string>> onCustomLutFailed = (_, args) => {
 									if (args.Item1 == customLutPath) {
 										handleLutFailed(args.Item2);
 									}
 								};
+								t.AttachedToVisualTree += (_, _) => lutLibrary.CustomLutFailed += onCustomLutFailed;
+								t.DetachedFromVisualTree += (_, _) => lutLibrary.CustomLutFailed -= onCustomLutFailed;
 							}
 						}
 					}
