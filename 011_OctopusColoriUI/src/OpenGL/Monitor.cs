@@ -202,10 +202,11 @@ namespace Octopus.Colori.UI.OpenGL {
 
 		private void OnSourceChanged( IImagePlayback oldSource, IImagePlayback source ) {
 			if ( oldSource != null ) {
-				// Detaching from the old source stops its open and close events reaching this
-				// monitor.
+				// Detaching from the old source stops its open, close and frame events reaching
+				// this monitor.
 				oldSource.Opened -= OnSourceOpened;
 				oldSource.Closed -= OnSourceClosed;
+				oldSource.DisplayFrameUpdated -= OnSourceFrameUpdated;
 			}
 
 			if ( source == null ) {
