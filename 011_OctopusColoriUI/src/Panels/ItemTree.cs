@@ -401,9 +401,8 @@ public abstract class ItemTree : TreeDataGrid
     public void SelectAll()
     {
         RowSelection?.BeginBatchUpdate();
-        // This selects indices 0 to ItemCount-1. Because ItemCount counts only top-level items,
-        // with folders expanded it covers the first rows rather than every item. With 3 top-level
-        // items and one folder showing 2 children, rows 0 to 2 are selected.
+        // This selects indices 0 to ItemCount-1. The row selection takes them as model index
+        // paths, not rows, so every top-level item is selected whether folders are expanded or not.
         Enumerable.Range(0, ItemCount).ForEach(i => RowSelection?.Select(i));
         RowSelection?.EndBatchUpdate();
     }
