@@ -33,6 +33,8 @@ public class MathsTests
 	[InlineData(GammaSpace.VLog, 0.4233f, 0.18f)]
 	[InlineData(GammaSpace.ACEScct, 0.4136f, 0.18f)]
 	[InlineData(GammaSpace.NLog, 619 / 1023f, 1f)]
+	[InlineData(GammaSpace.CLog2, 0.5f, 0.5468f)]
+	[InlineData(GammaSpace.FilmGen5, 0.0096f, -0.01f)]
 	public void CurvesLineariseToTheirPublishedValues(GammaSpace gammaSpace, float code, float linear)
 	{
 		Assert.Equal(linear, gammaSpace.Linearize(new Vector3(code)).X, 2);

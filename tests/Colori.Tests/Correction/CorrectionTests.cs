@@ -123,4 +123,22 @@ public class CorrectionTests(CorrectionFixture fixture) : IClassFixture<Correcti
 		using var output = fixture.Apply(viaLut, input);
 		Assert.True(CorrectionFixture.MaxRgbDifference(fixture.Read(corrected), fixture.Read(output)) < 5e-3f);
 	}
+
+	[Fact]
+	public void LutIsCreatedThroughTwoEffects()
+	{
+		var source = new EffectSource(Api.OpenCL, """
+			kernel void Invert(read_only image2d_t in, write_only image2d_t out, float time, uint frame, float duration)
+			{
+				int2 p = (int2)(get_global_id(0), get_global_id(1));
+				float4 c = read_imagef(in, CLK_NORMALIZED_COORDS_FALSE | CLK_FILTER_NEAREST, p);
+				write_imagef(out, p, (float4)(1.0f - c.xyz, c.w));
+			}
+			""", """{"title":"Invert","kernel":"Invert","controls":[]}""");
+		var state = new State();
+		state.ApplyChange(new AddEffects(new HashSet<ICustomEffect> { new PromptEffect("Invert", "invert", source, []), new PromptEffect("Again", "invert again", source, []) }));
+		var lut = fixture.Correction.CreateLut("Twice", state, fixture.Queue);
+		Assert.Equal(Error.None, lut.Error);
+		lut.Value.Dispose();
+	}
 }
